@@ -1,0 +1,7 @@
+using System.Buffers;
+
+namespace Baza.Studio;
+
+internal sealed partial class StudioForm : Form {
+    private sealed partial record ProjectItem;
+}
