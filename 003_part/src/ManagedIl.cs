@@ -22,6 +22,43 @@ internal static class ManagedIl
         .Select(field => (OpCode)field.GetValue(null)!)
         .ToDictionary(op => (ushort)op.Value);
 
+    /// <summary>part СБОРКА — методы сборки в JSON; part СБОРКА Владелец.Метод ВЫХОД.бз — метод в новый файл Базы.</summary>
+    internal static int Run(string[] args)
+    {
+        if (args.Length is not (1 or 3))
+        {
+            Console.Error.WriteLine("Использование: part СБОРКА [Владелец.Метод ВЫХОД.бз]");
+            return 2;
+        }
+        try
+        {
+            var bytes = File.ReadAllBytes(args[0]);
+            using var pe = new PEReader(ImmutableArray.Create(bytes));
+            var metadata = pe.GetMetadataReader();
+            if (args.Length == 1)
+            {
+                Console.WriteLine(JsonSerializer.Serialize(ReadMethods(metadata).Select(method => Describe(pe, metadata, method)), new JsonSerializerOptions
+                {
+                    WriteIndented = true,
+                    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+                    Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+                }));
+                return 0;
+            }
+            var found = ReadMethods(metadata).Where(method => method.Name == args[1]).ToArray();
+            if (found.Length != 1)
+                throw new NotSupportedException(found.Length == 0 ? $"Метод «{args[1]}» не найден." : $"Имя «{args[1]}» носят {found.Length} метода.");
+            var text = BaseEmitter.Lower(found[0], ReadBody(pe, metadata, found[0]), Convert.ToHexStringLower(SHA256.HashData(bytes)));
+            WriteNew(args[2], text);
+            return 0;
+        }
+        catch (Exception problem) when (problem is NotSupportedException or BadImageFormatException or IOException or InvalidOperationException or UnauthorizedAccessException)
+        {
+            Console.Error.WriteLine(problem.Message);
+            return 1;
+        }
+    }
+
     /// <summary>Пишет генерированный файл только в пустое место. Тихо перезаписывать сгенерированное нельзя.
     /// Новая строка фиксируется отдельно: генерированные исходники не должны менять байты при смене ОС.</summary>
     private static void WriteNew(string path, string content)
@@ -88,7 +125,7 @@ internal static class ManagedIl
             body.LocalVariablesInitialized, body.ExceptionRegions.Length);
     }
 
-    private static IlInstruction[] Decode(ReadOnlySpan<byte> code, string method)
+    internal static IlInstruction[] Decode(ReadOnlySpan<byte> code, string method)
     {
         var instructions = new List<IlInstruction>();
         var offset = 0;
