@@ -255,7 +255,7 @@ internal sealed class CSharpProjectImport
     {
         // Dependencies are appended to order before the project that references them, so the entry
         // project is always last.
-        entryPoint = projects[^1].Compilation.GetEntryPoint() ??
+        entryPoint = projects[^1].Compilation.GetEntryPoint(default) ??
             throw new CompilationException("Не найдена точка входа C#.");
         foreach (var project in projects)
             foreach (var tree in project.Trees)
@@ -488,7 +488,7 @@ internal sealed class CSharpProjectImport
     private void Declare(VariableDeclarationSyntax declaration, bool constant)
     {
         foreach (var variable in declaration.Variables)
-            if (model.GetDeclaredSymbol(variable) is not { RefKind: RefKind.None } local ||
+            if (model.GetDeclaredSymbol(variable) is not ILocalSymbol { RefKind: RefKind.None } local ||
                 variable.Initializer is not { Value: { } value })
                 throw Unavailable(variable);
             else

@@ -49,7 +49,7 @@ internal static class GoProjectImport
             ImportProcess.Execution execution = ImportProcess.Run(tool ?? "go", arguments.ToArray(), holder.FullName, Array.Empty<byte>(), TimeSpan.FromMinutes(2), environment: environment).GetAwaiter().GetResult();
             if (execution.ExitCode != 0) throw new CompilationException(Encoding.UTF8.GetString(execution.Errors).TrimEnd());
             string intermediate = CSharpProjectImport.TranslateIntermediate(Encoding.UTF8.GetString(execution.Output), production[0].FullName);
-            SourceProjectImport.WriteProject(source, target, "Go", intermediate, production.Select(file => file.Name));
+            SourceProjectImport.WriteProject(source, target, "Go", intermediate, production.Select(file => file.Name), []);
         }
         finally
         {

@@ -5,12 +5,17 @@ namespace Baza;
 internal static class ImportProcess
 {
     /// <summary>
-    /// Milliseconds is wall time measured from just before the process starts.
+    /// Milliseconds is wall time measured from just before the process starts. A timed-out run has
+    /// no exit code or output.
     /// </summary>
-    internal sealed record Execution(int ExitCode, byte[] Output, byte[] Errors, double Milliseconds);
+    internal sealed record Execution(int ExitCode, byte[] Output, byte[] Errors, double Milliseconds, bool TimedOut = false)
+    {
+        internal TimeSpan Elapsed => TimeSpan.FromMilliseconds(Milliseconds);
+    }
 
     /// <summary>
     /// streamLimit applies to stdout and stderr separately. The default is 8 MiB for each stream.
+    /// A timeout throws, unless timeoutAsResult asks for a TimedOut execution instead.
     /// </summary>
     internal static async Task<Execution> Run(
         string file,
@@ -19,7 +24,8 @@ internal static class ImportProcess
         byte[] input,
         TimeSpan timeout,
         int streamLimit = 8 * 1024 * 1024,
-        IReadOnlyDictionary<string, string>? environment = null)
+        IReadOnlyDictionary<string, string>? environment = null,
+        bool timeoutAsResult = false)
     {
         ProcessStartInfo startup = new(file)
         {
@@ -83,6 +89,7 @@ internal static class ImportProcess
             // The abandoned tasks may still fault later. Reading their exception keeps it from
             // surfacing as an unobserved task exception.
             _ = all.ContinueWith(task => task.Exception, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+            if (exceeded == 0 && timeoutAsResult) return new Execution(-1, [], [], stopwatch.Elapsed.TotalMilliseconds, true);
             throw new CompilationException(exceeded == 1 ? $"Вывод команды «{file}» превысил {streamLimit} байт на поток." : $"Команда «{file}» не завершилась за {timeout.TotalMilliseconds:0} мс.");
         }
         return new Execution(process.ExitCode, await output.ConfigureAwait(false), await errors.ConfigureAwait(false), stopwatch.Elapsed.TotalMilliseconds);

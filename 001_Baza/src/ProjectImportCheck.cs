@@ -116,7 +116,7 @@ internal static class ProjectImportCheck
                         continue;
                     }
                     var result = await ImportProcess.Run(command.File!, [.. command.Arguments ?? [], .. test.Spec.Arguments ?? []],
-                        test.Directory, test.Input, timeout);
+                        test.Directory, test.Input, timeout, timeoutAsResult: true);
                     var output = result.TimedOut ? null : new Output(result.ExitCode,
                         Digest(result.Output, encodings[index].Item1, plan.NormalizeLineEndings),
                         Digest(result.Errors, encodings[index].Item2, plan.NormalizeLineEndings));

@@ -1,0 +1,39 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+
+namespace Baza;
+
+internal static class Program
+{
+    private const string Usage = "Использование: baza [--диагностика-json] прошивка|сверить-перенос|пакет|привязка ...";
+
+    /// <summary>Первое слово выбирает команду; ошибка сборки или команды даёт код 1 и сообщение в stderr.</summary>
+    private static int Main(string[] args)
+    {
+        bool json = args.Length > 0 && args[0] == "--диагностика-json";
+        if (json) args = args[1..];
+        try
+        {
+            string[] rest = args.Length > 0 ? args[1..] : [];
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                case "прошивка": return Firmware.Run(rest);
+                case "сверить-перенос": return ProjectImportCheck.Run(rest);
+                case "пакет": return PythonPackages.Run(rest);
+                case "привязка": CBinding.Generate(rest); return 0;
+                default: throw new CompilationException(Usage);
+            }
+        }
+        catch (CompilationException problem)
+        {
+            string message = CliLanguage.Diagnostic(problem.Message);
+            if (json)
+                Console.Error.WriteLine(JsonSerializer.Serialize(new { message, file = problem.SourceName, line = problem.Line, column = problem.Column },
+                    new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            else
+                Console.Error.WriteLine(problem.SourceName is null ? message
+                    : problem.Line > 0 ? $"{problem.SourceName}:{problem.Line}:{problem.Column}: {message}" : $"{problem.SourceName}: {message}");
+            return 1;
+        }
+    }
+}

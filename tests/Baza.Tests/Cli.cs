@@ -1,0 +1,25 @@
+using System.Diagnostics;
+
+namespace Baza.Tests;
+
+/// <summary>Starts the built `baza` tool (beside this test assembly) and collects what it prints.</summary>
+internal static class Cli
+{
+    internal static string Tool(string name = "baza") => Path.Combine(AppContext.BaseDirectory, name);
+
+    internal static (int Code, string Output, string Errors) Run(string directory, IDictionary<string, string>? environment, params string[] args)
+    {
+        var start = new ProcessStartInfo(Tool()) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = directory };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        foreach (var (key, value) in environment ?? new Dictionary<string, string>()) start.Environment[key] = value;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var errors = process.StandardError.ReadToEndAsync();
+        process.WaitForExit();
+        return (process.ExitCode, output.Result, errors.Result);
+    }
+
+    internal static (int Code, string Output, string Errors) Run(params string[] args) => Run(Directory.GetCurrentDirectory(), null, args);
+
+    internal static string TempDirectory() => Directory.CreateTempSubdirectory("baza-test-").FullName;
+}
