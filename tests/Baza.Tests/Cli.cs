@@ -7,7 +7,7 @@ internal static class Cli
 {
     internal static string Tool(string name = "baza") => Path.Combine(AppContext.BaseDirectory, name);
 
-    internal static (int Code, string Output, string Errors) Run(string directory, IDictionary<string, string>? environment, params string[] args)
+    internal static (int Code, string Output, string Errors) RunIn(string directory, IDictionary<string, string>? environment, params string[] args)
     {
         var start = new ProcessStartInfo(Tool()) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = directory };
         foreach (var arg in args) start.ArgumentList.Add(arg);
@@ -19,7 +19,7 @@ internal static class Cli
         return (process.ExitCode, output.Result, errors.Result);
     }
 
-    internal static (int Code, string Output, string Errors) Run(params string[] args) => Run(Directory.GetCurrentDirectory(), null, args);
+    internal static (int Code, string Output, string Errors) Run(params string[] args) => RunIn(Directory.GetCurrentDirectory(), null, args);
 
     internal static string TempDirectory() => Directory.CreateTempSubdirectory("baza-test-").FullName;
 }

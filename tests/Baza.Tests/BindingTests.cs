@@ -1,0 +1,66 @@
+using Xunit;
+
+namespace Baza.Tests;
+
+public class BindingTests
+{
+    private static string Header()
+    {
+        var header = Path.Combine(Cli.TempDirectory(), "точка.h");
+        File.WriteAllText(header, "#include <stdint.h>\nstruct point { int32_t x; int64_t y; char tag; };\nint add(int a, long b);\nconst char *name(void);\ndouble half(double x);\n");
+        return header;
+    }
+
+    [Fact]
+    public void WritesTheStructLayoutForBazaAndFort()
+    {
+        var header = Header();
+        var baza = Path.ChangeExtension(header, ".бз");
+        Assert.Equal(0, Cli.Run("привязка", "--цель", "linux64", "--заголовок", header, "--структура", "point", "--поля", "x,y,tag", "-o", baza).Code);
+        Assert.Equal("# Clang, x86_64-linux-gnu\nструктура_с point 24 8 linux64\nполе_с point x 0 4\nполе_с point y 8 8\nполе_с point tag 16 1\n",
+            File.ReadAllText(baza).ReplaceLineEndings("\n"));
+
+        var fort = Path.ChangeExtension(header, ".ф");
+        Assert.Equal(0, Cli.Run("привязка", "--цель=win64", "--заголовок", header, "--структура", "point", "--поля", "y", "--пространство", "Геометрия", "-o", fort).Code);
+        var text = File.ReadAllText(fort);
+        Assert.StartsWith("пространство Геометрия", text);
+        Assert.Contains("публично кон point_размер: число = 24", text);
+        Assert.Contains("публично кон point_y_смещение: число = 8", text);
+    }
+
+    [Fact]
+    public void DeclaresFunctionsWithTargetWidths()
+    {
+        var header = Header();
+        var fort = Path.ChangeExtension(header, ".ф");
+        Assert.Equal(0, Cli.Run("привязка", "--цель", "win64", "--заголовок", header, "--функции", "add,name", "--библиотека", "point.dll", "-o", fort).Code);
+        var text = File.ReadAllText(fort);
+        Assert.Contains("публично внешняя функция add(аргумент1: число<32>, аргумент2: число<32>): число<32> из \"point.dll\"", text);
+        Assert.Contains("публично внешняя функция name(): адрес из \"point.dll\"", text);
+        Assert.Contains("аргумент2: число<64>", Run(header, "linux64", "add"));
+    }
+
+    private static string Run(string header, string target, string functions)
+    {
+        var fort = Path.Combine(Path.GetDirectoryName(header)!, target + ".ф");
+        var (code, _, errors) = Cli.Run("привязка", "--цель", target, "--заголовок", header, "--функции", functions, "-o", fort);
+        return code == 0 ? File.ReadAllText(fort) : errors;
+    }
+
+    [Theory]
+    [InlineData("Тип C «double» в функции «half» пока не поддерживается", "--функции", "half")]
+    [InlineData("В заголовке C не объявлена функция «nothing»", "--функции", "nothing")]
+    [InlineData("Clang отклонил описание C", "--структура", "point", "--поля", "x,z")]
+    [InlineData("Неизвестный параметр привязки «--поле»", "--поле", "x")]
+    [InlineData("Повторный параметр «--цель»", "--цель", "win64")]
+    [InlineData("Укажите значение «--функции»", "--функции")]
+    [InlineData("Укажите --функции или --структура и --поля")]
+    public void RefusesWithItsMessage(string message, params string[] options)
+    {
+        var header = Header();
+        string[] args = ["привязка", "--цель", "linux64", "--заголовок", header, "-o", Path.ChangeExtension(header, ".ф"), .. options];
+        var (code, _, errors) = Cli.Run(args);
+        Assert.Equal(1, code);
+        Assert.Contains(message, errors);
+    }
+}
