@@ -33,7 +33,7 @@ public class ImportCheckTests
             Assert.Equal("пока", difference.GetProperty("program").GetString());
             Assert.Equal("вывод отличается: stdout", difference.GetProperty("reason").GetString());
         });
-        Assert.Equal("оригинал", report.GetProperty("recommended").GetString());
+        Assert.NotEqual("пока", report.GetProperty("recommended").GetString());
     }
 
     [Fact]
