@@ -5,16 +5,14 @@ namespace Baza.Tests;
 
 public class CliMessagesTests
 {
-    /// <summary>With BAZA_LANG=en a template line fills its capture into the English; an exact line is looked up.</summary>
-    [Theory]
-    [InlineData("pico9", "Unknown firmware target “pico9”")]
-    [InlineData("pico2-arm", "Expected a SHA-256 checksum of 64 hexadecimal digits")]
-    public void EnglishRunTranslatesTheMessage(string target, string english)
+    /// <summary>With BAZA_LANG=en a template line fills its capture into the English (exact lines: FirmwareTests).</summary>
+    [Fact]
+    public void EnglishRunTranslatesATemplateMessage()
     {
-        var (code, _, errors) = Cli.Run(Cli.TempDirectory(), new Dictionary<string, string> { ["BAZA_LANG"] = "en" },
-            "прошивка", "проверить", target, "x.uf2", "abc");
+        var (code, _, errors) = Cli.RunIn(Cli.TempDirectory(), new Dictionary<string, string> { ["BAZA_LANG"] = "en" },
+            "прошивка", "проверить", "pico9", "x.uf2", "abc");
         Assert.Equal(1, code);
-        Assert.Equal(english, errors.Trim());
+        Assert.Equal("Unknown firmware target “pico9”", errors.Trim());
     }
 
     /// <summary>CliLanguage formats the English with the Russian captures, so it may use no index beyond them.</summary>

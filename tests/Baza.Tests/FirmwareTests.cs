@@ -74,8 +74,7 @@ public class FirmwareTests
         Assert.Contains("Контрольная сумма SHA-256 образа не совпадает", Cli.Run("прошивка", "проверить", "pico2-arm", file, wrong).Errors);
         var english = Cli.RunIn(directory, new Dictionary<string, string> { ["BAZA_LANG"] = "en" }, "прошивка", "проверить", "pico2-arm", file, wrong);
         Assert.Equal(1, english.Code);
-        Assert.DoesNotContain("Контрольная", english.Errors);
-        Assert.Contains("SHA-256", english.Errors);
+        Assert.Equal("The SHA-256 checksum of the image does not match", english.Errors.Trim());
         Assert.Contains("64", Cli.Run("прошивка", "проверить", "pico2-arm", file, hash[..10]).Errors);
     }
 
