@@ -5,7 +5,7 @@ namespace Baza;
 
 internal static class Program
 {
-    private const string Usage = "Использование: baza [--диагностика-json] прошивка|сверить-перенос|пакет|привязка ...";
+    private const string Usage = "Использование: baza [--диагностика-json] прошивка|сверить-перенос|пакет|привязка|проект ...";
 
     /// <summary>Первое слово выбирает команду; ошибка сборки или команды даёт код 1 и сообщение в stderr.</summary>
     private static int Main(string[] args)
@@ -21,6 +21,7 @@ internal static class Program
                 case "сверить-перенос": return ProjectImportCheck.Run(rest);
                 case "пакет": return PythonPackages.Run(rest);
                 case "привязка": CBinding.Generate(rest); return 0;
+                case "проект": return NativeProject.Build(rest, json);
                 default: throw new CompilationException(Usage);
             }
         }

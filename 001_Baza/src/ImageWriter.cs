@@ -1,0 +1,244 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Baza;
+
+/// <summary>Lays an assembled code section out as an ELF or PE executable or an ELF or COFF object file.</summary>
+internal static class ImageWriter
+{
+    internal const long ElfBase = 0x400000, PeBase = 0x140000000;
+    internal const int ElfCode = 0x80, PeSection = 0x1000;
+    private const int PeFileAlignment = 0x200;
+
+    /// <summary>One read-and-execute segment holding the headers and the code; the entry stub comes first.</summary>
+    internal static byte[] ElfExecutable(BazaAssembler code)
+    {
+        var (stream, writer) = Open();
+        long size = ElfCode + code.Code.Count;
+        ElfHeader(writer, 2, ElfBase + ElfCode, 1, 0, 0, 0);
+        writer.Write(1u); // PT_LOAD
+        writer.Write(5u); // R + X
+        writer.Write(0UL);
+        writer.Write(ElfBase);
+        writer.Write(ElfBase);
+        writer.Write(size);
+        writer.Write(size);
+        writer.Write(0x1000UL);
+        Pad(writer, ElfCode);
+        writer.Write(code.Code.ToArray());
+        return stream.ToArray();
+    }
+
+    /// <summary>
+    /// .text, its RELA relocations, the symbols (exported names and baza global, external names
+    /// undefined) and an empty .note.GNU-stack, which keeps the stack non-executable.
+    /// </summary>
+    internal static byte[] ElfObject(BazaAssembler code)
+    {
+        var (stream, writer) = Open();
+        var names = new List<byte> { 0 };
+        var symbols = Globals(code).Concat(Undefined(code)).ToList();
+        ElfHeader(writer, 1, 0, 0, 0, 7, 6);
+        long text = stream.Position;
+        writer.Write(code.Code.ToArray());
+        Pad(writer, 8);
+        long relocations = stream.Position;
+        foreach (var (field, name) in code.Relocations)
+        {
+            writer.Write((ulong)field);
+            writer.Write((ulong)(symbols.IndexOf(name) + 1) << 32 | 4); // R_X86_64_PLT32, as GNU as writes for branches
+            writer.Write(-4L);
+        }
+        long table = stream.Position;
+        writer.Write(new byte[24]);
+        foreach (string name in symbols)
+        {
+            bool defined = code.Labels.TryGetValue(name, out int offset);
+            writer.Write(Add(names, name));
+            writer.Write((byte)(0x10 | (code.FunctionSizes.ContainsKey(name) ? 2 : 0))); // STB_GLOBAL, STT_FUNC or STT_NOTYPE
+            writer.Write((byte)0);
+            writer.Write((ushort)(defined ? 1 : 0));
+            writer.Write((ulong)offset);
+            writer.Write((ulong)(code.FunctionSizes.TryGetValue(name, out int size) ? size : 0));
+        }
+        long strings = stream.Position;
+        writer.Write(names.ToArray());
+        var sectionNames = new List<byte> { 0 };
+        long sectionStrings = stream.Position;
+        int[] nameOffsets = new[] { ".text", ".rela.text", ".symtab", ".strtab", ".note.GNU-stack", ".shstrtab" }.Select(name => Add(sectionNames, name)).ToArray();
+        writer.Write(sectionNames.ToArray());
+        Pad(writer, 8);
+        long headers = stream.Position;
+        writer.Write(new byte[64]);
+        Section(writer, nameOffsets[0], 1, 6, text, code.Code.Count, 0, 0, 16, 0);
+        Section(writer, nameOffsets[1], 4, 0x40, relocations, table - relocations, 3, 1, 8, 24);
+        Section(writer, nameOffsets[2], 2, 0, table, strings - table, 4, 1, 8, 24);
+        Section(writer, nameOffsets[3], 3, 0, strings, names.Count, 0, 0, 1, 0);
+        Section(writer, nameOffsets[4], 1, 0, sectionStrings, 0, 0, 0, 1, 0);
+        Section(writer, nameOffsets[5], 3, 0, sectionStrings, sectionNames.Count, 0, 0, 1, 0);
+        stream.Position = 0x28;
+        writer.Write(headers);
+        return stream.ToArray();
+    }
+
+    /// <summary>
+    /// A PE32+ console program of one .text section without imports: the entry point is baza, and
+    /// the value it returns in EAX ends the process as its exit code.
+    /// </summary>
+    internal static byte[] PeExecutable(BazaAssembler code)
+    {
+        var (stream, writer) = Open();
+        int raw = Align(code.Code.Count, PeFileAlignment);
+        writer.Write((ushort)0x5A4D); // MZ
+        stream.Position = 0x3C;
+        writer.Write(0x40);
+        writer.Write(0x4550); // PE\0\0
+        writer.Write((ushort)0x8664);
+        writer.Write((ushort)1);
+        writer.Write(new byte[12]);
+        writer.Write((ushort)240);
+        writer.Write((ushort)0x23); // relocations stripped, executable, large address aware
+        writer.Write((ushort)0x20B);
+        writer.Write((ushort)1);
+        writer.Write(raw);
+        writer.Write(0L);
+        writer.Write(PeSection + code.Labels["baza"]);
+        writer.Write(PeSection);
+        writer.Write(PeBase);
+        writer.Write(PeSection);
+        writer.Write(PeFileAlignment);
+        writer.Write(6);  // operating system 6.0
+        writer.Write(0);
+        writer.Write(6);  // subsystem 6.0
+        writer.Write(0);
+        writer.Write(PeSection + Align(code.Code.Count, PeSection));
+        writer.Write(PeFileAlignment);
+        writer.Write(0);
+        writer.Write((ushort)3); // console
+        writer.Write((ushort)0x8100); // NX compatible, terminal server aware
+        foreach (long value in new long[] { 0x100000, 0x1000, 0x100000, 0x1000 }) writer.Write(value);
+        writer.Write(0);
+        writer.Write(16);
+        writer.Write(new byte[16 * 8]);
+        writer.Write(Encoding.ASCII.GetBytes(".text\0\0\0"));
+        writer.Write(code.Code.Count);
+        writer.Write(PeSection);
+        writer.Write(raw);
+        writer.Write(PeFileAlignment);
+        writer.Write(new byte[12]);
+        writer.Write(0x60000020); // code, execute, read
+        Pad(writer, PeFileAlignment);
+        writer.Write(code.Code.ToArray());
+        Pad(writer, PeFileAlignment);
+        return stream.ToArray();
+    }
+
+    /// <summary>One .text section with IMAGE_REL_AMD64_REL32 relocations; external names are undefined symbols.</summary>
+    internal static byte[] CoffObject(BazaAssembler code)
+    {
+        var (stream, writer) = Open();
+        var symbols = Globals(code).Concat(Undefined(code)).ToList();
+        var names = new List<byte> { 0, 0, 0, 0 };
+        int relocations = 60 + code.Code.Count, table = relocations + 10 * code.Relocations.Count;
+        writer.Write((ushort)0x8664);
+        writer.Write((ushort)1);
+        writer.Write(0);
+        writer.Write(table);
+        writer.Write(symbols.Count);
+        writer.Write(0);
+        writer.Write(Encoding.ASCII.GetBytes(".text\0\0\0"));
+        writer.Write(0L);
+        writer.Write(code.Code.Count);
+        writer.Write(60);
+        writer.Write(relocations);
+        writer.Write(0);
+        writer.Write((ushort)code.Relocations.Count);
+        writer.Write((ushort)0);
+        writer.Write(0x60500020); // code, 16-byte alignment, execute, read
+        writer.Write(code.Code.ToArray());
+        foreach (var (field, name) in code.Relocations)
+        {
+            writer.Write(field);
+            writer.Write(symbols.IndexOf(name));
+            writer.Write((ushort)4); // IMAGE_REL_AMD64_REL32
+        }
+        foreach (string name in symbols)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(name);
+            if (bytes.Length <= 8) writer.Write(bytes.Concat(new byte[8 - bytes.Length]).ToArray());
+            else
+            {
+                writer.Write(0);
+                writer.Write(names.Count);
+                names.AddRange(bytes.Append((byte)0));
+            }
+            bool defined = code.Labels.TryGetValue(name, out int offset);
+            writer.Write(offset);
+            writer.Write((short)(defined ? 1 : 0));
+            writer.Write((ushort)(code.FunctionSizes.ContainsKey(name) ? 0x20 : 0));
+            writer.Write((byte)2); // external
+            writer.Write((byte)0);
+        }
+        writer.Write(names.Count);
+        writer.Write(names.Skip(4).ToArray());
+        return stream.ToArray();
+    }
+
+    /// <summary>The exported names and baza, in that order, each once.</summary>
+    private static IEnumerable<string> Globals(BazaAssembler code) =>
+        code.Exports.Concat(code.Labels.ContainsKey("baza") ? ["baza"] : new string[0]).Distinct();
+
+    private static IEnumerable<string> Undefined(BazaAssembler code) => code.Externals.Where(name => !code.Labels.ContainsKey(name));
+
+    private static (MemoryStream, BinaryWriter) Open()
+    {
+        var stream = new MemoryStream();
+        return (stream, new BinaryWriter(stream));
+    }
+
+    private static void ElfHeader(BinaryWriter writer, ushort type, long entry, ushort programs, long sectionOffset, ushort sections, ushort names)
+    {
+        writer.Write(new byte[] { 0x7F, (byte)'E', (byte)'L', (byte)'F', 2, 1, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0 });
+        writer.Write(type);
+        writer.Write((ushort)62); // x86-64
+        writer.Write(1);
+        writer.Write(entry);
+        writer.Write(programs == 0 ? 0L : 64L);
+        writer.Write(sectionOffset);
+        writer.Write(0);
+        writer.Write((ushort)64);
+        writer.Write((ushort)56);
+        writer.Write(programs);
+        writer.Write((ushort)64);
+        writer.Write(sections);
+        writer.Write(names);
+    }
+
+    private static void Section(BinaryWriter writer, int name, uint type, ulong flags, long offset, long size, uint link, uint info, ulong align, ulong entry)
+    {
+        writer.Write(name);
+        writer.Write(type);
+        writer.Write(flags);
+        writer.Write(0UL);
+        writer.Write(offset);
+        writer.Write(size);
+        writer.Write(link);
+        writer.Write(info);
+        writer.Write(align);
+        writer.Write(entry);
+    }
+
+    private static int Add(List<byte> table, string name)
+    {
+        int offset = table.Count;
+        table.AddRange(Encoding.UTF8.GetBytes(name));
+        table.Add(0);
+        return offset;
+    }
+
+    private static void Pad(BinaryWriter writer, int alignment) => writer.Write(new byte[Align((int)writer.BaseStream.Position, alignment) - writer.BaseStream.Position]);
+
+    private static int Align(int value, int alignment) => (value + alignment - 1) / alignment * alignment;
+}
