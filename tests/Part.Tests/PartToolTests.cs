@@ -85,6 +85,33 @@ public class PartToolTests
         }
     }
 
+    /// <summary>The lowered listing after запуск.бз, built by `baza проект` for linux64 and run; -1 is the contract's answer.</summary>
+    [Theory]
+    [InlineData("Sum", "6", "1", "2", "3")]
+    [InlineData("Ratio", "3", "7", "2")]
+    [InlineData("Ratio", "-1", "5", "0")]
+    [InlineData("Ratio", "-1", "5")]
+    public void LoweredMethodRunsWithTheStart(string method, string expected, params string[] arguments)
+    {
+        var directory = Directory.CreateTempSubdirectory("part-run-").FullName;
+        Assert.Equal(0, Run(Assembly, "Part.Tests.Samples." + method, Path.Combine(directory, "метод.бз")).Code);
+        var start = JsonSerializer.Serialize(Path.Combine(AppContext.BaseDirectory, "запуск.бз"));
+        File.WriteAllText(Path.Combine(directory, "форт.проект"), $$"""{ "исходники": [{{start}}, "метод.бз"], "цели": { "linux64": { "выход": "программа" } } }""");
+        var (code, _, errors) = Start(Path.Combine(AppContext.BaseDirectory, "baza"), directory, "проект", "форт.проект", "linux64");
+        Assert.True(code == 0, errors);
+        Assert.Equal((0, expected + "\n", ""), Start(Path.Combine(directory, "программа"), directory, arguments));
+
+        static (int, string, string) Start(string file, string directory, params string[] args)
+        {
+            var info = new System.Diagnostics.ProcessStartInfo(file) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in args) info.ArgumentList.Add(arg);
+            using var process = System.Diagnostics.Process.Start(info)!;
+            var (output, errors) = (process.StandardOutput.ReadToEndAsync(), process.StandardError.ReadToEnd());
+            process.WaitForExit();
+            return (process.ExitCode, output.Result, errors);
+        }
+    }
+
     [Theory]
     [InlineData(2, "Использование")]
     [InlineData(1, "не найден", "Part.Tests.Samples.Nothing")]
