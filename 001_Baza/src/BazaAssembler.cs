@@ -90,7 +90,7 @@ internal sealed class BazaAssembler
                 if (field >= 0) Patch(field, target - (field + 4));
             }
             else if (field >= 0 && Externals.Contains(name.Text) && !executable) Relocations.Add((field, name.Text));
-            else throw new CompilationException(Externals.Contains(name.Text)
+            else throw new CompilationException(executable && Externals.Contains(name.Text)
                 ? $"Внешнее имя «{name.Text}» не определено в исходниках, а исполняемая цель собирается без компоновщика"
                 : $"Метка «{name.Text}» не определена", file, number, name.Column);
         }
