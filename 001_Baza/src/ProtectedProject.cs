@@ -36,6 +36,7 @@ public sealed class ProtectedProject : IDisposable
 
     public static void GenerateKey(string path)
     {
+        if (File.Exists(path)) throw new CompilationException("Файл ключа уже существует", path);
         var key = new byte[KeySize];
         using (var random = RandomNumberGenerator.Create()) random.GetBytes(key);
         // CreateNew never replaces an existing key: a lost key makes its projects unreadable.
