@@ -347,15 +347,34 @@ internal sealed class ClangProjectImport
         string value = Text(literal, "value");
         try
         {
-            // Значение литерала разбирается как JSON-строка и сериализуется
+            // Значение литерала разбирается как строка C и сериализуется
             // заново в экранированный литерал.
-            return JsonSerializer.Serialize(
-                JsonSerializer.Deserialize<string>(value)!);
+            return JsonSerializer.Serialize(CString(value));
         }
-        catch (JsonException)
+        catch (Exception problem) when (problem is FormatException or OverflowException or DecoderFallbackException)
         {
             throw Failure(node, "Строковый литерал Clang пока не поддерживается.");
         }
+    }
+
+    /// <summary>
+    /// Clang prints a plain literal as C source: printable ASCII as is, backslash escapes, and
+    /// every other byte as three octal digits, so "Г" arrives as "\320\223". The bytes must be
+    /// UTF-8; prefixed literals such as L"..." are refused.
+    /// </summary>
+    private static string CString(string value)
+    {
+        if (value.Length < 2 || value[0] != '"' || value[^1] != '"') throw new FormatException();
+        List<byte> bytes = [];
+        for (int i = 1; i < value.Length - 1; i++)
+        {
+            if (value[i] != '\\') { bytes.Add(checked((byte)value[i])); continue; }
+            int end = ++i;
+            while (end < i + 3 && value[end] is >= '0' and <= '7') end++;
+            if (end > i) { bytes.Add(checked((byte)System.Convert.ToInt32(value[i..end], 8))); i = end - 1; }
+            else bytes.Add(value[i] switch { 'n' => 10, 't' => 9, 'r' => 13, 'a' => 7, 'b' => 8, 'f' => 12, 'v' => 11, 'x' => throw new FormatException(), var other => checked((byte)other) });
+        }
+        return new UTF8Encoding(false, true).GetString(bytes.ToArray());
     }
 
     // Каждое объявление Clang получает своё имя с порядковым номером.

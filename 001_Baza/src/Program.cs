@@ -5,7 +5,7 @@ namespace Baza;
 
 internal static class Program
 {
-    private const string Usage = "Использование: baza [--диагностика-json] прошивка|сверить-перенос|пакет|привязка ...";
+    private const string Usage = "Использование: baza [--диагностика-json] прошивка|перенести|сверить-перенос|пакет|привязка ...";
 
     /// <summary>Первое слово выбирает команду; ошибка сборки или команды даёт код 1 и сообщение в stderr.</summary>
     private static int Main(string[] args)
@@ -18,6 +18,7 @@ internal static class Program
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "прошивка": return Firmware.Run(rest);
+                case "перенести": return SourceProjectImport.Run(rest);
                 case "сверить-перенос": return ProjectImportCheck.Run(rest);
                 case "пакет": return PythonPackages.Run(rest);
                 case "привязка": CBinding.Generate(rest); return 0;

@@ -114,7 +114,7 @@ internal sealed class WpfProjectImport(string layout)
                 "TextBlock" => (FortElementKind.Label, "Text"),
                 "Button" => (FortElementKind.Button, "Content"),
                 "TextBox" => (FortElementKind.Input, "Text"),
-                "CheckBox" => (FortElementKind.Checkbox, "Content"),
+                "CheckBox" => (FortElementKind.CheckBox, "Content"),
                 _ => throw Failure(item, $"Элемент WPF «{item.Name.LocalName}» пока не переносится."),
             };
             // Names the one extra attribute each kind may carry: Click for buttons and IsChecked
@@ -123,7 +123,7 @@ internal sealed class WpfProjectImport(string layout)
             var event_ = kind switch
             {
                 FortElementKind.Button => "Click",
-                FortElementKind.Checkbox => "IsChecked",
+                FortElementKind.CheckBox => "IsChecked",
                 _ => legacy,
             };
             Attributes(item, Xaml + "Name", "Name", "Canvas.Left", "Canvas.Top", "Width", "Height", legacy, event_);

@@ -87,19 +87,19 @@ internal sealed class FormCanvas : Control
                 textColor = Light(fillColor) ? Color.Black : Color.White;
                 flags |= TextFormatFlags.HorizontalCenter;
             }
-            else if (element.Kind is FortElementKind.Edit or FortElementKind.OriginalNewText
-                     or FortElementKind.Memo)
+            else if (element.Kind is FortElementKind.Input or FortElementKind.Diff
+                     or FortElementKind.TextBox)
             {
                 using SolidBrush field = new(surface);
                 graphics.FillRectangle(field, bounds);
                 ControlPaint.DrawBorder(graphics, bounds, palette.Border, ButtonBorderStyle.Solid);
                 text.Inflate(-4, 0);
-                if (element.Kind is FortElementKind.Memo)
+                if (element.Kind is FortElementKind.TextBox)
                 {
                     text.Inflate(0, -3);
                     flags = TextFormatFlags.Top | TextFormatFlags.Left | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix;
                 }
-                else if (element.Kind is FortElementKind.OriginalNewText)
+                else if (element.Kind is FortElementKind.Diff)
                 {
                     // This kind shows two fixed labelled halves and skips element.Text through
                     // continue.
@@ -115,7 +115,7 @@ internal sealed class FormCanvas : Control
                     continue;
                 }
             }
-            else if (element.Kind is FortElementKind.Checkbox)
+            else if (element.Kind is FortElementKind.CheckBox)
             {
                 // The 13 px box is centred vertically, and the text moves 17 px right to clear the
                 // box plus a gap.
