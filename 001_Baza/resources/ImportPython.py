@@ -5,7 +5,8 @@
 # The target is the Fort subset that CSharpProjectImport writes: методы with typed parameters,
 # пер, assignment, вернуть, если/иначеЕсли/иначе, пока, прервать, сообщить, ?(c, a, b), не,
 # + - * and comparisons, строки joined by Базовая.Служебная.СоединитьТекст. Python int becomes
-# число<64>, bool булево, str строка. Parameters and values returned need annotations.
+# число<64>, bool булево, str строка. Parameters and values returned need annotations. Python
+# integers have no bound, число<64> has: a program whose values leave 64 bits behaves differently.
 import ast
 import sys
 
@@ -435,8 +436,12 @@ class Translator:
 
 def main():
     path = sys.argv[1]
-    with open(path, encoding="utf-8") as source:
-        text = source.read()
+    try:
+        with open(path, encoding="utf-8") as source:
+            text = source.read()
+    except UnicodeDecodeError:
+        sys.stderr.write(path + ": Файл Python должен быть в кодировке UTF-8.\n")
+        sys.exit(1)
     lines = text.splitlines()
     try:
         tree = ast.parse(text, path)

@@ -5,7 +5,7 @@ namespace Baza;
 
 internal static class GoProjectImport
 {
-    internal static void Convert(DirectoryInfo source, string target, string tool)
+    internal static void Convert(DirectoryInfo source, string target, string? tool)
     {
         // Reparse points are skipped so that symbolic links inside the project do not pull in
         // files from elsewhere.

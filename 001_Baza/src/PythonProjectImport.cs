@@ -7,7 +7,7 @@ using System.Text;
 static class PythonProjectImport
 {
 	/// <summary>Запускает встроенный сценарий для файла .py и записывает его вывод как Форт-проект.</summary>
-    internal static void Convert(DirectoryInfo project, string target, string tool)
+    internal static void Convert(DirectoryInfo project, string target, string? tool)
     {
         // Reparse points are skipped so a link cannot bring in a file from outside the folder;
         // exactly one .py file must remain after that.
