@@ -42,7 +42,7 @@ public static class Compiler
         byte[] image = target switch
         {
             "linux64" => ImageWriter.ElfExecutable(assembler),
-            "linux64-obj" => ImageWriter.ElfObject(assembler),
+            "linux64-obj" => ImageWriter.ElfObject(assembler, options.DebugInfo),
             "win64" => ImageWriter.PeExecutable(assembler),
             _ => ImageWriter.CoffObject(assembler)
         };

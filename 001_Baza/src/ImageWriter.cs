@@ -35,24 +35,63 @@ internal static class ImageWriter
     /// .text, its RELA relocations, the symbols (exported names and baza global, external names
     /// undefined) and an empty .note.GNU-stack, which keeps the stack non-executable.
     /// </summary>
-    internal static byte[] ElfObject(BazaAssembler code)
+    internal static byte[] ElfObject(BazaAssembler code, bool debug = false)
     {
         var (stream, writer) = Open();
         var names = new List<byte> { 0 };
         var symbols = Globals(code).Concat(Undefined(code)).ToList();
-        ElfHeader(writer, 1, 0, 0, 0, 7, 6);
+        var dwarf = debug ? DwarfWriter.Build(code) : null;
+        // Debug sections point into .text, .debug_abbrev and .debug_line through local section
+        // symbols, which come before the global ones.
+        string[] sectionSymbols = dwarf is null ? [] : [".text", ".debug_abbrev", ".debug_line"];
+        var sections = new List<(string Name, uint Type, ulong Flags, long Offset, long Size, uint Link, uint Info, ulong Align, ulong Entry)>();
+        ElfHeader(writer, 1, 0, 0, 0, 0, 0);
         long text = stream.Position;
         writer.Write(code.Code.ToArray());
+        sections.Add((".text", 1, 6, text, code.Code.Count, 0, 0, 16, 0));
         Pad(writer, 8);
         long relocations = stream.Position;
         foreach (var (field, name) in code.Relocations)
         {
             writer.Write((ulong)field);
-            writer.Write((ulong)(symbols.IndexOf(name) + 1) << 32 | 4); // R_X86_64_PLT32, as GNU as writes for branches
+            writer.Write((ulong)(symbols.IndexOf(name) + 1 + sectionSymbols.Length) << 32 | 4); // R_X86_64_PLT32, as GNU as writes for branches
             writer.Write(-4L);
+        }
+        sections.Add((".rela.text", 4, 0x40, relocations, stream.Position - relocations, 3, 1, 8, 24));
+        if (dwarf is not null)
+        {
+            void Debug(string name, byte[] data, List<DwarfWriter.Fixup>? fixups)
+            {
+                long start = stream.Position;
+                writer.Write(data);
+                sections.Add((name, 1, 0, start, data.Length, 0, 0, 1, 0));
+                if (fixups is null) return;
+                Pad(writer, 8);
+                long rela = stream.Position;
+                foreach (var fixup in fixups)
+                {
+                    writer.Write((ulong)fixup.Offset);
+                    writer.Write((ulong)(System.Array.IndexOf(sectionSymbols, fixup.Section) + 1) << 32 | fixup.Type);
+                    writer.Write(fixup.Addend);
+                }
+                sections.Add((".rela" + name, 4, 0x40, rela, stream.Position - rela, 3, (uint)sections.Count, 8, 24));
+            }
+            Debug(".debug_abbrev", dwarf.Abbrev, null);
+            Debug(".debug_info", dwarf.Info, dwarf.InfoFixups);
+            Debug(".debug_line", dwarf.Line, dwarf.LineFixups);
+            Pad(writer, 8);
         }
         long table = stream.Position;
         writer.Write(new byte[24]);
+        foreach (string name in sectionSymbols)
+        {
+            writer.Write(0);
+            writer.Write((byte)3); // STB_LOCAL, STT_SECTION
+            writer.Write((byte)0);
+            writer.Write((ushort)(sections.FindIndex(section => section.Name == name) + 1));
+            writer.Write(0UL);
+            writer.Write(0UL);
+        }
         foreach (string name in symbols)
         {
             bool defined = code.Labels.TryGetValue(name, out int offset);
@@ -63,23 +102,32 @@ internal static class ImageWriter
             writer.Write((ulong)offset);
             writer.Write((ulong)(code.FunctionSizes.TryGetValue(name, out int size) ? size : 0));
         }
+        int symbolTable = sections.Count + 1;
+        sections.Add((".symtab", 2, 0, table, stream.Position - table, (uint)symbolTable + 1, (uint)sectionSymbols.Length + 1, 8, 24));
         long strings = stream.Position;
         writer.Write(names.ToArray());
+        sections.Add((".strtab", 3, 0, strings, names.Count, 0, 0, 1, 0));
+        sections.Add((".note.GNU-stack", 1, 0, stream.Position, 0, 0, 0, 1, 0));
         var sectionNames = new List<byte> { 0 };
         long sectionStrings = stream.Position;
-        int[] nameOffsets = new[] { ".text", ".rela.text", ".symtab", ".strtab", ".note.GNU-stack", ".shstrtab" }.Select(name => Add(sectionNames, name)).ToArray();
+        int[] nameOffsets = sections.Select(section => Add(sectionNames, section.Name)).Append(Add(sectionNames, ".shstrtab")).ToArray();
         writer.Write(sectionNames.ToArray());
+        sections.Add((".shstrtab", 3, 0, sectionStrings, sectionNames.Count, 0, 0, 1, 0));
         Pad(writer, 8);
         long headers = stream.Position;
         writer.Write(new byte[64]);
-        Section(writer, nameOffsets[0], 1, 6, text, code.Code.Count, 0, 0, 16, 0);
-        Section(writer, nameOffsets[1], 4, 0x40, relocations, table - relocations, 3, 1, 8, 24);
-        Section(writer, nameOffsets[2], 2, 0, table, strings - table, 4, 1, 8, 24);
-        Section(writer, nameOffsets[3], 3, 0, strings, names.Count, 0, 0, 1, 0);
-        Section(writer, nameOffsets[4], 1, 0, sectionStrings, 0, 0, 0, 1, 0);
-        Section(writer, nameOffsets[5], 3, 0, sectionStrings, sectionNames.Count, 0, 0, 1, 0);
+        for (int index = 0; index < sections.Count; ++index)
+        {
+            var section = sections[index];
+            // Relocation sections link to the symbol table; the symbol table to the string table.
+            uint link = section.Type == 4 ? (uint)symbolTable : section.Link;
+            Section(writer, nameOffsets[index], section.Type, section.Flags, section.Offset, section.Size, link, section.Info, section.Align, section.Entry);
+        }
         stream.Position = 0x28;
         writer.Write(headers);
+        stream.Position = 0x3C;
+        writer.Write((ushort)(sections.Count + 1));
+        writer.Write((ushort)sections.Count);
         return stream.ToArray();
     }
 

@@ -5,7 +5,7 @@ namespace Baza;
 
 internal static class Program
 {
-    private const string Usage = "Использование: baza [--диагностика-json] прошивка|перенести|сверить-перенос|пакет|привязка|проект|защита ...";
+    private const string Usage = "Использование: baza [--диагностика-json] прошивка|перенести|сверить-перенос|пакет|привязка|проект|защита|отладить ...";
 
     /// <summary>Первое слово выбирает команду; ошибка сборки или команды даёт код 1 и сообщение в stderr.</summary>
     private static int Main(string[] args)
@@ -24,6 +24,7 @@ internal static class Program
                 case "привязка": CBinding.Generate(rest); return 0;
                 case "проект": return NativeProject.Build(rest, json);
                 case "защита": return ProtectedProjectCommand.Run(rest);
+                case "отладить": return SourceDebugger.Run(rest);
                 default: throw new CompilationException(Usage);
             }
         }
