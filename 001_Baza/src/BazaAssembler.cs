@@ -20,14 +20,20 @@ internal sealed class BazaAssembler
     internal readonly Dictionary<string, int> FunctionSizes = new(StringComparer.Ordinal);
     internal readonly List<string> Exports = new();
     internal readonly HashSet<string> Externals = new(StringComparer.Ordinal);
-    /// <summary>32-bit PC-relative fields that the linker fills with the address of an external name.</summary>
-    internal readonly List<(int Field, string Name)> Relocations = new();
+    /// <summary>
+    /// 32-bit PC-relative fields that the linker fills with the address of an external name: After
+    /// counts the instruction's bytes behind the field, Data marks an address operand ([имя]) rather
+    /// than a branch.
+    /// </summary>
+    internal readonly List<(int Field, string Name, int After, bool Data)> Relocations = new();
     internal readonly List<ListingRow> Rows = new();
 
     // Field -1: a name that must be defined but produces no bytes (экспорт, раскрутка_форт).
-    private readonly List<(int Field, Token Name, string Source, int Line)> references = new();
+    // After: the bytes of the instruction behind the field; the value is relative to its end.
+    private readonly List<(int Field, Token Name, string Source, int Line, int After, bool Data)> references = new();
     private readonly Dictionary<string, (string Source, int Line)> definitions = new(StringComparer.Ordinal);
     private (Token Name, int Start, int Line)? function;
+    private (int Field, Token Label)? address;
     private string source = "";
     private int line;
 
@@ -39,12 +45,18 @@ internal sealed class BazaAssembler
         public bool Memory;
         public long Value;
         public Token At;
+        public Token? Label;
         public bool Immediate => Reg < 0 && !Memory;
     }
 
     private static readonly Dictionary<string, (int Number, int Size)> Registers = BuildRegisters();
     private static readonly Dictionary<string, int> Alu = new() { ["add"] = 0, ["or"] = 1, ["and"] = 4, ["sub"] = 5, ["xor"] = 6, ["cmp"] = 7 };
     private static readonly Dictionary<string, int> Unary = new() { ["not"] = 2, ["neg"] = 3, ["mul"] = 4, ["div"] = 6, ["idiv"] = 7 };
+    private static readonly Dictionary<string, int> Set = new()
+    {
+        ["sete"] = 0x94, ["setne"] = 0x95, ["setb"] = 0x92, ["setae"] = 0x93, ["setbe"] = 0x96, ["seta"] = 0x97,
+        ["setl"] = 0x9C, ["setge"] = 0x9D, ["setle"] = 0x9E, ["setg"] = 0x9F
+    };
 
     private static Dictionary<string, (int, int)> BuildRegisters()
     {
@@ -62,19 +74,44 @@ internal sealed class BazaAssembler
     }
 
     /// <summary>Assembles one source after those already added.</summary>
-    internal void Add(Source text)
+    internal void Add(Source text) => Add(text, null);
+
+    /// <summary>
+    /// Assembles text that a front end generated: line i came from line origins[i].Line of
+    /// origins[i].Original, so the listing rows (and errors) name that source and line, and
+    /// consecutive lines of one origin make one row with the original line's text and all their bytes.
+    /// </summary>
+    internal void Add(Source text, IReadOnlyList<(Source Original, int Line)>? origins)
     {
-        source = text.Name;
-        string[] lines = text.Text.Replace("\r\n", "\n").Split('\n');
-        int count = lines.Length > 0 && lines[lines.Length - 1].Length == 0 ? lines.Length - 1 : lines.Length;
-        for (line = 1; line <= count; ++line)
+        string[] lines = Lines(text.Text);
+        var shown = new Dictionary<Source, string[]>();
+        int first = Rows.Count;
+        for (int index = 0; index < lines.Length; ++index)
         {
+            var origin = origins?[index];
+            source = origin?.Original.Name ?? text.Name;
+            line = origin?.Line ?? index + 1;
             int start = Code.Count;
-            Statement(Tokenize(lines[line - 1]));
-            Rows.Add(new ListingRow(source, line, start, new byte[Code.Count - start], lines[line - 1]));
+            Statement(Tokenize(lines[index]));
+            if (origin is not { } from)
+            {
+                Rows.Add(new ListingRow(source, line, start, new byte[Code.Count - start], lines[index]));
+                continue;
+            }
+            if (!shown.TryGetValue(from.Original, out var original)) shown[from.Original] = original = Lines(from.Original.Text);
+            var last = Rows.Count > first ? Rows[Rows.Count - 1] : null;
+            if (last is not null && last.Source == source && last.Line == line && last.Offset + last.Bytes.Length == start)
+                Rows[Rows.Count - 1] = last with { Bytes = new byte[Code.Count - last.Offset] };
+            else Rows.Add(new ListingRow(source, line, start, new byte[Code.Count - start], line <= original.Length ? original[line - 1] : ""));
         }
         if (function is { } open)
             throw new CompilationException($"Функция «{open.Name.Text}» не закрыта строкой конец_функции", source, open.Line, open.Name.Column);
+    }
+
+    private static string[] Lines(string text)
+    {
+        string[] lines = text.Replace("\r\n", "\n").Split('\n');
+        return lines.Length > 0 && lines[lines.Length - 1].Length == 0 ? lines.Take(lines.Length - 1).ToArray() : lines;
     }
 
     /// <summary>
@@ -83,13 +120,13 @@ internal sealed class BazaAssembler
     /// </summary>
     internal void Finish(bool executable)
     {
-        foreach (var (field, name, file, number) in references)
+        foreach (var (field, name, file, number, after, data) in references)
         {
             if (Labels.TryGetValue(name.Text, out int target))
             {
-                if (field >= 0) Patch(field, target - (field + 4));
+                if (field >= 0) Patch(field, target - (field + 4 + after));
             }
-            else if (field >= 0 && Externals.Contains(name.Text) && !executable) Relocations.Add((field, name.Text));
+            else if (field >= 0 && Externals.Contains(name.Text) && !executable) Relocations.Add((field, name.Text, after, data));
             else throw new CompilationException(executable && Externals.Contains(name.Text)
                 ? $"Внешнее имя «{name.Text}» не определено в исходниках, а исполняемая цель собирается без компоновщика"
                 : $"Метка «{name.Text}» не определена", file, number, name.Column);
@@ -158,7 +195,7 @@ internal sealed class BazaAssembler
             case "экспорт":
                 End(2);
                 if (!Exports.Contains(Name(1).Text)) Exports.Add(Name(1).Text);
-                references.Add((-1, Name(1), source, line));
+                references.Add((-1, Name(1), source, line, 0, false));
                 return;
             case "внешний":
                 End(2);
@@ -203,8 +240,8 @@ internal sealed class BazaAssembler
                 // The method's extent for the Fort runtime's unwinding. These images carry no
                 // unwind tables, so the line only requires both labels and emits nothing.
                 End(3);
-                references.Add((-1, Name(1), source, line));
-                references.Add((-1, Name(2), source, line));
+                references.Add((-1, Name(1), source, line, 0, false));
+                references.Add((-1, Name(2), source, line, 0, false));
                 return;
             case "если" or "если_знак":
                 Compare(tokens, first.Text == "если_знак");
@@ -255,7 +292,7 @@ internal sealed class BazaAssembler
     private void Branch(Token label, byte opcode)
     {
         Code.Add(opcode);
-        references.Add((Code.Count, label, source, line));
+        references.Add((Code.Count, label, source, line, 0, false));
         Code.AddRange(new byte[4]);
     }
 
@@ -268,8 +305,9 @@ internal sealed class BazaAssembler
     }
 
     /// <summary>
-    /// A register, a number, or memory: [base + index * scale ± disp] with an optional size, either
-    /// Baza's "32 [..]" or Intel's "dword ptr [..]". Returns the index after the operand.
+    /// A register, a number, or memory: [base + index * scale ± disp] or [метка] (RIP-relative)
+    /// with an optional size, either Baza's "32 [..]" or Intel's "dword ptr [..]". Returns the
+    /// index after the operand.
     /// </summary>
     private Operand Parse(List<Token> tokens, int index, out int next)
     {
@@ -305,12 +343,15 @@ internal sealed class BazaAssembler
                     else if (operand.Index < 0 && register.Number != 4) operand.Index = register.Number;
                     else throw Error("Слишком много регистров в адресе", term);
                 }
+                else if (!negative && operand.Label is null && (term.Quoted || char.IsLetter(term.Text[0]) || term.Text[0] == '_')) operand.Label = term;
                 else operand.Value += negative ? -Number(term) : Number(term);
                 if (Peek(index) == "]") break;
                 if (Peek(index) is not ("+" or "-")) throw Error("Ожидается «+», «-» или «]» в адресе", index < tokens.Count ? tokens[index] : term);
             }
             ++index;
             if (operand.Value is < int.MinValue or > int.MaxValue) throw Error("Смещение адреса не помещается в 32 бита", operand.At);
+            if (operand.Label is { } label && (operand.Base >= 0 || operand.Index >= 0 || operand.Value != 0))
+                throw Error("Адрес метки пишется без регистров и смещения: [метка]", label);
         }
         else if (!token.Quoted && Registers.TryGetValue(token.Text, out var register)) (operand.Reg, operand.Size) = register;
         else operand.Value = token.Text == "-" ? -Number(Take()) : Number(token);
@@ -328,8 +369,16 @@ internal sealed class BazaAssembler
         throw Error($"Ожидается регистр, число или адрес, получено «{text}»", token);
     }
 
-    /// <summary>Encodes one x86-64 instruction in the forms that GNU as chooses for the same text.</summary>
+    /// <summary>Encodes one instruction; a [метка] operand's field counts from the instruction's end.</summary>
     private void Instruction(string mnemonic, List<Operand> operands, Token at)
+    {
+        EncodeInstruction(mnemonic, operands, at);
+        if (address is { } field) references.Add((field.Field, field.Label, source, line, Code.Count - field.Field - 4, true));
+        address = null;
+    }
+
+    /// <summary>Encodes one x86-64 instruction in the forms that GNU as chooses for the same text.</summary>
+    private void EncodeInstruction(string mnemonic, List<Operand> operands, Token at)
     {
         CompilationException Invalid() => Error($"Недопустимые операнды инструкции «{mnemonic}»", at);
         Operand first = operands.Count > 0 ? operands[0] : new Operand(), second = operands.Count > 1 ? operands[1] : new Operand();
@@ -435,9 +484,14 @@ internal sealed class BazaAssembler
                 Rex(false, 0, 0, first.Reg);
                 Code.Add((byte)((mnemonic == "push" ? 0x50 : 0x58) + (first.Reg & 7)));
                 return;
-            case "cdq" or "cqo" or "ret" or "syscall":
+            case var _ when Set.TryGetValue(mnemonic, out int condition):
+                Count(1);
+                if (first.Immediate || Size(first) != 8) throw Invalid();
+                Encode(8, 0, first, 0x0F, condition);
+                return;
+            case "cdq" or "cqo" or "cdqe" or "ret" or "syscall":
                 Count(0);
-                Code.AddRange(mnemonic switch { "cdq" => [0x99], "cqo" => [0x48, 0x99], "ret" => [0xC3], _ => new byte[] { 0x0F, 0x05 } });
+                Code.AddRange(mnemonic switch { "cdq" => [0x99], "cqo" => [0x48, 0x99], "cdqe" => [0x48, 0x98], "ret" => [0xC3], _ => new byte[] { 0x0F, 0x05 } });
                 return;
             default:
                 throw Error($"Неизвестная инструкция «{mnemonic}»", at);
@@ -454,6 +508,14 @@ internal sealed class BazaAssembler
         if (!rm.Memory)
         {
             Code.Add((byte)(0xC0 | (reg & 7) << 3 | rm.Reg & 7));
+            return;
+        }
+        if (rm.Label is { } label)
+        {
+            // mod 00, r/m 101: a disp32 relative to the end of the instruction.
+            Code.Add((byte)((reg & 7) << 3 | 5));
+            address = (Code.Count, label);
+            Code.AddRange(new byte[4]);
             return;
         }
         // [rbp] and [r13] have no form without a displacement; no base at all takes disp32.

@@ -6,9 +6,10 @@ using System.Linq;
 namespace Baza;
 
 /// <summary>
-/// Compiles .бз sources for x86-64 into one of <see cref="Targets"/>: a static ELF executable, an
-/// ELF64 relocatable object, a PE32+ console executable or a COFF AMD64 object. The root procedure
-/// is the symbol baza: executables start there and exit with its result (EAX).
+/// Compiles .бз and .ф sources for x86-64 into one of <see cref="Targets"/>: a static ELF
+/// executable, an ELF64 relocatable object, a PE32+ console executable or a COFF AMD64 object.
+/// Fort goes through <see cref="FortCompiler"/> and brings its runtime (ядро) along. The root
+/// procedure is the symbol baza: executables start there and exit with its result (EAX).
 /// </summary>
 public static class Compiler
 {
@@ -25,17 +26,24 @@ public static class Compiler
     public static (byte[] Image, IReadOnlyList<ListingRow> Listing) CompileWithListing(IEnumerable<Source> sources, BuildOptions options)
     {
         string target = options.Target;
-        if (!Targets.Contains(target))
-            throw new CompilationException($"Цель «{target}» не поддерживается; доступны: {string.Join(", ", Targets)}");
+        CheckTarget(target);
         var assembler = new BazaAssembler();
         if (target == "linux64") assembler.Add(new Source("вход-linux64.бз", LinuxStart));
+        var fort = new List<Source>();
         foreach (var source in sources)
         {
-            if (string.Equals(Path.GetExtension(source.Name), ".ф", StringComparison.OrdinalIgnoreCase))
-                throw new CompilationException("Исходники «Форта» (.ф) этот компилятор пока не собирает", source.Name);
-            assembler.Add(source);
+            if (string.Equals(Path.GetExtension(source.Name), ".ф", StringComparison.OrdinalIgnoreCase)) fort.Add(source);
+            else assembler.Add(source);
+        }
+        // Fort sources lower to Baza text whose rows name the .ф lines, and bring the runtime along.
+        if (fort.Count > 0)
+        {
+            var (text, origins) = FortCompiler.Lower(fort, options);
+            assembler.Add(new Source("форт.бз", text), origins);
+            assembler.Add(Runtime(target.StartsWith("win64", StringComparison.Ordinal) ? "ядро-win64.бз" : "ядро-linux64.бз"));
         }
         bool executable = !target.EndsWith("-obj", StringComparison.Ordinal);
+        var imports = target == "win64" ? ImageWriter.ImportThunks(assembler) : new List<(string, int)>();
         assembler.Finish(executable);
         if (executable && !assembler.Labels.ContainsKey("baza"))
             throw new CompilationException("В программе нет корневой процедуры baza");
@@ -43,10 +51,25 @@ public static class Compiler
         {
             "linux64" => ImageWriter.ElfExecutable(assembler),
             "linux64-obj" => ImageWriter.ElfObject(assembler),
-            "win64" => ImageWriter.PeExecutable(assembler),
+            "win64" => ImageWriter.PeExecutable(assembler, imports),
             _ => ImageWriter.CoffObject(assembler)
         };
         return (image, assembler.Rows);
+    }
+
+    internal static void CheckTarget(string target)
+    {
+        if (!Targets.Contains(target))
+            throw new CompilationException($"Цель «{target}» не поддерживается; доступны: {string.Join(", ", Targets)}");
+    }
+
+    /// <summary>The Fort runtime for the target, Baza source shipped inside the program (and beside it).</summary>
+    private static Source Runtime(string name)
+    {
+        using var stream = typeof(Compiler).Assembly.GetManifestResourceStream(name)
+            ?? throw new CompilationException($"В комплекте отсутствует ядро «Форта» {name}");
+        using var reader = new StreamReader(stream);
+        return new Source(name, reader.ReadToEnd());
     }
 
     /// <summary>Where the code section is loaded: executables have a fixed address, object files count from 0.</summary>

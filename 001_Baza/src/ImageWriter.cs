@@ -45,11 +45,12 @@ internal static class ImageWriter
         writer.Write(code.Code.ToArray());
         Pad(writer, 8);
         long relocations = stream.Position;
-        foreach (var (field, name) in code.Relocations)
+        foreach (var (field, name, after, data) in code.Relocations)
         {
             writer.Write((ulong)field);
-            writer.Write((ulong)(symbols.IndexOf(name) + 1) << 32 | 4); // R_X86_64_PLT32, as GNU as writes for branches
-            writer.Write(-4L);
+            // R_X86_64_PC32 for an address operand, R_X86_64_PLT32 for a branch, as GNU as writes them.
+            writer.Write((ulong)(symbols.IndexOf(name) + 1) << 32 | (data ? 2u : 4u));
+            writer.Write(-4L - after);
         }
         long table = stream.Position;
         writer.Write(new byte[24]);
@@ -84,26 +85,48 @@ internal static class ImageWriter
     }
 
     /// <summary>
-    /// A PE32+ console program of one .text section without imports: the entry point is baza, and
-    /// the value it returns in EAX ends the process as its exit code.
+    /// Gives each external name of a win64 executable a thunk at the end of the code, jmp [slot],
+    /// through which calls reach the function of kernel32.dll of that name; PeExecutable fills in
+    /// the slots' import table. Call before Finish, which then finds the names defined.
     /// </summary>
-    internal static byte[] PeExecutable(BazaAssembler code)
+    internal static List<(string Name, int Thunk)> ImportThunks(BazaAssembler code)
+    {
+        var thunks = new List<(string Name, int Thunk)>();
+        foreach (string name in code.Externals.Where(name => !code.Labels.ContainsKey(name)).OrderBy(name => name, System.StringComparer.Ordinal))
+        {
+            code.Labels[name] = code.Code.Count;
+            thunks.Add((name, code.Code.Count));
+            code.Code.AddRange(new byte[] { 0xFF, 0x25, 0, 0, 0, 0 });
+        }
+        return thunks;
+    }
+
+    /// <summary>
+    /// A PE32+ console program: .text, and .idata when there are imports from kernel32.dll (see
+    /// <see cref="ImportThunks"/>). The entry point is baza, and the value it returns in EAX ends
+    /// the process as its exit code.
+    /// </summary>
+    internal static byte[] PeExecutable(BazaAssembler code, IReadOnlyList<(string Name, int Thunk)> imports)
     {
         var (stream, writer) = Open();
-        int raw = Align(code.Code.Count, PeFileAlignment);
+        int raw = Align(code.Code.Count, PeFileAlignment), idata = PeSection + Align(code.Code.Count, PeSection);
+        int iat = 0;
+        byte[] table = imports.Count > 0 ? ImportTable(code, imports, idata, out iat) : new byte[0];
+        int tableRaw = Align(table.Length, PeFileAlignment);
         writer.Write((ushort)0x5A4D); // MZ
         stream.Position = 0x3C;
         writer.Write(0x40);
         writer.Write(0x4550); // PE\0\0
         writer.Write((ushort)0x8664);
-        writer.Write((ushort)1);
+        writer.Write((ushort)(table.Length > 0 ? 2 : 1));
         writer.Write(new byte[12]);
         writer.Write((ushort)240);
         writer.Write((ushort)0x23); // relocations stripped, executable, large address aware
         writer.Write((ushort)0x20B);
         writer.Write((ushort)1);
         writer.Write(raw);
-        writer.Write(0L);
+        writer.Write(tableRaw);
+        writer.Write(0);
         writer.Write(PeSection + code.Labels["baza"]);
         writer.Write(PeSection);
         writer.Write(PeBase);
@@ -113,7 +136,7 @@ internal static class ImageWriter
         writer.Write(0);
         writer.Write(6);  // subsystem 6.0
         writer.Write(0);
-        writer.Write(PeSection + Align(code.Code.Count, PeSection));
+        writer.Write(idata + Align(table.Length, PeSection));
         writer.Write(PeFileAlignment);
         writer.Write(0);
         writer.Write((ushort)3); // console
@@ -121,17 +144,68 @@ internal static class ImageWriter
         foreach (long value in new long[] { 0x100000, 0x1000, 0x100000, 0x1000 }) writer.Write(value);
         writer.Write(0);
         writer.Write(16);
-        writer.Write(new byte[16 * 8]);
-        writer.Write(Encoding.ASCII.GetBytes(".text\0\0\0"));
-        writer.Write(code.Code.Count);
-        writer.Write(PeSection);
-        writer.Write(raw);
-        writer.Write(PeFileAlignment);
-        writer.Write(new byte[12]);
-        writer.Write(0x60000020); // code, execute, read
+        var directories = new int[32];
+        if (table.Length > 0)
+        {
+            // 1: the import directory (one descriptor and the closing one); 12: the IAT, which the
+            // loader fills in.
+            (directories[2], directories[3], directories[24], directories[25]) = (idata, 40, iat, (imports.Count + 1) * 8);
+        }
+        foreach (int value in directories) writer.Write(value);
+        Section(".text", code.Code.Count, PeSection, raw, PeFileAlignment, 0x60000020); // code, execute, read
+        if (table.Length > 0) Section(".idata", table.Length, idata, tableRaw, PeFileAlignment + raw, 0xC0000040); // data, read, write
         Pad(writer, PeFileAlignment);
         writer.Write(code.Code.ToArray());
         Pad(writer, PeFileAlignment);
+        writer.Write(table);
+        Pad(writer, PeFileAlignment);
+        return stream.ToArray();
+
+        void Section(string name, int size, int address, int rawSize, int rawAddress, uint characteristics)
+        {
+            writer.Write(Encoding.ASCII.GetBytes(name.PadRight(8, '\0')));
+            writer.Write(size);
+            writer.Write(address);
+            writer.Write(rawSize);
+            writer.Write(rawAddress);
+            writer.Write(new byte[12]);
+            writer.Write(characteristics);
+        }
+    }
+
+    /// <summary>
+    /// The .idata of kernel32.dll at <paramref name="address"/>: descriptor, lookup table, IAT,
+    /// hint/name entries and the DLL name. Each thunk's disp32 is pointed at its IAT slot.
+    /// </summary>
+    private static byte[] ImportTable(BazaAssembler code, IReadOnlyList<(string Name, int Thunk)> imports, int address, out int iat)
+    {
+        int slots = (imports.Count + 1) * 8, lookup = address + 40;
+        iat = lookup + slots;
+        var names = new List<byte>();
+        var entries = new List<int>();
+        foreach (var (name, _) in imports)
+        {
+            entries.Add(iat + slots + names.Count);
+            names.AddRange(new byte[2]); // hint
+            names.AddRange(Encoding.ASCII.GetBytes(name + "\0"));
+            if (names.Count % 2 != 0) names.Add(0);
+        }
+        int dll = iat + slots + names.Count;
+        var (stream, writer) = Open();
+        foreach (int value in new[] { lookup, 0, 0, dll, iat }) writer.Write(value);
+        writer.Write(new byte[20]);
+        for (int copy = 0; copy < 2; ++copy)
+        {
+            foreach (int entry in entries) writer.Write((long)entry);
+            writer.Write(0L);
+        }
+        writer.Write(names.ToArray());
+        writer.Write(Encoding.ASCII.GetBytes("KERNEL32.dll\0"));
+        for (int index = 0; index < imports.Count; ++index)
+        {
+            int field = imports[index].Thunk + 2, value = iat + 8 * index - (PeSection + field + 4);
+            for (int shift = 0; shift < 4; ++shift) code.Code[field + shift] = (byte)(value >> 8 * shift);
+        }
         return stream.ToArray();
     }
 
@@ -158,11 +232,11 @@ internal static class ImageWriter
         writer.Write((ushort)0);
         writer.Write(0x60500020); // code, 16-byte alignment, execute, read
         writer.Write(code.Code.ToArray());
-        foreach (var (field, name) in code.Relocations)
+        foreach (var (field, name, after, _) in code.Relocations)
         {
             writer.Write(field);
             writer.Write(symbols.IndexOf(name));
-            writer.Write((ushort)4); // IMAGE_REL_AMD64_REL32
+            writer.Write((ushort)(4 + after)); // IMAGE_REL_AMD64_REL32, REL32_1..5 when bytes follow the field
         }
         foreach (string name in symbols)
         {

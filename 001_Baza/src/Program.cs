@@ -5,7 +5,7 @@ namespace Baza;
 
 internal static class Program
 {
-    private const string Usage = "Использование: baza [--диагностика-json] прошивка|перенести|сверить-перенос|пакет|привязка|проект|защита ...";
+    private const string Usage = "Использование: baza [--диагностика-json] прошивка|перенести|сверить-перенос|пакет|привязка|проект|защита|--синтаксис|--синтаксис-json|--символ|--проверить-примеры|--разделы-синтаксиса ...";
 
     /// <summary>Первое слово выбирает команду; ошибка сборки или команды даёт код 1 и сообщение в stderr.</summary>
     private static int Main(string[] args)
@@ -24,6 +24,7 @@ internal static class Program
                 case "привязка": CBinding.Generate(rest); return 0;
                 case "проект": return NativeProject.Build(rest, json);
                 case "защита": return ProtectedProjectCommand.Run(rest);
+                case "--синтаксис" or "--синтаксис-json" or "--символ" or "--проверить-примеры" or "--разделы-синтаксиса": return FortTools.Run(args);
                 default: throw new CompilationException(Usage);
             }
         }
