@@ -95,7 +95,7 @@ public static class FortReferenceCatalog
             if (card.Name.StartsWith(query, StringComparison.OrdinalIgnoreCase)) return 1;
             if (Has(card.Name, query) || Has(card.FullName, query)) return 2;
             if (Has(card.Signature, query)) return 3;
-            string text = string.Join("\n", card.FullName, card.Owner, card.Signature, card.Description, card.Example, string.Join("/", card.PathLabels ?? card.Path));
+            string text = string.Join("\n", card.FullName, card.Owner, card.Signature, card.Description, string.Join("/", card.PathLabels ?? card.Path));
             return words.All(word => Has(text, word)) ? 4 : -1;
         }
         return cards.Select(card => (Card: card, Rank: Rank(card))).Where(item => item.Rank >= 0).OrderBy(item => item.Rank).Select(item => item.Card).ToArray();
