@@ -107,6 +107,8 @@ public class CompilerTests
     [InlineData("инструкция movzx edx, byte [rdi]\nинструкция neg eax\nинструкция mov [rsp + r9 * 4], eax\nинструкция div r10d",
         "movzx edx, byte ptr [rdi]\nneg eax\nmov [rsp + r9 * 4], eax\ndiv r10d")]
     [InlineData("инструкция mov byte [rsi], 10\nинструкция mov [rsi], dl\nинструкция mov rdi, [rsp]", "mov byte ptr [rsi], 10\nmov [rsi], dl\nmov rdi, [rsp]")]
+    [InlineData("инструкция lea rax, [target]\nинструкция mov rcx, [target]\nинструкция sete al\nинструкция setg r9b\nинструкция cdqe",
+        "lea rax, [rip + target]\nmov rcx, [rip + target]\nsete al\nsetg r9b\ncdqe")]
     public void EncodesAsGnuAs(string baza, string intel)
     {
         var directory = Cli.TempDirectory();
