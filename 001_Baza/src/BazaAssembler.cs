@@ -84,7 +84,7 @@ internal sealed class BazaAssembler
     internal void Add(Source text, IReadOnlyList<(Source Original, int Line)>? origins)
     {
         string[] lines = Lines(text.Text);
-        var shown = new Dictionary<Source, string[]>();
+        var shown = new Dictionary<string, string[]>();
         int first = Rows.Count;
         for (int index = 0; index < lines.Length; ++index)
         {
@@ -98,7 +98,7 @@ internal sealed class BazaAssembler
                 Rows.Add(new ListingRow(source, line, start, new byte[Code.Count - start], lines[index]));
                 continue;
             }
-            if (!shown.TryGetValue(from.Original, out var original)) shown[from.Original] = original = Lines(from.Original.Text);
+            if (!shown.TryGetValue(source, out var original)) shown[source] = original = Lines(from.Original.Text);
             var last = Rows.Count > first ? Rows[Rows.Count - 1] : null;
             if (last is not null && last.Source == source && last.Line == line && last.Offset + last.Bytes.Length == start)
                 Rows[Rows.Count - 1] = last with { Bytes = new byte[Code.Count - last.Offset] };

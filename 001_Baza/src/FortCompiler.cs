@@ -130,7 +130,7 @@ internal sealed class FortLowering
     private readonly Func<string, Source>? read;
     private readonly List<FortUnit> units = new();
     private readonly Dictionary<string, Symbol> globals = new(StringComparer.Ordinal);
-    private readonly HashSet<FortDeclare> folded = new();
+    private readonly HashSet<(string File, FortPos At)> folded = new();
     private readonly List<(string Text, (Source, int) Origin)> output = new(), data = new();
     private readonly Dictionary<string, string> texts = new(StringComparer.Ordinal);
     private List<(string Text, (Source, int) Origin)> code = new();
@@ -186,7 +186,7 @@ internal sealed class FortLowering
                 var value = Evaluate(declared.Value);
                 value = Expect(value, declared.Type ?? value.Type, declared.Value.At);
                 Global(declared.Name, "константа", value.Type, declared.Public).Constant = value.Constant;
-                folded.Add(declared);
+                folded.Add((unit.Source.Name, declared.At));
             }
         }
         foreach (var item in units)
@@ -363,7 +363,7 @@ internal sealed class FortLowering
         {
             (unit, scopes) = (item, [new()]);
             foreach (var statement in item.Statements)
-                if (statement is not FortDeclare declared || !folded.Contains(declared)) Statement(statement);
+                if (!folded.Contains((item.Source.Name, statement.At))) Statement(statement);
         }
         origin = last;
         Op("инструкция mov rax, 0");
