@@ -21,6 +21,10 @@ internal static class NativeStandIn
                 ["проект", var manifest, var target, .. var rest] => Project(manifest, target, rest),
                 ["запустить", .. var rest] => Prepare(rest),
                 ["отладить", .. var rest] => SourceDebugger.Run(rest),
+                ["--символ", .. var rest] => Symbol(rest is ["--проект", .. var project] ? project : rest),
+                // FortTools forwards only the --проект forms; without it, it answers in process.
+                [var word, "--проект", .. var rest] when word.StartsWith("--синтаксис", StringComparison.Ordinal) => FortTools.Run([word, .. rest]),
+                ["--дополнить", var target, var line, var column, var path] => Complete(target, line, column, path),
                 _ => Compile(args)
             };
         }
@@ -116,6 +120,33 @@ internal static class NativeStandIn
             SourceFiles.Save(listing, Listing.Format(shown, target), true);
         }
         SourceFiles.WriteArtifact(output, target, image, true);
+        return 0;
+    }
+
+    /// <summary>--символ ЦЕЛЬ СТРОКА СТОЛБЕЦ ФАЙЛ.ф [ДРУГИЕ.ф ...], answered here: FortTools would hand it back to this program.</summary>
+    private static int Symbol(string[] args)
+    {
+        if (args.Length < 4 || !int.TryParse(args[1], out int line) || line < 1 || !int.TryParse(args[2], out int column) || column < 1)
+            throw new CompilationException("Использование: --символ ЦЕЛЬ СТРОКА СТОЛБЕЦ ФАЙЛ.ф [ДРУГИЕ.ф ...]");
+        Source[] sources = args.Skip(3).Select(path => SourceFiles.Read(Path.GetFullPath(path))).ToArray();
+        FortSymbolInfo? symbol = FortCompiler.FindSymbol(sources, args[0], new FortSourcePoint(sources[0].Name, line, column));
+        Console.WriteLine(JsonSerializer.Serialize(new { symbol }, new JsonSerializerOptions
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            Encoder = JavaScriptEncoder.Create(System.Text.Unicode.UnicodeRanges.BasicLatin, System.Text.Unicode.UnicodeRanges.Cyrillic)
+        }));
+        return symbol is null ? 1 : 0;
+    }
+
+    /// <summary>--дополнить ЦЕЛЬ СТРОКА СТОЛБЕЦ ПУТЬ with the text on stdin: one tab-separated card a line.</summary>
+    private static int Complete(string target, string line, string column, string path)
+    {
+        if (!int.TryParse(line, out int row) || !int.TryParse(column, out int place))
+            throw new CompilationException("Использование: baza-native --дополнить ЦЕЛЬ СТРОКА СТОЛБЕЦ ПУТЬ");
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+        string Field(string text) => text.Replace('\t', ' ').Replace("\r", "").Replace('\n', ' ');
+        foreach (FortSyntaxCard card in FortCompiler.CompleteMembers(new Source(path, Console.In.ReadToEnd()), target, row, place))
+            Console.WriteLine(string.Join("\t", Field(card.Name), Field(card.Signature), Field(card.Description), Field(card.Example)));
         return 0;
     }
 
