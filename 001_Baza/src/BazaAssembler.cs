@@ -27,6 +27,8 @@ internal sealed class BazaAssembler
     /// </summary>
     internal readonly List<(int Field, string Name, int After, bool Data)> Relocations = new();
     internal readonly List<ListingRow> Rows = new();
+    /// <summary>Fort variables by function label, RBP offset and type, for debug information.</summary>
+    internal readonly List<(string Function, string Name, int Offset, FortType Type)> Variables = new();
 
     // Field -1: a name that must be defined but produces no bytes (экспорт, раскрутка_форт).
     // After: the bytes of the instruction behind the field; the value is relative to its end.

@@ -38,8 +38,9 @@ public static class Compiler
         // Fort sources lower to Baza text whose rows name the .ф lines, and bring the runtime along.
         if (fort.Count > 0)
         {
-            var (text, origins) = FortCompiler.Lower(fort, options);
+            var (text, origins, variables) = FortCompiler.Lower(fort, options);
             assembler.Add(new Source("форт.бз", text), origins);
+            assembler.Variables.AddRange(variables);
             assembler.Add(Runtime(target.StartsWith("win64", StringComparison.Ordinal) ? "ядро-win64.бз" : "ядро-linux64.бз"));
         }
         bool executable = !target.EndsWith("-obj", StringComparison.Ordinal);

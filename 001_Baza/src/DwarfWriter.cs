@@ -8,7 +8,8 @@ namespace Baza;
 /// <summary>
 /// DWARF 4 debug information for an ELF object: a line table from the listing rows (each source
 /// line with code gets its address) and one compile unit over .text, so that a debugger resolves
-/// «файл:строка» breakpoints. Addresses and section offsets are left to relocations.
+/// «файл:строка» breakpoints, with each Fort function's variables at their RBP offsets, so that it
+/// shows them and evaluates conditions on them. Addresses and section offsets are left to relocations.
 /// </summary>
 internal static class DwarfWriter
 {
@@ -23,10 +24,15 @@ internal static class DwarfWriter
         var files = rows.Select(row => row.Source).Distinct().ToList();
         string first = files.FirstOrDefault() ?? "";
 
-        // Abbreviation 1: a compile unit without children.
-        var abbrev = new MemoryStream();
-        abbrev.Write([1, 0x11, 0,
-            0x25, 0x08, 0x13, 0x05, 0x03, 0x08, 0x1B, 0x08, 0x11, 0x01, 0x12, 0x07, 0x10, 0x17, 0, 0, 0], 0, 20);
+        // 1: the compile unit; 2: a function (frame base RBP); 3: a variable at an RBP offset; 4: a base type.
+        byte[] abbrev =
+        [
+            1, 0x11, 1, 0x25, 0x08, 0x13, 0x05, 0x03, 0x08, 0x1B, 0x08, 0x11, 0x01, 0x12, 0x07, 0x10, 0x17, 0, 0,
+            2, 0x2E, 1, 0x03, 0x08, 0x11, 0x01, 0x12, 0x07, 0x40, 0x18, 0, 0,
+            3, 0x34, 0, 0x03, 0x08, 0x49, 0x13, 0x02, 0x18, 0, 0,
+            4, 0x24, 0, 0x03, 0x08, 0x3E, 0x0B, 0x0B, 0x0B, 0, 0,
+            0
+        ];
 
         var infoFixups = new List<Fixup>();
         var info = new BinaryWriter(new MemoryStream(), Encoding.UTF8);
@@ -45,6 +51,41 @@ internal static class DwarfWriter
         info.Write((long)code.Code.Count);
         infoFixups.Add(new Fixup((int)info.BaseStream.Position, 10, ".debug_line", 0));
         info.Write(0);
+        // Число<32> lives sign-extended in its 64-bit slot; булево in the slot's low byte.
+        var types = new Dictionary<FortType, int>();
+        foreach (var (type, name, encoding, size) in new[] { (FortType.Int64, "число", 5, 8), (FortType.Bool, "булево", 2, 1), (FortType.String, "строка", 8, 8) })
+        {
+            types[type] = (int)info.BaseStream.Position;
+            info.Write((byte)4);
+            Text(info, name);
+            info.Write((byte)encoding);
+            info.Write((byte)size);
+        }
+        types[FortType.Int32] = types[FortType.Int64];
+        foreach (var function in code.Variables.GroupBy(variable => variable.Function))
+        {
+            if (!code.Labels.TryGetValue(function.Key, out int start) || !code.FunctionSizes.TryGetValue(function.Key, out int size)) continue;
+            info.Write((byte)2);
+            Text(info, function.Key);
+            infoFixups.Add(new Fixup((int)info.BaseStream.Position, 1, ".text", start));
+            info.Write(0L);
+            info.Write((long)size);
+            info.Write([1, 0x56]);    // DW_OP_reg6: the frame base is RBP
+            foreach (var variable in function)
+            {
+                info.Write((byte)3);
+                Text(info, variable.Name);
+                info.Write(types[variable.Type]);
+                var location = new BinaryWriter(new MemoryStream());
+                location.Write((byte)0x91); // DW_OP_fbreg
+                Signed(location, variable.Offset);
+                byte[] expression = ((MemoryStream)location.BaseStream).ToArray();
+                Unsigned(info, expression.Length);
+                info.Write(expression);
+            }
+            info.Write((byte)0);
+        }
+        info.Write((byte)0);
         Length(info);
 
         var lineFixups = new List<Fixup>();
@@ -100,7 +141,7 @@ internal static class DwarfWriter
         }
         line.Write([0, 1, 1]);        // DW_LNE_end_sequence
         Length(line);
-        return new Sections(abbrev.ToArray(), ((MemoryStream)info.BaseStream).ToArray(), infoFixups, ((MemoryStream)line.BaseStream).ToArray(), lineFixups);
+        return new Sections(abbrev, ((MemoryStream)info.BaseStream).ToArray(), infoFixups, ((MemoryStream)line.BaseStream).ToArray(), lineFixups);
     }
 
     private static void Text(BinaryWriter writer, string text)

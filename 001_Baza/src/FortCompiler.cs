@@ -15,11 +15,11 @@ namespace Baza;
 public static class FortCompiler
 {
     /// <summary>Baza text for the Fort sources and, for each of its lines, the Fort line it came from.</summary>
-    internal static (string Text, List<(Source Original, int Line)> Origins) Lower(IReadOnlyList<Source> sources, BuildOptions options)
+    internal static (string Text, List<(Source Original, int Line)> Origins, List<(string Function, string Name, int Offset, FortType Type)> Variables) Lower(IReadOnlyList<Source> sources, BuildOptions options)
     {
         var lowering = new FortLowering(sources, options.ReadFortImport);
         lowering.Run();
-        return (lowering.Text, lowering.Origins);
+        return (lowering.Text, lowering.Origins, lowering.Variables);
     }
 
     /// <summary>The symbol (method, parameter, variable, constant) whose name is at the point, or null.</summary>
@@ -149,6 +149,8 @@ internal sealed class FortLowering
     }
 
     internal List<Symbol> Symbols { get; } = new();
+    /// <summary>Each function's variables and parameters with their RBP offsets, for debug information.</summary>
+    internal List<(string Function, string Name, int Offset, FortType Type)> Variables { get; } = new();
     internal string Text => string.Join("\n", output.Select(item => item.Text)) + "\n";
     internal List<(Source Original, int Line)> Origins => output.Select(item => item.Origin).ToList();
 
@@ -318,6 +320,10 @@ internal sealed class FortLowering
 
     // ---- methods and the root procedure ----
 
+    private void Frame(string function, int first) => Variables.AddRange(Symbols.Skip(first)
+        .Where(symbol => symbol.Kind is "переменная" or "параметр" && symbol.Offset != 0)
+        .Select(symbol => (function, symbol.Name, symbol.Offset, symbol.Type)));
+
     private List<(string, (Source, int))> Prologue(string name, params string[] lines)
     {
         var head = new List<(string, (Source, int))> { ("функция " + name, origin), ("инструкция push rbp", origin), ("инструкция mov rbp, rsp", origin) };
@@ -332,6 +338,7 @@ internal sealed class FortLowering
         origin = (unit.Source, declared.At.Line);
         var head = origin;
         var label = globals[FullName(declared.Name.Text)].Label;
+        int first = Symbols.Count;
         for (int index = 0; index < declared.Parameters.Count; ++index)
             Local(declared.Parameters[index].Name, "параметр", declared.Parameters[index].Type).Offset = 16 + 8 * (declared.Parameters.Count - 1 - index);
         Block(declared.Body);
@@ -345,6 +352,7 @@ internal sealed class FortLowering
         Op("возврат");
         Op("конец_функции");
         origin = head;
+        Frame(label, first);
         output.AddRange(Prologue(label));
         output.AddRange(code);
     }
@@ -359,6 +367,7 @@ internal sealed class FortLowering
         var statements = units.SelectMany(item => item.Statements.Select(statement => (Unit: item, Statement: statement))).ToList();
         var first = statements.Count > 0 ? (statements[0].Unit.Source, statements[0].Statement.At.Line) : (units[0].Source, 1);
         var last = statements.Count > 0 ? (statements[statements.Count - 1].Unit.Source, statements[statements.Count - 1].Statement.At.Line) : first;
+        int declared = Symbols.Count;
         foreach (var item in units)
         {
             (unit, scopes) = (item, [new()]);
@@ -375,6 +384,7 @@ internal sealed class FortLowering
         Op("возврат");
         Op("конец_функции");
         origin = first;
+        Frame("baza", declared);
         output.AddRange(Prologue("baza", "инструкция push r14", "инструкция push r15"));
         output.Add(("вызов ядро.начало", origin));
         output.AddRange(code);

@@ -25,6 +25,36 @@ public class DebuggerTests
         Assert.Contains("exited with status = 42", output);
     }
 
+    private const string Fort = "метод Шаг(x: число): число\n    пер y: число = x * 2\n    вернуть y\n;\nпер счёт: число = 0\nпока счёт < 5\n    счёт = счёт + 1\n    сообщить(Шаг(счёт))\n;\n";
+
+    [Fact]
+    public void StopsAtAFortLineAndShowsItsVariables()
+    {
+        var (code, output, _) = Debug(Fort, "счёт.ф", "--точка", "3");
+        Assert.Equal(0, code);
+        Assert.Contains("at счёт.ф:3", output);
+        Assert.Contains("program`ф.Шаг", output);
+    }
+
+    [Fact]
+    public void StopsOnlyWhenTheConditionHolds()
+    {
+        var directory = Cli.TempDirectory();
+        // A quote in the file name is escaped inside the lldb command and still resolves.
+        File.WriteAllText(Path.Combine(directory, "с\"чётом.ф"), Fort);
+        File.WriteAllText(Path.Combine(directory, "сценарий.lldb"), "run\nframe variable счёт\ncontinue\n");
+        var (code, output, _) = Cli.RunIn(directory, null, "отладить", "--точка", "с\"чётом.ф:8", "--условие", "счёт == 2", "--сценарий", "сценарий.lldb", "с\"чётом.ф");
+        Assert.Equal(0, code);
+        Assert.Contains("с\\\"чётом.ф\" --line 8 --condition \"счёт == 2LL\"", output);
+        Assert.Contains("(long) счёт = 2", output);
+        Assert.Single(output.Split('\n'), line => line.Contains("stop reason = breakpoint"));
+        Assert.Contains("exited with status = 0", output);
+
+        (_, output, _) = Debug(Fort, "счёт.ф", "--точка", "8", "--условие", "счёт != -9223372036854775808");
+        Assert.Contains("--condition \"счёт != (-9223372036854775807LL - 1)\"", output);
+        Assert.Contains("stop reason = breakpoint", output);
+    }
+
     [Theory]
     [InlineData("Ожидается номер строки или «файл:строка», получено «abc»", "--точка", "abc")]
     [InlineData("Ожидается номер строки или «файл:строка», получено «0»", "--точка", "0")]
