@@ -26,23 +26,31 @@ public class ImportTests
         "метод py_twice_0(py_n_1: число<64>): число<64>\n    вернуть py_n_1 * 2\n;\n\n" +
         "пер py_i_2: число<64> = 0\nпер импорт_счётчик1: число<64> = 0\nпер импорт_предел2: число<64> = 3\n" +
         "пока импорт_счётчик1 < импорт_предел2\n    py_i_2 = импорт_счётчик1\n    сообщить(py_twice_0(py_i_2) + 1)\n" +
-        "    импорт_счётчик1 = импорт_счётчик1 + 1\n;\n")]
+        "    импорт_счётчик1 = импорт_счётчик1 + 1\n;\n", "1\n3\n5\n")]
     [InlineData("main.go=package main\n\nimport \"fmt\"\n\nfunc twice(n int) int {\n\treturn n * 2\n}\n\nfunc main() {\n\tfor i := 0; i < 3; i++ {\n\t\tfmt.Println(twice(i) + 1)\n\t}\n}\n",
         "метод cs_go_twice_1_0(cs_go_n_0_1: число<64>): число<64>\n    вернуть cs_go_n_0_1 * 2\n;\n\n" +
-        "метод cs_Main_2()\n    для пер cs_go_i_3_3 = 0 по 2\n        сообщить(cs_go_twice_1_0(cs_go_i_3_3) + 1)\n    ;\n;\n\ncs_Main_2()\n")]
+        "метод cs_Main_2()\n    для пер cs_go_i_3_3 = 0 по 2\n        сообщить(cs_go_twice_1_0(cs_go_i_3_3) + 1)\n    ;\n;\n\ncs_Main_2()\n", "1\n3\n5\n")]
     [InlineData("main.c=#include <stdio.h>\n\nlong long twice(long long n) { return n * 2; }\n\nint main(void) {\n    for (long long i = 0; i < 3; i++) printf(\"%lld\\n\", twice(i) + 1);\n    puts(\"Готово\");\n    return 0;\n}\n",
         "метод cs_c_twice_0_0(cs_c_n_0_1: число<64>): число<64>\n    вернуть cs_c_n_0_1 * 2\n;\n\n" +
         "метод cs_Main_2(): число<32>\n    пер cs_c_i_1_3: число<64> = 0\n    пока cs_c_i_1_3 < 3\n        сообщить(cs_c_twice_0_0(cs_c_i_1_3) + 1)\n" +
-        "        cs_c_i_1_3 = cs_c_i_1_3 + 1\n    ;\n    сообщить(\"Готово\")\n    вернуть 0\n;\n\nвернуть cs_Main_2()\n")]
+        "        cs_c_i_1_3 = cs_c_i_1_3 + 1\n    ;\n    сообщить(\"Готово\")\n    вернуть 0\n;\n\nвернуть cs_Main_2()\n", "1\n3\n5\nГотово\n")]
     [InlineData("P.cs=static class P\n{\n    static long Twice(long n) => n * 2;\n    static void Main()\n    {\n        string s = \"a\";\n        for (long i = 0; i < 3; i++) System.Console.WriteLine(Twice(i) + 1);\n        System.Console.WriteLine(s + \"b\");\n    }\n}\n",
         "метод cs_Twice_0(cs_n_1: число<64>): число<64>\n    вернуть cs_n_1 * 2\n;\n\n" +
         "метод cs_Main_2()\n    пер cs_s_3: строка = \"a\"\n    для пер cs_i_4 = 0 по 2\n        сообщить(cs_Twice_0(cs_i_4) + 1)\n    ;\n" +
-        "    сообщить(Базовая.Служебная.СоединитьТекст(cs_s_3, \"b\"))\n;\n\ncs_Main_2()\n")]
-    public void Imports_each_language_into_a_fort_project(string file, string expected)
+        "    сообщить(Базовая.Служебная.СоединитьТекст(cs_s_3, \"b\"))\n;\n\ncs_Main_2()\n", "1\n3\n5\nab\n")]
+    [InlineData("main.cpp=#include <cstdio>\n\nstatic long long twice(long long n) { return n * 2; }\n\nint main() {\n    for (long long i = 0; i < 3; i++) std::printf(\"%lld\\n\", twice(i) + 1);\n    std::puts(\"Готово\");\n    return 0;\n}\n", null, "1\n3\n5\nГотово\n")]
+    [InlineData("P.cs=static class P\n{\n    static int Sq(int x) => x * x;\n    static void Main()\n    {\n        int big = int.MaxValue;\n        big = big + 1;\n        long total = 0;\n        for (int i = 1; i <= 10; i++) total += Sq(i);\n        System.Console.WriteLine(big);\n        System.Console.WriteLine(total);\n    }\n}\n", null, "-2147483648\n385\n")]
+    public void Imports_each_language_into_a_fort_project(string file, string? expected, string output)
     {
         var (code, errors, target) = Import(file.StartsWith("P.cs") ? [file, "p.csproj=" + Project] : [file]);
         Assert.True(code == 0, errors);
-        Assert.Equal(expected, File.ReadAllText(Path.Combine(target, "главный.ф")));
+        if (expected is not null) Assert.Equal(expected, File.ReadAllText(Path.Combine(target, "главный.ф")));
+        // The imported project builds with the built-in runtime and prints what the original prints.
+        (code, var program, errors) = Cli.RunIn(target, null, "проект", "форт.проект", "linux64");
+        Assert.True(code == 0, errors);
+        using var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program.Trim()) { RedirectStandardOutput = true })!;
+        Assert.Equal(output, run.StandardOutput.ReadToEnd());
+        run.WaitForExit();
         Assert.Contains("\"linux64\"", File.ReadAllText(Path.Combine(target, "форт.проект")));
         Assert.Contains("- " + file[..file.IndexOf('=')], File.ReadAllText(Path.Combine(target, "ПЕРЕНОС.md")));
     }
