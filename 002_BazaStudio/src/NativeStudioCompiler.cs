@@ -1,4 +1,3 @@
-using Baza.Compiler;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;

@@ -1,9 +1,6 @@
 using System.ComponentModel;
 using System.Text;
 using System.Text.Json;
-using Baza.Compiler;
-using Baza.Compiler.Bazalang;
-using База;
 
 namespace Baza.Studio;
 

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using BazaLang;
-using BazaLang.Bytecode;
 
 namespace Baza.Studio;
 

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace Garlavik.Studio;
+namespace Baza.Studio;
 
 /// <summary>
 /// Shows command descriptions as tooltips for controls, menu items and the Fort source under the pointer.
@@ -212,8 +212,8 @@ internal sealed partial class EditorHints : IDisposable
     /// The string alternatives accept a missing closing quote, so an unfinished literal still hides
     /// its contents.
     /// </summary>
-    [GeneratedRegex(@"//.*|""(?:\\.|[^""\\])*""?|'(?:\\.|[^'\\])*'?|(?<word>[\p{L}_][\p{L}\p{Nd}_]*(?:\.[\p{L}_][\p{L}\p{Nd}_]*)*)")]
-    private static partial Regex Words();
+    private static readonly Regex WordPattern = new(@"//.*|""(?:\\.|[^""\\])*""?|'(?:\\.|[^'\\])*'?|(?<word>[\p{L}_][\p{L}\p{Nd}_]*(?:\.[\p{L}_][\p{L}\p{Nd}_]*)*)");
+    private static Regex Words() => WordPattern;
 
     public void Dispose()
     {

@@ -1,6 +1,6 @@
 using System.Drawing.Drawing2D;
 
-namespace Garlavik.Studio;
+namespace Baza.Studio;
 
 /// <summary>
 /// Paints one project model and translates pointer actions back into that model.
