@@ -155,7 +155,7 @@ internal sealed class CourseBrowser : WebBrowser
                 // markup.
                 var start = index;
                 while (index < lines.Length && !lines[index].StartsWith("```", StringComparison.Ordinal)) index++;
-                html.Append(WebUtility.HtmlEncode(string.Join('\n', lines[start..index])));
+                html.Append(WebUtility.HtmlEncode(string.Join('\n', lines.Skip(start).Take(index - start))));
                 html.Append("</code></pre>");
                 // Skips the closing fence.
                 if (index < lines.Length) index++;

@@ -54,17 +54,19 @@ internal static class FortBlockLayout
             if (topLevel && StartsHeader(rest))
                 multiline = line;
 
+            // rest[i] is source[start + lead + i]: the source is indexed, since Roslyn cannot use the
+            // ReadOnlySpan indexer of Mono's mscorlib.
             for (int i = 0; i < rest.Length; i++)
             {
-                char c = rest[i];
-                if (c == '/' && i + 1 < rest.Length && rest[i + 1] == '/') { comment = i; break; }
+                char c = source[start + lead + i];
+                if (c == '/' && i + 1 < rest.Length && source[start + lead + i + 1] == '/') { comment = i; break; }
 
                 // Literals are skipped, and a backslash also skips the next character, so brackets
                 // and "//" inside them count for nothing.
                 if (c is '"' or '\'')
                 {
-                    while (++i < rest.Length && rest[i] != c)
-                        if (rest[i] == '\\') i++;
+                    while (++i < rest.Length && source[start + lead + i] != c)
+                        if (source[start + lead + i] == '\\') i++;
                     continue;
                 }
 
@@ -193,7 +195,7 @@ internal static class FortBlockLayout
             int end = line + 1 < starts.Length ? starts[line + 1] : source.Length;
             var text = source.AsSpan(starts[line], end - starts[line]).TrimStart();
             if (text.IsEmpty || text.StartsWith("//".AsSpan())) continue;
-            if (text[0] == '{') return true;
+            if (text.StartsWith("{".AsSpan())) return true;
             var keyword = TakeWord(ref text);
             // Whole words only: a line starting with "идти" does not continue the header.
             return keyword.SequenceEqual("и".AsSpan()) || keyword.SequenceEqual("или".AsSpan());
@@ -206,7 +208,8 @@ internal static class FortBlockLayout
     {
         text = text.TrimStart();
         int length = 0;
-        while (length < text.Length && (char.IsLetterOrDigit(text[length]) || text[length] == '_')) length++;
+        foreach (var symbol in text)
+            if (char.IsLetterOrDigit(symbol) || symbol == '_') length++; else break;
         var word = text[..length];
         text = text[length..];
         return word;

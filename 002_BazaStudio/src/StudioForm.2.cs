@@ -210,23 +210,23 @@ internal sealed partial class StudioForm : Form
         {
             AccessibleName = UiLanguage.Localize("Главное меню"),
         };
-        menu.Items.Add(Menu(UiLanguage.Localize("Файл"),
-            Item(UiLanguage.Localize("Новый файл"), NewDocument),
-            Item(UiLanguage.Localize("Новый файл «Базы»"), () => AddDocument(null, "", false)),
-            Item(UiLanguage.Localize("Открыть файл…"), OpenDocument, "Ctrl+O"),
-            Item(UiLanguage.Localize("Сохранить"), () => SaveDocument(), "Ctrl+S"),
-            Item(UiLanguage.Localize("Закрыть вкладку"), CloseDocument, "Ctrl+W")));
-        var project = Menu(UiLanguage.Localize("Проект"),
-            Item(UiLanguage.Localize("Открыть папку…"), OpenProjectFolder),
-            Item(UiLanguage.Localize("Новый файл в проекте…"), CreateProjectFile),
-            Item(UiLanguage.Localize("Назначить главным"), SetProjectEntry),
-            Item(UiLanguage.Localize("Сохранить файлы проекта"), () => SaveProjectFiles()),
-            Item(UiLanguage.Localize("Обновить дерево"), RefreshProject),
+        menu.Items.Add(Submenu(UiLanguage.Localize("Файл"),
+            MenuCommand(UiLanguage.Localize("Новый файл"), NewDocument),
+            MenuCommand(UiLanguage.Localize("Новый файл «Базы»"), () => AddDocument(null, "", false)),
+            MenuCommand(UiLanguage.Localize("Открыть файл…"), OpenDocument, "Ctrl+O"),
+            MenuCommand(UiLanguage.Localize("Сохранить"), () => SaveDocument(), "Ctrl+S"),
+            MenuCommand(UiLanguage.Localize("Закрыть вкладку"), CloseDocument, "Ctrl+W")));
+        var project = Submenu(UiLanguage.Localize("Проект"),
+            MenuCommand(UiLanguage.Localize("Открыть папку…"), OpenProjectFolder),
+            MenuCommand(UiLanguage.Localize("Новый файл в проекте…"), CreateProjectFile),
+            MenuCommand(UiLanguage.Localize("Назначить главным"), SetProjectEntry),
+            MenuCommand(UiLanguage.Localize("Сохранить файлы проекта"), () => SaveProjectFiles()),
+            MenuCommand(UiLanguage.Localize("Обновить дерево"), RefreshProject),
             new ToolStripSeparator(),
-            Menu(UiLanguage.Localize("Защищённый проект"),
-                Item(UiLanguage.Localize("Создать из папки…"), CreateProtectedProject),
-                Item(UiLanguage.Localize("Открыть…"), OpenProtectedProject),
-                Item(UiLanguage.Localize("Создать файл ключа…"), CreateProtectedKey)));
+            Submenu(UiLanguage.Localize("Защищённый проект"),
+                MenuCommand(UiLanguage.Localize("Создать из папки…"), CreateProtectedProject),
+                MenuCommand(UiLanguage.Localize("Открыть…"), OpenProtectedProject),
+                MenuCommand(UiLanguage.Localize("Создать файл ключа…"), CreateProtectedKey)));
         if (nativeCompiler != null)
         {
             // Index 1 places the import item right after "Открыть папку…".
@@ -237,16 +237,16 @@ internal sealed partial class StudioForm : Form
 
         menu.Items.Add(project);
         menu.Items.Add(CreateFoldMenu());
-        var build = Menu(UiLanguage.Localize("Сборка"),
-            Item(UiLanguage.Localize("Собрать"), () => Build(false), "F5"),
+        var build = Submenu(UiLanguage.Localize("Сборка"),
+            MenuCommand(UiLanguage.Localize("Собрать"), () => Build(false), "F5"),
             export,
-            Item(UiLanguage.Localize("Код строки"), () => Build(true), "F6"),
+            MenuCommand(UiLanguage.Localize("Код строки"), () => Build(true), "F6"),
             new ToolStripSeparator(),
             new ToolStripMenuItem(UiLanguage.Localize("Собрать проект"), null, async (_, _) => await BuildOpenedProject()));
         if (nativeCompiler != null)
         {
-            build.DropDownItems.Add(Item(UiLanguage.Localize("Выполнить"), () => run.PerformClick(), "Ctrl+F5"));
-            build.DropDownItems.Add(Item(UiLanguage.Localize("Остановить"), () => stop.PerformClick()));
+            build.DropDownItems.Add(MenuCommand(UiLanguage.Localize("Выполнить"), () => run.PerformClick(), "Ctrl+F5"));
+            build.DropDownItems.Add(MenuCommand(UiLanguage.Localize("Остановить"), () => stop.PerformClick()));
             build.DropDownItems.Add(new ToolStripMenuItem(UiLanguage.Localize("Выполнить проект"),
                 null, async (_, _) => await RunOpenedProject()));
         }
@@ -254,27 +254,27 @@ internal sealed partial class StudioForm : Form
         menu.Items.Add(build);
         if (nativeCompiler != null)
         {
-            menu.Items.Add(Menu(UiLanguage.Localize("Отладка"),
-                Item(UiLanguage.Localize("Точка останова"), ToggleCurrentBreakpoint, "Shift+F9"),
-                Item(UiLanguage.Localize("Условие точки…"), EditBreakpointCondition),
-                Item(UiLanguage.Localize("Включить или отключить точку"),
+            menu.Items.Add(Submenu(UiLanguage.Localize("Отладка"),
+                MenuCommand(UiLanguage.Localize("Точка останова"), ToggleCurrentBreakpoint, "Shift+F9"),
+                MenuCommand(UiLanguage.Localize("Условие точки…"), EditBreakpointCondition),
+                MenuCommand(UiLanguage.Localize("Включить или отключить точку"),
                     SetBreakpointEnabled),
-                Item(UiLanguage.Localize("Открыть отладчик"), DebugLine, "F9")));
+                MenuCommand(UiLanguage.Localize("Открыть отладчик"), DebugLine, "F9")));
         }
-        menu.Items.Add(Menu(UiLanguage.Localize("Инструменты"),
-            Item(UiLanguage.Localize("Конструктор форм"), () => OpenDesigner())));
-        menu.Items.Add(Menu(UiLanguage.Localize("Справка"),
-            Item(UiLanguage.Localize("Курс «Форта»"), OpenFortCourse),
-            Item(UiLanguage.Localize("Мини-курс «Базы»"), () => OpenHelp(UiLanguage.Localize("Мини-курс"), "Course.md")),
-            Item(UiLanguage.Localize("Справочник"), () => OpenHelp(UiLanguage.Localize("Справочник"), "Reference.md")),
-            Item(UiLanguage.Localize("Синтакс-помощник"), () => OpenSyntaxHelp(), "F1"),
+        menu.Items.Add(Submenu(UiLanguage.Localize("Инструменты"),
+            MenuCommand(UiLanguage.Localize("Конструктор форм"), () => OpenDesigner())));
+        menu.Items.Add(Submenu(UiLanguage.Localize("Справка"),
+            MenuCommand(UiLanguage.Localize("Курс «Форта»"), OpenFortCourse),
+            MenuCommand(UiLanguage.Localize("Мини-курс «Базы»"), () => OpenHelp(UiLanguage.Localize("Мини-курс"), "Course.md")),
+            MenuCommand(UiLanguage.Localize("Справочник"), () => OpenHelp(UiLanguage.Localize("Справочник"), "Reference.md")),
+            MenuCommand(UiLanguage.Localize("Синтакс-помощник"), () => OpenSyntaxHelp(EditorWord()), "F1"),
             new ToolStripSeparator(),
             new ToolStripMenuItem(UiLanguage.Localize("Версия компилятора"), null,
                 async (_, _) => await ShowCompilerVersion())));
-        menu.Items.Add(Menu(UiLanguage.Localize("Настройки"),
+        menu.Items.Add(Submenu(UiLanguage.Localize("Настройки"),
             UiLanguage.LanguageMenuItem(this),
             StudioTheme.CreateMenu(this),
-            Item(UiLanguage.Localize("Цвета синтаксиса…"), EditSyntaxColors)));
+            MenuCommand(UiLanguage.Localize("Цвета синтаксиса…"), EditSyntaxColors)));
         return menu;
     }
 

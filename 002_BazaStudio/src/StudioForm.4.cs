@@ -84,7 +84,7 @@ internal sealed partial class StudioForm : Form
                 StudioMessage.Show(window, UiLanguage.Localize("Парольные фразы различаются."), window.Text);
                 return;
             }
-            result = (Encoding.UTF8.GetBytes(text), ProtectedProject.KeyKind.Password);
+            result = (Encoding.UTF8.GetBytes(text), ProtectedProject.KeyKind.Passphrase);
             window.DialogResult = DialogResult.OK;
         };
         keyFile.Click += (_, _) =>
@@ -171,8 +171,13 @@ internal sealed partial class StudioForm : Form
                 string? output = null;
                 // When there is no native compiler, or its result has no path, the project builds
                 // itself; output stays null unless the task completes.
-                RunStudioTask(UiLanguage.Localize("Компиляция…"), () => output = nativeCompiler?.BuildProtected(project, save.FileName, (string)target.SelectedItem!).Path
-                    ?? project.Build(save.FileName, (string)target.SelectedItem!).Path);
+                RunStudioTask(UiLanguage.Localize("Компиляция…"), () =>
+                {
+                    var chosen = (string)target.SelectedItem!;
+                    if (nativeCompiler is null) SourceFiles.WriteArtifact(save.FileName, chosen, project.Build(chosen), true);
+                    else nativeCompiler.BuildProtected(project, chosen, save.FileName);
+                    output = save.FileName;
+                });
                 if (output is not null) StudioMessage.Show(this, UiLanguage.Localize("Сборка завершена:\n") + output, window.Text);
             }
         };
@@ -188,6 +193,16 @@ internal sealed partial class StudioForm : Form
         // Decrypted text is cleared from the preview when the window closes.
         try { window.ShowDialog(this); }
         finally { preview.Clear(); }
+    }
+
+    /// <summary>Runs work with the caption in the output pane; a failure is shown and leaves the work undone.</summary>
+    private void RunStudioTask(string caption, Action work)
+    {
+        output.Text = caption;
+        UseWaitCursor = true;
+        try { work(); }
+        catch (Exception error) when (IsFileError(error) || error is System.Security.Cryptography.CryptographicException or System.ComponentModel.Win32Exception) { ShowError(error); }
+        finally { UseWaitCursor = false; }
     }
 
     private bool IsFortDocument

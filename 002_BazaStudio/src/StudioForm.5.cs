@@ -58,12 +58,12 @@ internal sealed partial class StudioForm
                 swatch.BackColor = colors[item.Key];
                 // The swatch caption colour follows its background so the label stays legible on
                 // dark and light picks.
-                swatch.ForeColor = Readable(swatch.BackColor);
+                swatch.ForeColor = swatch.BackColor.GetBrightness() < 0.5 ? Color.White : Color.Black;
             }
             if (enabled.Checked)
-                ApplySyntax(preview);
+                ApplySyntaxColors(preview, true, colors);
             else
-                preview.ClearSyntax();
+                ApplySyntaxColors(preview, false, colors);
         }
         foreach (var item in SyntaxColors)
         {
@@ -160,7 +160,7 @@ internal sealed partial class StudioForm
         {
             // Reassigns the captured local, so RefreshPreview and the swatch handlers see the new
             // dictionary. Nothing is persisted until Apply.
-            colors = new Dictionary<string, Color>(SyntaxOverrides(null), StringComparer.Ordinal);
+            colors = SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, []), StringComparer.Ordinal);
             enabled.Checked = true;
             RefreshPreview();
         }));
@@ -168,8 +168,8 @@ internal sealed partial class StudioForm
         {
             syntaxOverrides = new Dictionary<string, Color>(colors, StringComparer.Ordinal);
             syntaxEnabled = enabled.Checked;
-            SaveSyntaxProfile();
-            ApplySyntax();
+            SaveSyntaxProfile(SyntaxProfilePath, syntaxEnabled, syntaxOverrides);
+            UpdateSyntaxColors();
             dialog.Close();
         }));
         layout.Controls.Add(enabled, 0, 0);

@@ -396,7 +396,7 @@ internal sealed partial class StudioForm : Form
                 // Slot 22 of the document interface's vtable is called through the SetUndo
                 // delegate. The two command values passed below bracket the formatting pass, so
                 // the pass must always be closed by the second call, which the finally block does.
-                var pointer = Marshal.ReadIntPtr(Marshal.ReadIntPtr(document), 22 * nint.Size);
+                var pointer = Marshal.ReadIntPtr(Marshal.ReadIntPtr(document), 22 * IntPtr.Size);
                 var setUndo = Marshal.GetDelegateForFunctionPointer<SetUndo>(pointer);
                 if (setUndo(document, -9999995, 0) < 0) return;
 

@@ -6,19 +6,19 @@ namespace Baza.Studio;
 
 sealed partial class StudioForm : Form
 {
-	readonly Icon bazaIcon;
-	readonly Icon fortIcon;
-	readonly Panel captionIcon;
-	readonly Label captionTitle;
-	readonly Font codeFont;
-	readonly EditorHints hints;
-	readonly SourceEditor editor;
-	readonly TextBox output;
-	readonly Panel breakpointMargin;
-	string buildTarget;
-	readonly ToolStripMenuItem export;
-	readonly StudioButton run;
-	readonly StudioButton stop;
+	readonly Icon bazaIcon = LoadEditorIcon("Baza.ico");
+	readonly Icon fortIcon = LoadEditorIcon("Fort.ico");
+	readonly Panel captionIcon = new() { Dock = DockStyle.Left, Width = 40 };
+	readonly Label captionTitle = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
+	readonly Font codeFont = new("Consolas", 11F);
+	readonly EditorHints hints = new();
+	readonly SourceEditor editor = new() { AcceptsTab = true, DetectUrls = false };
+	readonly TextBox output = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+	readonly Panel breakpointMargin = new() { Dock = DockStyle.Left, AccessibleName = UiLanguage.Localize("Номера строк и точки останова") };
+	string buildTarget = Compiler.Targets[0];
+	readonly ToolStripMenuItem export = new(UiLanguage.Localize("Экспорт…")) { Enabled = false };
+	readonly StudioButton run = new() { Text = UiLanguage.Localize("Выполнить"), AutoSize = true };
+	readonly StudioButton stop = new() { Text = UiLanguage.Localize("Остановить"), AutoSize = true, Enabled = false };
 	readonly NativeStudioCompiler nativeCompiler;
 	readonly SortedDictionary<int, Breakpoint> breakpoints = [];
 	string? previousSource;
@@ -32,13 +32,13 @@ sealed partial class StudioForm : Form
 	bool importingProject;
 	ContextMenuStrip? completionMenu;
 	int completionRequest;
-	readonly System.Windows.Forms.Timer syntaxTimer;
-	Dictionary<string, Color>? syntaxOverrides;
+	readonly System.Windows.Forms.Timer syntaxTimer = new() { Interval = 300 };
+	Dictionary<string, Color> syntaxOverrides = new(StringComparer.Ordinal);
 	bool syntaxEnabled;
 	const string ProjectEntryFile = ".база-проект";
-	readonly StudioTabControl documentTabs;
-	readonly TreeView projectTree;
-	readonly Label projectInfo;
+	readonly StudioTabControl documentTabs = new() { Dock = DockStyle.Top, Height = 28 };
+	readonly TreeView projectTree = new() { Dock = DockStyle.Fill, HideSelection = false, ShowNodeToolTips = true, AccessibleName = UiLanguage.Localize("Файлы проекта") };
+	readonly Label projectInfo = new() { Dock = DockStyle.Bottom, Height = 44, Padding = new Padding(6, 2, 6, 2), AutoEllipsis = true };
 	DocumentBuffer? activeDocument;
 	bool changingDocument;
 	string? projectFolder;
@@ -63,7 +63,7 @@ sealed partial class StudioForm : Form
 		caption.Controls.Add(close);
 		captionIcon.Paint += (_, args) =>
 		{
-			var size = LogicalToDeviceUnits(22);
+			var size = this.LogicalToDeviceUnits(22);
 			args.Graphics.DrawIcon(Icon ?? bazaIcon,
 				new Rectangle((captionIcon.Width - size) / 2, (captionIcon.Height - size) / 2, size, size));
 		};
@@ -113,7 +113,7 @@ sealed partial class StudioForm : Form
 			// The button press has captured the mouse for this control. Releasing it lets
 			// WM_NCLBUTTONDOWN with HTCAPTION (2) hand the drag to the system move loop.
 			ReleaseCapture();
-			SendWindowMessage(Handle, 0x00A1, new nint(2), 0);
+			SendWindowMessage(Handle, 0x00A1, 2, 0);
 		}
 	}
 
@@ -154,14 +154,14 @@ sealed partial class StudioForm : Form
 	protected override void WndProc(ref Message message)
 	{
 		if (message.Msg == 0x0086)
-			message.LParam = new nint(-1);
+			message.LParam = (nint)(-1);
 		// 0x0083 is WM_NCCALCSIZE. Returning 0 without shrinking the rectangle makes the client
 		// area cover the whole window, which removes the system frame.
 		if (message.Msg == 0x0083)
 		{
 			// A maximized window is sized beyond the screen by the frame thickness. Clamping to
 			// the working area keeps the edges on screen and leaves the taskbar uncovered.
-			if (message.WParam != 0 && WindowState == FormWindowState.Maximized)
+			if (message.WParam != IntPtr.Zero && WindowState == FormWindowState.Maximized)
 			{
 				var area = Screen.FromHandle(Handle).WorkingArea;
 				Marshal.WriteInt32(message.LParam, 0, area.Left);
@@ -169,7 +169,7 @@ sealed partial class StudioForm : Form
 				Marshal.WriteInt32(message.LParam, 8, area.Right);
 				Marshal.WriteInt32(message.LParam, 12, area.Bottom);
 			}
-			message.Result = 0;
+			message.Result = IntPtr.Zero;
 			return;
 		}
 		base.WndProc(ref message);
@@ -183,13 +183,13 @@ sealed partial class StudioForm : Form
 		var client = PointToClient(new Point((short)coordinates, (short)(coordinates >> 16)));
 		// The resize band scales with DPI but is never narrower than 5 px. At 96 DPI it is 6 px,
 		// at 144 DPI 9 px.
-		var border = Math.Max(5, DeviceDpi / 16);
+		var border = Math.Max(5, this.DeviceDpi / 16);
 		int horizontal = client.X < border ? -1 : client.X >= ClientSize.Width - border ? 1 : 0;
 		int vertical = client.Y < border ? -1 : client.Y >= ClientSize.Height - border ? 1 : 0;
 		// HT* hit-test codes that Windows uses to choose the resize cursor and drag direction.
 		const int left = 10, topLeft = 13, top = 12, topRight = 14, right = 11;
 		const int bottomLeft = 16, bottom = 15, bottomRight = 17;
-		message.Result = new nint((horizontal, vertical) switch
+		message.Result = (nint)((horizontal, vertical) switch
 		{
 			(-1, -1) => topLeft,
 			(-1, 0) => left,
@@ -208,7 +208,7 @@ sealed partial class StudioForm : Form
 		// posted, so it is forwarded as WM_SYSCOMMAND. A result of 0 means the menu was dismissed.
 		var command = TrackPopupMenuEx(GetSystemMenu(Handle, false), 0x0102, point.X, point.Y, Handle, 0);
 		if (command != 0)
-			SendWindowMessage(Handle, 0x0112, new nint(command), 0);
+			SendWindowMessage(Handle, 0x0112, command, 0);
 	}
 
 	void OpenHelp(string caption, string resource, string fragment = "")
@@ -263,24 +263,24 @@ sealed partial class StudioForm : Form
 			if (args.Index < 0) return;
 			args.DrawBackground();
 			var selected = args.State.HasFlag(DrawItemState.Selected);
-			using var surface = selected ? new SolidBrush(LiveTheme.AccentSurface) : null;
-			using var ink = new SolidBrush(selected ? LiveTheme.AccentText : args.ForeColor);
+			using var surface = selected ? new SolidBrush(StudioTheme.Current.Selection) : null;
+			using var ink = new SolidBrush(selected ? StudioTheme.Current.SelectionText : args.ForeColor);
 			if (surface is not null)
 				args.Graphics.FillRectangle(surface, args.Bounds);
 			var number = string.Create(CultureInfo.CurrentCulture, $"{args.Index + 1:D2}");
 			// At 96 DPI this puts chapter text at x = 57, leaving a 29 px column at x = 24 for the
 			// two-digit number ("01").
-			var x = 24 + DeviceDpi * 33 / 96;
+			var x = 24 + this.DeviceDpi * 33 / 96;
 			TextRenderer.DrawText(args.Graphics, number, Font,
 				new Rectangle(24, args.Bounds.Top, x - 28, args.Bounds.Height),
 				ForeColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 			var text = list.Items[args.Index]?.ToString() ?? "";
 			var width = args.Bounds.Right - x - TextRenderer.MeasureText(text, Font).Width - 32;
 			TextRenderer.DrawText(args.Graphics, text, Font, new Rectangle(x, args.Bounds.Top, Math.Max(20, width), args.Bounds.Height),
-				selected ? LiveTheme.AccentText : ForeColor,
+				selected ? StudioTheme.Current.SelectionText : ForeColor,
 				TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 			if (args.State.HasFlag(DrawItemState.Focus))
-				args.Graphics.DrawRectangle(new Pen(LiveTheme.Focus, Math.Max(1, DeviceDpi / 96)),
+				args.Graphics.DrawRectangle(new Pen(StudioTheme.Current.Link, Math.Max(1, this.DeviceDpi / 96)),
 					args.Bounds.Left + 1, args.Bounds.Top + 1, args.Bounds.Width - 3, args.Bounds.Height - 3);
 		};
 		// A chapter's title is its first line with leading '#' and spaces removed, so "## Intro"
@@ -291,8 +291,7 @@ sealed partial class StudioForm : Form
 		{
 			var selected = list.SelectedIndex;
 			var chapter = chapters[selected];
-			body.LoadDocument(chapter.Content, chapter.Resource, UiLanguage.CourseInterfaceName(chapter.Culture),
-				OpenHelpLink, fragment);
+			body.ShowMarkdown(chapter.Content, chapter.Culture, fragment);
 		};
 		body.OpenLink += target =>
 		{
@@ -346,18 +345,18 @@ sealed partial class StudioForm : Form
 	ToolStripMenuItem CreateFoldMenu()
 	{
 		var toggle = new ToolStripMenuItem(UiLanguage.Localize("Свернуть или развернуть блок", "Toggle block folding"),
-			image: null, (_, _) => editor.ToggleBlockAtCaret()) { ShortcutKeyDisplayString = "Ctrl+Alt+F" };
+			image: null, (_, _) => editor.ToggleCurrentBlock()) { ShortcutKeyDisplayString = "Ctrl+Alt+F" };
 		var collapse = new ToolStripMenuItem(UiLanguage.Localize("Свернуть все блоки", "Fold all blocks"),
-			image: null, (_, _) => editor.SetDefinitionsCollapsed(true));
+			image: null, (_, _) => editor.FoldAll());
 		var expand = new ToolStripMenuItem(UiLanguage.Localize("Развернуть все блоки", "Unfold all blocks"),
-			image: null, (_, _) => editor.SetDefinitionsCollapsed(false));
+			image: null, (_, _) => editor.UnfoldAll());
 		var menu = new ToolStripMenuItem(UiLanguage.Localize("Вид", "View"));
 		menu.DropDownItems.AddRange([toggle, collapse, expand]);
 		// Enabled state and caption are refreshed on every opening, because the caret may have
 		// moved since the last one.
 		menu.DropDownOpening += (_, _) =>
 		{
-			var block = editor.BlockAtCaret();
+			var block = editor.CurrentBlock;
 			toggle.Enabled = block is not null;
 			toggle.Text = UiLanguage.Localize(block is not null && editor.IsFolded(block.Value)
 				? "Развернуть блок" : "Свернуть блок",

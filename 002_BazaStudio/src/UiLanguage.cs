@@ -10,7 +10,7 @@ namespace Baza.Studio;
 /// <summary>Язык интерфейса: русский или английский, выбранный пользователем и сохранённый в файле настроек.</summary>
 static partial class UiLanguage
 {
-    static readonly string PreferencesPath = Path.Combine(MegaDriveItem.StudioPreferencesDirectory, "language.txt");
+    static readonly string PreferencesPath = Path.Combine(Path.GetDirectoryName(StudioTheme.PreferenceFile)!, "language.txt");
 
     /// <summary>
     /// Lazy, so the table is read only on the first English lookup.
@@ -20,6 +20,16 @@ static partial class UiLanguage
     public static string Code { get; private set; } = Load();
 
     public static bool IsEnglish => Code == "en";
+
+    /// <summary>Reads the saved choice before the first window opens; it then holds for the whole run.</summary>
+    public static void Initialize() => Code = Load();
+
+    /// <summary>"en" when the settings file says so; Russian otherwise, also without a readable file.</summary>
+    static string Load()
+    {
+        try { return File.ReadAllText(PreferencesPath).Trim() == "en" ? "en" : "ru"; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return "ru"; }
+    }
 
     public static string Localize(string russian)
     {
