@@ -398,7 +398,7 @@ internal sealed partial class StudioForm
         // gives "..\q\a.ф" and is outside. A path on another drive stays rooted and is also
         // outside. The folder itself (".") doesn't count as inside.
         return !Path.IsPathRooted(relative) && relative != "." && relative != ".."
-            && !relative.StartsWith("..\\", StringComparison.Ordinal);
+            && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal);
     }
 
     static bool IsProjectSource(string name)
