@@ -10,4 +10,7 @@ namespace Baza;
 public sealed record BuildOptions(string Target, int Optimization = 0, bool DebugInfo = true)
 {
     public Func<string, Source>? ReadFortImport { get; init; }
+
+    /// <summary>A form's program (FortForms.Compile): a win64 window program with the forms library (Формы.*).</summary>
+    internal bool Forms { get; init; }
 }

@@ -42,6 +42,7 @@ public static class Compiler
             assembler.Add(new Source("форт.бз", text), origins);
             assembler.Variables.AddRange(variables);
             assembler.Add(Runtime(target.StartsWith("win64", StringComparison.Ordinal) ? "ядро-win64.бз" : "ядро-linux64.бз"));
+            if (options.Forms) assembler.Add(Runtime("формы-win64.бз"));
         }
         bool executable = !target.EndsWith("-obj", StringComparison.Ordinal);
         var imports = target == "win64" ? ImageWriter.ImportThunks(assembler) : new List<(string, int)>();
@@ -52,7 +53,7 @@ public static class Compiler
         {
             "linux64" => ImageWriter.ElfExecutable(assembler),
             "linux64-obj" => ImageWriter.ElfObject(assembler, options.DebugInfo),
-            "win64" => ImageWriter.PeExecutable(assembler, imports),
+            "win64" => ImageWriter.PeExecutable(assembler, imports, options.Forms),
             _ => ImageWriter.CoffObject(assembler)
         };
         return (image, assembler.Rows);

@@ -17,7 +17,7 @@ public static class FortCompiler
     /// <summary>Baza text for the Fort sources and, for each of its lines, the Fort line it came from.</summary>
     internal static (string Text, List<(Source Original, int Line)> Origins, List<(string Function, string Name, int Offset, FortType Type)> Variables) Lower(IReadOnlyList<Source> sources, BuildOptions options)
     {
-        var lowering = new FortLowering(sources, options.ReadFortImport);
+        var lowering = new FortLowering(sources, options.ReadFortImport) { Forms = options.Forms };
         lowering.Run();
         return (lowering.Text, lowering.Origins, lowering.Variables);
     }
@@ -105,6 +105,14 @@ internal sealed class FortLowering
 {
     private const string Join = "Базовая.Служебная.СоединитьТекст";
     private static readonly string[] LibrarySpaces = ["Базовая", "Базовая.Служебная"];
+    /// <summary>The forms library of a form's program (формы-win64.бз): parameters, result and routine.</summary>
+    private static readonly Dictionary<string, (FortType[] Parameters, FortType Result, string Routine)> FormsLibrary = new(StringComparer.Ordinal)
+    {
+        ["Формы.Открыть"] = ([FortType.String], FortType.None, "формы.открыть"),
+        ["Формы.Ждать"] = ([], FortType.Int64, "формы.ждать"),
+        ["Формы.Текст"] = ([FortType.Int64], FortType.String, "формы.текст"),
+        ["Формы.УстановитьТекст"] = ([FortType.Int64, FortType.String], FortType.None, "формы.установить_текст"),
+    };
 
     internal sealed class Symbol(string name, string kind, FortType type, (Source, FortPos, int) declaration)
     {
@@ -149,6 +157,7 @@ internal sealed class FortLowering
     }
 
     internal List<Symbol> Symbols { get; } = new();
+    internal bool Forms { get; init; }
     /// <summary>Each function's variables and parameters with their RBP offsets, for debug information.</summary>
     internal List<(string Function, string Name, int Offset, FortType Type)> Variables { get; } = new();
     internal string Text => string.Join("\n", output.Select(item => item.Text)) + "\n";
@@ -713,6 +722,21 @@ internal sealed class FortLowering
             Op("из_стека rdi");
             Op("вызов ядро.соединить");
             return new Value(FortType.String, left.Constant is string a && right.Constant is string b ? a + b : null);
+        }
+        if (Forms && Find(name, call.At) is null && Candidates(name).FirstOrDefault(FormsLibrary.ContainsKey) is { } library)
+        {
+            var (parameters, result, routine) = FormsLibrary[library];
+            Count(parameters.Length);
+            for (int index = 0; index < parameters.Length; ++index)
+            {
+                Expect(Evaluate(call.Arguments[index]), parameters[index], call.Arguments[index].At);
+                Op("инструкция push rax");
+            }
+            if (parameters.Length > 1) Op("из_стека rsi");
+            if (parameters.Length > 0) Op("из_стека rdi");
+            Op("вызов " + routine);
+            if (needed && result == FortType.None) throw Error($"Метод «{name}» не возвращает значения", call.At);
+            return new Value(result);
         }
         var symbol = Resolve(call.Callee);
         var declared = symbol.Method ?? throw Error($"«{name}» — не метод", call.At);

@@ -72,7 +72,10 @@ public static partial class FortForms
     const string Header = "форма";
     const string CodeMarker = "код";
 
-    public static void Save(string path, FortForm form)
+    public static void Save(string path, FortForm form) => File.WriteAllText(path, Format(form), new UTF8Encoding(false));
+
+    /// <summary>The text of a .форма file for the form.</summary>
+    internal static string Format(FortForm form)
     {
         var text = new StringBuilder(Header + "\n");
         // A value equal to the default that Open starts from is left out.
@@ -106,7 +109,7 @@ public static partial class FortForms
             Put("растянуть_высоту", Flag(element.StretchHeight), "нет");
         }
         text.Append('\n').Append(CodeMarker).Append('\n').Append(form.Code);
-        File.WriteAllText(path, text.ToString(), new UTF8Encoding(false));
+        return text.ToString();
     }
 
     public static FortForm Open(string path)
@@ -206,4 +209,72 @@ public static partial class FortForms
         }
         return text.ToString();
     }
+}
+
+/// <summary>A form's program: a win64 window program whose window fort_forms.dll keeps.</summary>
+public static partial class FortForms
+{
+    private const string FormsLibrary = "fort_forms.dll";
+
+    /// <summary>A Fort name: a letter or «_», then letters, digits and «_», and no word of the language.</summary>
+    public static bool ValidIdentifier(string name) =>
+        name.Length > 0 && (char.IsLetter(name[0]) || name[0] == '_') && name.All(c => char.IsLetterOrDigit(c) || c == '_') && !FortParser.IsKeyword(name);
+
+    /// <summary>
+    /// Compiles the form for win64: its elements as the constants Элементы.Имя (the element's
+    /// number), its event code, and after it a loop that opens the window from the form's own
+    /// description (Формы.Открыть) and, for each event (Формы.Ждать), calls the handler of that
+    /// element, until the window is closed.
+    /// </summary>
+    public static byte[] Compile(string path, FortForm form)
+    {
+        string events = path + ".события.ф";
+        var elements = new StringBuilder("пространство Элементы\n");
+        var loop = new StringBuilder("\nФормы.Открыть(" + Literal(Format(form)) + ")\nпока истина\n    пер событие: число = Формы.Ждать()\n    если событие < 0\n        прервать\n    ;\n");
+        for (int index = 0; index < form.Elements.Count; index++)
+        {
+            var element = form.Elements[index];
+            if (element.Name.Length > 0)
+            {
+                if (!ValidIdentifier(element.Name)) throw new CompilationException($"Недопустимое имя элемента «{element.Name}»", path);
+                elements.Append("публично кон ").Append(element.Name).Append(": число = ").Append(index.ToString(CultureInfo.InvariantCulture)).Append('\n');
+            }
+            if (element.Handler.Length == 0 || !element.SupportsHandler) continue;
+            if (!ValidIdentifier(element.Handler)) throw new CompilationException($"Недопустимое имя обработчика «{element.Handler}»", path);
+            var method = System.Text.RegularExpressions.Regex.Match(form.Code,
+                @"(?m)^[ \t]*метод[ \t]+" + System.Text.RegularExpressions.Regex.Escape(element.Handler) + @"[ \t]*\([ \t]*\)[ \t]*(?::[ \t]*(?<type>\S+))?[ \t]*\r?$");
+            if (!method.Success) throw new CompilationException($"В коде событий нет метода «{element.Handler}()»", events);
+            string number = index.ToString(CultureInfo.InvariantCulture), call = element.Handler + "()";
+            // A handler with a result (the designer's stub returns число<32>) is kept in a variable.
+            loop.Append("    если событие == ").Append(number).Append("\n        ")
+                .Append(method.Groups["type"].Success ? $"пер результат{number}: {method.Groups["type"].Value} = {call}" : call).Append("\n    ;\n");
+        }
+        loop.Append(";\n");
+        string code = form.Code.Replace("\r\n", "\n");
+        return Compiler.Compile([new Source(path + ".элементы.ф", elements.ToString()), new Source(events, (code.Length == 0 || code.EndsWith("\n", StringComparison.Ordinal) ? code : code + "\n") + loop)],
+            new BuildOptions("win64") { ReadFortImport = SourceFiles.ReadFortImport, Forms = true });
+    }
+
+    /// <summary>Writes the program; one that imports the forms runtime gets fort_forms.dll beside it when this program has it.</summary>
+    public static void WriteExecutable(string path, byte[] bytes)
+    {
+        SourceFiles.WriteArtifact(path, "win64", bytes, true);
+        string runtime = Path.Combine(AppContext.BaseDirectory, FormsLibrary), beside = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, FormsLibrary);
+        if (!HasEmbeddedRuntime(bytes) && File.Exists(runtime) && !string.Equals(Path.GetFullPath(runtime), beside, StringComparison.OrdinalIgnoreCase))
+            File.Copy(runtime, beside, true);
+    }
+
+    /// <summary>Whether the program carries the forms runtime itself, that is, imports nothing from fort_forms.dll.</summary>
+    public static bool HasEmbeddedRuntime(byte[] bytes)
+    {
+        byte[] name = Encoding.ASCII.GetBytes(FormsLibrary + "\0");
+        for (int start = 0, matched = 0; start < bytes.Length; start++)
+        {
+            matched = bytes[start] == name[matched] ? matched + 1 : bytes[start] == name[0] ? 1 : 0;
+            if (matched == name.Length) return false;
+        }
+        return true;
+    }
+
+    private static string Literal(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\"";
 }

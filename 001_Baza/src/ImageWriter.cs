@@ -150,11 +150,11 @@ internal static class ImageWriter
     }
 
     /// <summary>
-    /// A PE32+ console program: .text, and .idata when there are imports from kernel32.dll (see
+    /// A PE32+ console (or window) program: .text, and .idata when there are imports (see
     /// <see cref="ImportThunks"/>). The entry point is baza, and the value it returns in EAX ends
     /// the process as its exit code.
     /// </summary>
-    internal static byte[] PeExecutable(BazaAssembler code, IReadOnlyList<(string Name, int Thunk)> imports)
+    internal static byte[] PeExecutable(BazaAssembler code, IReadOnlyList<(string Name, int Thunk)> imports, bool window = false)
     {
         var (stream, writer) = Open();
         int raw = Align(code.Code.Count, PeFileAlignment), idata = PeSection + Align(code.Code.Count, PeSection);
@@ -187,7 +187,7 @@ internal static class ImageWriter
         writer.Write(idata + Align(table.Length, PeSection));
         writer.Write(PeFileAlignment);
         writer.Write(0);
-        writer.Write((ushort)3); // console
+        writer.Write((ushort)(window ? 2 : 3)); // Windows GUI or console
         writer.Write((ushort)0x8100); // NX compatible, terminal server aware
         foreach (long value in new long[] { 0x100000, 0x1000, 0x100000, 0x1000 }) writer.Write(value);
         writer.Write(0);
@@ -195,9 +195,10 @@ internal static class ImageWriter
         var directories = new int[32];
         if (table.Length > 0)
         {
-            // 1: the import directory (one descriptor and the closing one); 12: the IAT, which the
+            // 1: the import directory (a descriptor per library and the closing one); 12: the IAT, which the
             // loader fills in.
-            (directories[2], directories[3], directories[24], directories[25]) = (idata, 40, iat, (imports.Count + 1) * 8);
+            int libraries = imports.Select(import => Library(import.Name)).Distinct().Count();
+            (directories[2], directories[3], directories[24], directories[25]) = (idata, 20 * (libraries + 1), iat, (imports.Count + libraries) * 8);
         }
         foreach (int value in directories) writer.Write(value);
         Section(".text", code.Code.Count, PeSection, raw, PeFileAlignment, 0x60000020); // code, execute, read
@@ -221,37 +222,51 @@ internal static class ImageWriter
         }
     }
 
+    /// <summary>The library that serves an imported name: the forms runtime for fort_forms_*, else kernel32.</summary>
+    internal static string Library(string name) => name.StartsWith("fort_forms_", System.StringComparison.Ordinal) ? "fort_forms.dll" : "KERNEL32.dll";
+
     /// <summary>
-    /// The .idata of kernel32.dll at <paramref name="address"/>: descriptor, lookup table, IAT,
-    /// hint/name entries and the DLL name. Each thunk's disp32 is pointed at its IAT slot.
+    /// The .idata at <paramref name="address"/>: descriptors, lookup tables, IAT, hint/name entries
+    /// and the DLL names. Each thunk's disp32 is pointed at its IAT slot.
     /// </summary>
+
     private static byte[] ImportTable(BazaAssembler code, IReadOnlyList<(string Name, int Thunk)> imports, int address, out int iat)
     {
-        int slots = (imports.Count + 1) * 8, lookup = address + 40;
+        // One descriptor a library; each library's lookup and address tables end with a zero slot.
+        var groups = imports.Select((import, index) => (import.Name, Index: index)).GroupBy(import => Library(import.Name)).ToList();
+        int slots = (imports.Count + groups.Count) * 8, lookup = address + 20 * (groups.Count + 1);
         iat = lookup + slots;
         var names = new List<byte>();
-        var entries = new List<int>();
-        foreach (var (name, _) in imports)
+        var entries = new List<long>();
+        var slotOf = new int[imports.Count];
+        foreach (var group in groups)
         {
-            entries.Add(iat + slots + names.Count);
-            names.AddRange(new byte[2]); // hint
-            names.AddRange(Encoding.ASCII.GetBytes(name + "\0"));
-            if (names.Count % 2 != 0) names.Add(0);
+            foreach (var (name, index) in group)
+            {
+                slotOf[index] = entries.Count;
+                entries.Add(iat + slots + names.Count);
+                names.AddRange(new byte[2]); // hint
+                names.AddRange(Encoding.ASCII.GetBytes(name + "\0"));
+                if (names.Count % 2 != 0) names.Add(0);
+            }
+            entries.Add(0);
         }
-        int dll = iat + slots + names.Count;
         var (stream, writer) = Open();
-        foreach (int value in new[] { lookup, 0, 0, dll, iat }) writer.Write(value);
+        int dll = iat + slots + names.Count, first = 0;
+        foreach (var group in groups)
+        {
+            foreach (int value in new[] { lookup + 8 * first, 0, 0, dll, iat + 8 * first }) writer.Write(value);
+            dll += group.Key.Length + 1;
+            first += group.Count() + 1;
+        }
         writer.Write(new byte[20]);
         for (int copy = 0; copy < 2; ++copy)
-        {
-            foreach (int entry in entries) writer.Write((long)entry);
-            writer.Write(0L);
-        }
+            foreach (long entry in entries) writer.Write(entry);
         writer.Write(names.ToArray());
-        writer.Write(Encoding.ASCII.GetBytes("KERNEL32.dll\0"));
+        foreach (var group in groups) writer.Write(Encoding.ASCII.GetBytes(group.Key + "\0"));
         for (int index = 0; index < imports.Count; ++index)
         {
-            int field = imports[index].Thunk + 2, value = iat + 8 * index - (PeSection + field + 4);
+            int field = imports[index].Thunk + 2, value = iat + 8 * slotOf[index] - (PeSection + field + 4);
             for (int shift = 0; shift < 4; ++shift) code.Code[field + shift] = (byte)(value >> 8 * shift);
         }
         return stream.ToArray();

@@ -1,9 +1,6 @@
 using System.ComponentModel;
 using System.Text;
 using System.Text.Json;
-using Baza.Compiler;
-using Baza.Compiler.Bazalang;
-using База;
 
 namespace Baza.Studio;
 
@@ -61,12 +58,12 @@ internal sealed partial class StudioForm
                 swatch.BackColor = colors[item.Key];
                 // The swatch caption colour follows its background so the label stays legible on
                 // dark and light picks.
-                swatch.ForeColor = Readable(swatch.BackColor);
+                swatch.ForeColor = swatch.BackColor.GetBrightness() < 0.5 ? Color.White : Color.Black;
             }
             if (enabled.Checked)
-                ApplySyntax(preview);
+                ApplySyntaxColors(preview, true, colors);
             else
-                preview.ClearSyntax();
+                ApplySyntaxColors(preview, false, colors);
         }
         foreach (var item in SyntaxColors)
         {
@@ -163,7 +160,7 @@ internal sealed partial class StudioForm
         {
             // Reassigns the captured local, so RefreshPreview and the swatch handlers see the new
             // dictionary. Nothing is persisted until Apply.
-            colors = new Dictionary<string, Color>(SyntaxOverrides(null), StringComparer.Ordinal);
+            colors = SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, []), StringComparer.Ordinal);
             enabled.Checked = true;
             RefreshPreview();
         }));
@@ -171,8 +168,8 @@ internal sealed partial class StudioForm
         {
             syntaxOverrides = new Dictionary<string, Color>(colors, StringComparer.Ordinal);
             syntaxEnabled = enabled.Checked;
-            SaveSyntaxProfile();
-            ApplySyntax();
+            SaveSyntaxProfile(SyntaxProfilePath, syntaxEnabled, syntaxOverrides);
+            UpdateSyntaxColors();
             dialog.Close();
         }));
         layout.Controls.Add(enabled, 0, 0);
@@ -401,7 +398,7 @@ internal sealed partial class StudioForm
         // gives "..\q\a.ф" and is outside. A path on another drive stays rooted and is also
         // outside. The folder itself (".") doesn't count as inside.
         return !Path.IsPathRooted(relative) && relative != "." && relative != ".."
-            && !relative.StartsWith("..\\", StringComparison.Ordinal);
+            && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal);
     }
 
     static bool IsProjectSource(string name)

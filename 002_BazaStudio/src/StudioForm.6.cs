@@ -3,8 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using BazaLang;
-using BazaLang.Bytecode;
 
 namespace Baza.Studio;
 
@@ -398,7 +396,7 @@ internal sealed partial class StudioForm : Form
                 // Slot 22 of the document interface's vtable is called through the SetUndo
                 // delegate. The two command values passed below bracket the formatting pass, so
                 // the pass must always be closed by the second call, which the finally block does.
-                var pointer = Marshal.ReadIntPtr(Marshal.ReadIntPtr(document), 22 * nint.Size);
+                var pointer = Marshal.ReadIntPtr(Marshal.ReadIntPtr(document), 22 * IntPtr.Size);
                 var setUndo = Marshal.GetDelegateForFunctionPointer<SetUndo>(pointer);
                 if (setUndo(document, -9999995, 0) < 0) return;
 

@@ -25,6 +25,7 @@ internal static class NativeStandIn
                 // FortTools forwards only the --проект forms; without it, it answers in process.
                 [var word, "--проект", .. var rest] when word.StartsWith("--синтаксис", StringComparison.Ordinal) => FortTools.Run([word, .. rest]),
                 ["--дополнить", var target, var line, var column, var path] => Complete(target, line, column, path),
+                ["форма", var project, var output, var runtime, var forms, var source] => Form(project, output, runtime, forms, source),
                 _ => Compile(args)
             };
         }
@@ -147,6 +148,17 @@ internal static class NativeStandIn
         string Field(string text) => text.Replace('\t', ' ').Replace("\r", "").Replace('\n', ' ');
         foreach (FortSyntaxCard card in FortCompiler.CompleteMembers(new Source(path, Console.In.ReadToEnd()), target, row, place))
             Console.WriteLine(string.Join("\t", Field(card.Name), Field(card.Signature), Field(card.Description), Field(card.Example)));
+        return 0;
+    }
+
+    /// <summary>форма PROJECT OUTPUT RUNTIME FORMS SOURCE: the form's program, with the forms runtime copied beside it.</summary>
+    private static int Form(string project, string output, string runtime, string forms, string source)
+    {
+        foreach (string required in new[] { runtime, forms })
+            if (!File.Exists(required)) throw new CompilationException($"Не найден файл «{required}»");
+        byte[] image = FortForms.Compile(source, FortForms.Open(project));
+        SourceFiles.WriteArtifact(output, "win64", image, true);
+        if (!FortForms.HasEmbeddedRuntime(image)) File.Copy(forms, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(output))!, Path.GetFileName(forms)), true);
         return 0;
     }
 
