@@ -23,6 +23,14 @@ internal sealed class CourseBrowser : WebBrowser
 
     public event Action<string>? OpenLink;
 
+    /// <summary>
+    /// Mono's WebBrowser needs a Gecko library that is not to be had: it shows nothing and raises
+    /// no Navigating. Under Mono the lesson is shown as its Markdown text instead, and a click on a
+    /// [text](target) link raises OpenLink.
+    /// </summary>
+    private readonly RichTextBox? plain = Type.GetType("Mono.Runtime") is null ? null
+        : new() { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, DetectUrls = false };
+
     public CourseBrowser()
     {
         AllowWebBrowserDrop = false;
@@ -54,6 +62,14 @@ internal sealed class CourseBrowser : WebBrowser
             pendingSection = "";
             pendingScroll = 0;
         };
+        if (plain is null) return;
+        Controls.Add(plain);
+        plain.MouseUp += (_, _) =>
+        {
+            foreach (Match link in Regex.Matches(plain.Text, @"\[[^\]\n]+\]\(([^)\n]+)\)"))
+                if (plain.SelectionLength == 0 && plain.SelectionStart > link.Index && plain.SelectionStart < link.Index + link.Length)
+                    BeginInvoke(() => OpenLink?.Invoke(link.Groups[1].Value));
+        };
     }
 
     private string markdown = "";
@@ -67,7 +83,8 @@ internal sealed class CourseBrowser : WebBrowser
         pendingSection = section;
         // A new lesson must not inherit the previous lesson's scroll offset.
         pendingScroll = 0;
-        RenderLesson();
+        if (plain is not null) plain.Text = value.ReplaceLineEndings("\n");
+        else RenderLesson();
     }
 
     /// <summary>Scrolls the current lesson to the heading with the given Markdown anchor.</summary>
