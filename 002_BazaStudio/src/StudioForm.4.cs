@@ -382,6 +382,7 @@ internal sealed partial class StudioForm : Form
 
     private static void SaveSyntaxProfile(string file, bool enabled, Dictionary<string, Color> colors)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         List<string> lines = ["Форт-цвета\t1", "enabled\t" + (enabled ? "1" : "0")];
         foreach (SyntaxColor syntax in SyntaxColors)
             if (colors.TryGetValue(syntax.Key, out Color color))
@@ -393,6 +394,18 @@ internal sealed partial class StudioForm : Form
     /// An override wins over the current theme's default for that category.
     /// </summary>
     private Color GetSyntaxColor(SyntaxColor item, Dictionary<string, Color> colors) => colors.TryGetValue(item.Key, out Color color) ? color : ColorTranslator.FromHtml(StudioTheme.Current.Dark ? item.Dark : item.Light);
+
+    /// <summary>
+    /// Every category's colour: the override if there is one, else the current theme's default.
+    /// </summary>
+    private Dictionary<string, Color> SyntaxOverrides(Dictionary<string, Color>? overrides) =>
+        SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, overrides ?? []), StringComparer.Ordinal);
+
+    /// <summary>
+    /// Black or white, whichever stays legible on the background (by perceived luminance).
+    /// </summary>
+    private static Color Readable(Color background) =>
+        background.R * 299 + background.G * 587 + background.B * 114 < 128000 ? Color.White : Color.Black;
 
     /// <summary>
     /// Restarting the timer debounces recolouring until edits pause.

@@ -10,7 +10,7 @@ internal sealed partial class StudioForm
     {
         // The dialog edits this copy; syntaxOverrides and syntaxEnabled change only when Apply is
         // pressed, so closing the dialog any other way discards the edits.
-        var colors = new Dictionary<string, Color>(syntaxOverrides, StringComparer.Ordinal);
+        var colors = new Dictionary<string, Color>(SyntaxOverrides(syntaxOverrides), StringComparer.Ordinal);
         using var dialog = new Form
         {
             Text = UiLanguage.Localize("Цвета синтаксиса «Форта»"),
@@ -58,12 +58,9 @@ internal sealed partial class StudioForm
                 swatch.BackColor = colors[item.Key];
                 // The swatch caption colour follows its background so the label stays legible on
                 // dark and light picks.
-                swatch.ForeColor = swatch.BackColor.GetBrightness() < 0.5 ? Color.White : Color.Black;
+                swatch.ForeColor = Readable(swatch.BackColor);
             }
-            if (enabled.Checked)
-                ApplySyntaxColors(preview, true, colors);
-            else
-                ApplySyntaxColors(preview, false, colors);
+            ApplySyntaxColors(preview, enabled.Checked, colors);
         }
         foreach (var item in SyntaxColors)
         {
@@ -160,7 +157,7 @@ internal sealed partial class StudioForm
         {
             // Reassigns the captured local, so RefreshPreview and the swatch handlers see the new
             // dictionary. Nothing is persisted until Apply.
-            colors = SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, []), StringComparer.Ordinal);
+            colors = new Dictionary<string, Color>(SyntaxOverrides(null), StringComparer.Ordinal);
             enabled.Checked = true;
             RefreshPreview();
         }));

@@ -34,7 +34,7 @@ sealed partial class StudioForm : Form
 	int completionRequest;
 	readonly System.Windows.Forms.Timer syntaxTimer = new() { Interval = 300 };
 	Dictionary<string, Color> syntaxOverrides = new(StringComparer.Ordinal);
-	bool syntaxEnabled;
+	bool syntaxEnabled = true;
 	const string ProjectEntryFile = ".база-проект";
 	readonly StudioTabControl documentTabs = new() { Dock = DockStyle.Top, Height = 28 };
 	readonly TreeView projectTree = new() { Dock = DockStyle.Fill, HideSelection = false, ShowNodeToolTips = true, AccessibleName = UiLanguage.Localize("Файлы проекта") };
