@@ -10,7 +10,7 @@ internal sealed partial class StudioForm
     {
         // The dialog edits this copy; syntaxOverrides and syntaxEnabled change only when Apply is
         // pressed, so closing the dialog any other way discards the edits.
-        var colors = new Dictionary<string, Color>(SyntaxOverrides(syntaxOverrides), StringComparer.Ordinal);
+        var colors = SyntaxOverrides(syntaxOverrides);
         using var dialog = new Form
         {
             Text = UiLanguage.Localize("Цвета синтаксиса «Форта»"),
