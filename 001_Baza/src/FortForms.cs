@@ -242,7 +242,7 @@ public static partial class FortForms
             if (element.Handler.Length == 0 || !element.SupportsHandler) continue;
             if (!ValidIdentifier(element.Handler)) throw new CompilationException($"Недопустимое имя обработчика «{element.Handler}»", path);
             var method = System.Text.RegularExpressions.Regex.Match(form.Code,
-                @"(?m)^[ \t]*метод[ \t]+" + System.Text.RegularExpressions.Regex.Escape(element.Handler) + @"[ \t]*\([ \t]*\)[ \t]*(?::[ \t]*(?<type>\S+))?[ \t]*\r?$");
+                @"(?m)^[ \t]*(?:публично[ \t]+)?(?:метод|функция)[ \t]+" + System.Text.RegularExpressions.Regex.Escape(element.Handler) + @"[ \t]*\([ \t]*\)[ \t]*(?::[ \t]*(?<type>\S+))?[ \t]*\r?$");
             if (!method.Success) throw new CompilationException($"В коде событий нет метода «{element.Handler}()»", events);
             string number = index.ToString(CultureInfo.InvariantCulture), call = element.Handler + "()";
             // A handler with a result (the designer's stub returns число<32>) is kept in a variable.

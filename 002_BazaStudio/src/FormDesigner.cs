@@ -214,7 +214,7 @@ sealed class FormDesigner : Form
             if (args.Button != MouseButtons.Left || threshold.Contains(args.Location)) return;
             var data = new DataObject();
             // The element kind is carried as its enum name under a private data format.
-            data.SetData("Baza.FortFormElement", kind.ToString());
+            data.SetData(FormCanvas.PaletteFormat, kind.ToString());
             button.DoDragDrop(data, DragDropEffects.Copy);
         };
         return button;
@@ -337,7 +337,7 @@ sealed class FormDesigner : Form
         properties.Refresh();
         // The pattern matches a declaration at the start of a line, with an optional modifier word
         // before it. An existing handler is then reused and not inserted a second time.
-        var match = Regex.Match(code.Text, @"(?m)^[ \t]*(?:(?:в_модуле|в_проекте|публично)\s+)?функция\s+" +
+        var match = Regex.Match(code.Text, @"(?m)^[ \t]*(?:(?:в_модуле|в_проекте|публично)\s+)?(?:метод|функция)\s+" +
             Regex.Escape(handler) + @"\s*\(");
         tabs.SelectedTab = codePage;
         if (match.Success) code.Select(match.Index, 0);

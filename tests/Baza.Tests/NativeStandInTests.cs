@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection.PortableExecutable;
 using System.Text.Json;
 using Xunit;
 
@@ -78,5 +79,47 @@ public class NativeStandInTests
         Assert.Equal(1, Cli.RunIn(directory, null, "сверить-перенос", "иной.json", "отчёт2.json").Code);
         using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, "отчёт2.json")));
         Assert.Equal("вывод отличается: stdout", report.RootElement.GetProperty("differences")[0].GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void FormBuildsAWindowProgramThatImportsTheFormsRuntime()
+    {
+        var directory = Cli.TempDirectory();
+        var form = new FortForm { Title = "Проба", Code = "функция ПриНажатии(): число<32>\n    Формы.УстановитьТекст(Элементы.Поле, Формы.Текст(Элементы.Поле))\n    вернуть 0\n;\n" };
+        form.Elements.Add(new FortFormElement { Kind = FortElementKind.Input, Name = "Поле" });
+        form.Elements.Add(new FortFormElement { Kind = FortElementKind.Button, Name = "Кнопка", Handler = "ПриНажатии" });
+        string project = Path.Combine(directory, "окно.форма"), forms = Path.Combine(directory, "fort_forms.dll"), output = Path.Combine(directory, "выход", "окно.exe");
+        File.WriteAllText(forms, "заместитель");
+        (int, string) Form()
+        {
+            FortForms.Save(project, form);
+            using var process = Process.Start(new ProcessStartInfo(Cli.Tool("baza-native"), ["форма", project, output, Cli.Tool("ядро-win64.бз"), forms, project]) { RedirectStandardError = true })!;
+            var errors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, errors);
+        }
+        var (code, errors) = Form();
+        Assert.True(code == 0, errors);
+        var image = File.ReadAllBytes(output);
+        Assert.Equal(FortForms.Compile(project, form), image);
+        Assert.False(FortForms.HasEmbeddedRuntime(image));
+        Assert.True(File.Exists(Path.Combine(directory, "выход", "fort_forms.dll")));
+        using var pe = new PEReader(new MemoryStream(image));
+        Assert.Equal(Subsystem.WindowsGui, pe.PEHeaders.PEHeader!.Subsystem);
+        // Each import descriptor is 20 bytes, with the RVA of the library name at offset 12.
+        var libraries = new List<string>();
+        for (var table = pe.GetSectionData(pe.PEHeaders.PEHeader.ImportTableDirectory.RelativeVirtualAddress).GetReader(); ; table.Offset += 4)
+        {
+            table.Offset += 12;
+            var name = table.ReadInt32();
+            if (name == 0) break;
+            var reader = pe.GetSectionData(name).GetReader();
+            libraries.Add(reader.ReadUTF8(reader.IndexOf(0)));
+        }
+        Assert.Contains("fort_forms.dll", libraries);
+
+        form.Elements[1].Handler = "НетТакого";
+        (code, errors) = Form();
+        Assert.Equal((1, project + ".события.ф:0:0: В коде событий нет метода «НетТакого()»"), (code, errors.Trim()));
     }
 }
