@@ -13,7 +13,9 @@ public class FormDesignerTests
         public Designer(string? start = null, NativeFormsCompiler? native = null)
         {
             Studio = new Studio(start);
-            if (native is null && start is null) Studio.Call("OpenDesigner", (object?)null);
+            if (native is null && start is null)
+                Studio.Form.MainMenuStrip!.Items.Cast<ToolStripMenuItem>().Single(menu => menu.Text == "Инструменты")
+                    .DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "Конструктор форм").PerformClick();
             Form = native is null ? Studio.Get<FormDesigner>("formDesigner") : new FormDesigner(native);
             Form.Show();
             Studio.Pump();
@@ -25,7 +27,7 @@ public class FormDesignerTests
         public string Status => Get<Label>("status").Text;
         public FormCanvas Canvas => Get<FormCanvas>("canvas");
         public void Click(string text) => Buttons(Form).First(button => button.Text == text).PerformClick();
-        public void Canvas_(string method, EventArgs args) => Studio.Invoke(typeof(FormCanvas), method, Canvas, args);
+        public void OnCanvas(string method, EventArgs args) => Studio.Invoke(typeof(FormCanvas), method, Canvas, args);
         static IEnumerable<Button> Buttons(Control control) =>
             control.Controls.Cast<Control>().SelectMany(Buttons).Concat(control is Button button ? [button] : []);
 
@@ -35,8 +37,6 @@ public class FormDesignerTests
             Studio.Dispose();
         }
     }
-
-    static readonly string[] Palette = ["Label", "Button", "Input", "Многострочное поле", "CheckBox", "Различия текста"];
 
     [Fact]
     public void ToolsMenuOpensANewFormAndNewAsksBeforeDroppingChanges()
@@ -56,7 +56,7 @@ public class FormDesignerTests
     public void PaletteAddsEachKindByClickAndByDropAtThePointer()
     {
         using var designer = new Designer();
-        foreach (var title in Palette) designer.Click(title);
+        foreach (var title in new[] { "Label", "Button", "Input", "Многострочное поле", "CheckBox", "Различия текста" }) designer.Click(title);
         Assert.Equal(["Label1", "Button1", "Input1", "TextBox1", "CheckBox1", "Diff1"], designer.Project.Elements.Select(element => element.Name));
         Assert.Equal([FortElementKind.Label, FortElementKind.Button, FortElementKind.Input, FortElementKind.TextBox, FortElementKind.CheckBox, FortElementKind.Diff], designer.Project.Elements.Select(element => element.Kind));
         Assert.Equal((24, 64, 220), (designer.Project.Elements[1].X, designer.Project.Elements[1].Y, designer.Project.Elements[2].Width));
@@ -65,7 +65,7 @@ public class FormDesignerTests
         var data = new DataObject();
         data.SetData(FormCanvas.PaletteFormat, "Button");
         var screen = designer.Canvas.PointToScreen(new Point(320, 156));
-        designer.Canvas_("OnDragDrop", new DragEventArgs(data, 0, screen.X, screen.Y, DragDropEffects.Copy, DragDropEffects.Copy));
+        designer.OnCanvas("OnDragDrop", new DragEventArgs(data, 0, screen.X, screen.Y, DragDropEffects.Copy, DragDropEffects.Copy));
         Assert.Equal(("Button2", 300, 100), (designer.Project.Elements[6].Name, designer.Project.Elements[6].X, designer.Project.Elements[6].Y));
         Assert.Same(designer.Project.Elements[6], designer.Canvas.Selected);
     }
@@ -77,14 +77,14 @@ public class FormDesignerTests
         designer.Click("Button");
         designer.Click("Input");
         var button = designer.Project.Elements[0];
-        designer.Canvas_("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20 + 30, 56 + 30, 0));
-        designer.Canvas_("OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 20 + 60, 56 + 50, 0));
-        designer.Canvas_("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 20 + 60, 56 + 50, 0));
+        designer.OnCanvas("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20 + 30, 56 + 30, 0));
+        designer.OnCanvas("OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 20 + 60, 56 + 50, 0));
+        designer.OnCanvas("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 20 + 60, 56 + 50, 0));
         Assert.Equal((54, 44), (button.X, button.Y));
-        designer.Canvas_("OnKeyDown", new KeyEventArgs(Keys.Right | Keys.Control));
-        designer.Canvas_("OnKeyDown", new KeyEventArgs(Keys.Down | Keys.Shift));
+        designer.OnCanvas("OnKeyDown", new KeyEventArgs(Keys.Right | Keys.Control));
+        designer.OnCanvas("OnKeyDown", new KeyEventArgs(Keys.Down | Keys.Shift));
         Assert.Equal((62, 44, 31), (button.X, button.Y, button.Height));
-        designer.Canvas_("OnKeyDown", new KeyEventArgs(Keys.Delete));
+        designer.OnCanvas("OnKeyDown", new KeyEventArgs(Keys.Delete));
         Assert.Equal(["Input1"], designer.Project.Elements.Select(element => element.Name));
         designer.Call("SelectElement", designer.Project.Elements[0]);
         designer.Click("Удалить");
