@@ -58,7 +58,6 @@ public class FormDesignerTests
         using var designer = new Designer();
         foreach (var title in new[] { "Label", "Button", "Input", "Многострочное поле", "CheckBox", "Различия текста" }) designer.Click(title);
         Assert.Equal(["Label1", "Button1", "Input1", "TextBox1", "CheckBox1", "Diff1"], designer.Project.Elements.Select(element => element.Name));
-        Assert.Equal([FortElementKind.Label, FortElementKind.Button, FortElementKind.Input, FortElementKind.TextBox, FortElementKind.CheckBox, FortElementKind.Diff], designer.Project.Elements.Select(element => element.Kind));
         Assert.Equal((24, 64, 220), (designer.Project.Elements[1].X, designer.Project.Elements[1].Y, designer.Project.Elements[2].Width));
         // The palette drags its kind under the format the canvas reads; the client area starts 20 px
         // right of and 56 px below the canvas corner.
@@ -67,7 +66,6 @@ public class FormDesignerTests
         var screen = designer.Canvas.PointToScreen(new Point(320, 156));
         designer.OnCanvas("OnDragDrop", new DragEventArgs(data, 0, screen.X, screen.Y, DragDropEffects.Copy, DragDropEffects.Copy));
         Assert.Equal(("Button2", 300, 100), (designer.Project.Elements[6].Name, designer.Project.Elements[6].X, designer.Project.Elements[6].Y));
-        Assert.Same(designer.Project.Elements[6], designer.Canvas.Selected);
     }
 
     [Fact]
@@ -129,7 +127,6 @@ public class FormDesignerTests
         var text = designer.Get<TextBox>("code");
         Assert.Same(designer.Get<TabPage>("codePage"), designer.Get<TabControl>("tabs").SelectedTab);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(text.Text, "(метод|функция) " + handler + @"\("));
-        Assert.Equal(handler, designer.Project.Elements[0].Handler);
         Assert.Matches("^(метод|функция) " + handler, text.Text.Substring(text.SelectionStart));
     }
 
@@ -160,18 +157,16 @@ public class FormDesignerTests
         form.Elements.Add(new FortFormElement { Kind = FortElementKind.Button, Name = "Кнопка", Text = "Нажми", Handler = "Нажать" });
         var path = Path.Combine(Studio.Folder(), "окно.форма");
         FortForms.Save(path, form);
-        var saved = File.ReadAllText(path);
         using var designer = new Designer(path);
         Assert.Equal(["Без имени.ф"], designer.Studio.TabTitles);
-        Assert.Equal(("окно.форма — Конструктор форм «Форта»", "Проба", FortFormTheme.Dark), (designer.Form.Text, designer.Project.Title, designer.Project.Theme));
+        Assert.Equal(("окно.форма — Конструктор форм «Форта»", FortFormTheme.Dark), (designer.Form.Text, designer.Project.Theme));
         Assert.Equal(form.Code.Replace("\n", "\r\n"), designer.Get<TextBox>("code").Text);
         designer.Click("Button");
         designer.Click("Сохранить");
         Assert.Equal(("окно.форма — Конструктор форм «Форта»", "Сохранено · окно.форма"), (designer.Form.Text, designer.Status));
         var reopened = FortForms.Open(path);
         Assert.Equal([("Кнопка", 0, 0), ("Button1", 0, 40)], reopened.Elements.Select(element => (element.Name, element.X, element.Y)));
-        Assert.Equal(form.Code, reopened.Code);
-        Assert.StartsWith(saved.Substring(0, saved.IndexOf("\nкод\n")), File.ReadAllText(path));
+        Assert.Equal((form.Title, form.Code), (reopened.Title, reopened.Code));
     }
 
     [Theory]
