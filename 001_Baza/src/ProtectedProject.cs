@@ -185,6 +185,9 @@ public sealed class ProtectedProject : IDisposable
             if (language is not null) start.Environment["BAZA_LANG"] = language;
             foreach (var argument in new[] { "проект", Path.Combine(work, Manifest), target, "--выход", Path.GetFullPath(output) })
                 start.ArgumentList.Add(argument);
+#if NETFRAMEWORK
+            Studio.MonoGaps.WithArgumentList(start); // the Studio under Mono starts with Arguments alone
+#endif
             using var process = Process.Start(start) ?? throw new IOException("Не удалось запустить нативный компилятор «Форта».");
             var errors = process.StandardError.ReadToEnd();
             process.WaitForExit();

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -46,6 +47,17 @@ internal static class MonoGaps
         {
             var copy = id;
             return Marshal.QueryInterface(unknown, ref copy, out result);
+        }
+    }
+
+    extension(ProcessStartInfo info)
+    {
+        /// <summary>Mono has ArgumentList but starts the program with Arguments alone, split like a POSIX
+        /// shell: the list is copied there, each item single-quoted.</summary>
+        public ProcessStartInfo WithArgumentList()
+        {
+            info.Arguments = string.Join(" ", info.ArgumentList.Select(item => "'" + item.Replace("'", "'\\''") + "'"));
+            return info;
         }
     }
 

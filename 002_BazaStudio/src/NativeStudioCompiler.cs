@@ -81,7 +81,7 @@ internal sealed class NativeStudioCompiler
             }
 
             cancellation.ThrowIfCancellationRequested();
-            using (Process compiler = Process.Start(startInfo) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить компилятор")))
+            using (Process compiler = Process.Start(startInfo.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить компилятор")))
             {
                 // stderr is drained concurrently. On success it is still awaited so the read
                 // completes before the process is disposed.
@@ -128,7 +128,7 @@ internal sealed class NativeStudioCompiler
         }
 
         cancellation.ThrowIfCancellationRequested();
-        using Process compiler = Process.Start(startInfo) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить компилятор"));
+        using Process compiler = Process.Start(startInfo.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить компилятор"));
         Task<string> diagnostic = compiler.StandardError.ReadToEndAsync();
         await WaitForProcess(compiler, cancellation);
         string errors = await diagnostic;
@@ -272,7 +272,7 @@ internal sealed class NativeStudioCompiler
             }
         }
         info.ArgumentList.Add(source);
-        using Process process = Process.Start(info) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить отладчик"));
+        using Process process = Process.Start(info.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить отладчик"));
     }
 
     public async Task<IReadOnlyList<FortSyntaxCard>> CompleteMembers(Source source, string target, int line, int column)
@@ -304,7 +304,7 @@ internal sealed class NativeStudioCompiler
             info.ArgumentList.Add(argument);
         }
 
-        using Process process = Process.Start(info) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));
+        using Process process = Process.Start(info.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));
         // Both readers start before stdin is written, so the compiler cannot block on full output
         // while input is being sent.
         Task<string> output = process.StandardOutput.ReadToEndAsync();
@@ -373,7 +373,7 @@ internal sealed class NativeStudioCompiler
                     info.ArgumentList.Add(FormattableString.Invariant($"{start}-{scopeEnd}"));
                 }
             }
-            using Process compiler = Process.Start(info) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));
+            using Process compiler = Process.Start(info.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));
             string diagnostic = compiler.StandardError.ReadToEnd().Trim();
             compiler.WaitForExit();
             if (compiler.ExitCode != 0)

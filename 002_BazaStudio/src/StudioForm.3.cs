@@ -242,8 +242,9 @@ internal sealed partial class StudioForm : Form
         {
             var first = editor.SourceLineFromCharIndex(editor.SelectionStart) + 1;
             // Subtracting one keeps a selection that ends just after a newline from taking in the
-            // next line. An empty selection gives first == last.
-            var last = editor.SourceLineFromCharIndex(editor.SelectionStart + Math.Max(0, editor.SelectionLength - 1)) + 1;
+            // next line. An empty selection gives first == last. SelectedText measures it, since Mono's
+            // SelectionLength counts more than one character per line break.
+            var last = editor.SourceLineFromCharIndex(editor.SelectionStart + Math.Max(0, editor.SelectedText.Length - 1)) + 1;
             if (nativeCompiler is not null)
             {
                 (artifact, var report) = nativeCompiler.Compile(new Source(name, editor.Text), target, inspect, fortFile ? null : (first, last));
@@ -516,7 +517,7 @@ internal sealed partial class StudioForm : Form
             start.Environment["BAZA_LANG"] = UiLanguage.Code;
             start.ArgumentList.Add("перенести");
             start.ArgumentList.Add(picker.SelectedPath);
-            using var process = Process.Start(start)
+            using var process = Process.Start(start.WithArgumentList())
                 ?? throw new IOException(UiLanguage.Localize("Не удалось запустить перенос.", "Could not start the project import."));
             // Both pipes are read at the same time and before waiting. If either pipe buffer
             // fills, the tool would otherwise block and never exit.
