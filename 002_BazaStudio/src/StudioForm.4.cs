@@ -169,8 +169,8 @@ internal sealed partial class StudioForm : Form
             if (save.ShowDialog(window) == DialogResult.OK)
             {
                 string? output = null;
-                // When there is no native compiler, or its result has no path, the project builds
-                // itself; output stays null unless the task completes.
+                // When there is no native compiler, the project builds itself; output stays null
+                // unless the task completes.
                 RunStudioTask(UiLanguage.Localize("Компиляция…"), () =>
                 {
                     var chosen = (string)target.SelectedItem!;
@@ -195,14 +195,16 @@ internal sealed partial class StudioForm : Form
         finally { preview.Clear(); }
     }
 
-    /// <summary>Runs work with the caption in the output pane; a failure is shown and leaves the work undone.</summary>
+    /// <summary>Runs work to its end with the caption in the output pane, painted first since the work
+    /// holds the window; a failure is shown and leaves the work undone.</summary>
     private void RunStudioTask(string caption, Action work)
     {
         output.Text = caption;
+        output.Update();
         UseWaitCursor = true;
         try { work(); }
         catch (Exception error) when (IsFileError(error) || error is System.Security.Cryptography.CryptographicException or System.ComponentModel.Win32Exception) { ShowError(error); }
-        finally { UseWaitCursor = false; }
+        finally { UseWaitCursor = false; output.Clear(); }
     }
 
     private bool IsFortDocument

@@ -6,7 +6,7 @@ using System.Runtime.ExceptionServices;
 namespace Baza.Studio.Tests;
 
 /// <summary>
-/// A shown StudioForm (without a native compiler) whose own members the tests call by name. Settings
+/// A shown StudioForm (with the given native compiler, or none) whose own members the tests call by name. Settings
 /// go to a temporary LOCALAPPDATA, set before UiLanguage or StudioTheme first read it.
 /// </summary>
 sealed class Studio : IDisposable
@@ -20,7 +20,7 @@ sealed class Studio : IDisposable
     readonly List<string> unexpected = [];
     static bool answering;
 
-    public Studio(string? start = null)
+    public Studio(string? start = null, NativeStudioCompiler? native = null)
     {
         // A dialog that no test answers is closed and reported instead of blocking the run.
         watch.Tick += (_, _) =>
@@ -30,7 +30,7 @@ sealed class Studio : IDisposable
             dialog.DialogResult = DialogResult.Cancel;
         };
         watch.Start();
-        Form = new StudioForm(start);
+        Form = new StudioForm(start, native);
         Form.Show();
         Pump();
     }
