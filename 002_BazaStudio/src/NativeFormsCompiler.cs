@@ -34,11 +34,12 @@ internal sealed class NativeFormsCompiler(string directory)
                 StandardErrorEncoding = Encoding.UTF8,
             };
             startInfo.Environment["BAZA_LANG"] = UiLanguage.Code;
-            // Mono's Process.Start reads only Arguments and ignores ArgumentList, so the line is quoted here.
-            startInfo.Arguments = string.Join(" ", new[] { "--диагностика-json", "форма", project, output, runtime, forms, source }
-                .Select(argument => "\"" + argument.Replace("\"", "\\\"") + "\""));
+            foreach (string argument in new[] { "--диагностика-json", "форма", project, output, runtime, forms, source })
+            {
+                startInfo.ArgumentList.Add(argument);
+            }
 
-            using Process compiler = Process.Start(startInfo) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));
+            using Process compiler = Process.Start(startInfo.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));
             // stderr is read to the end before WaitForExit, so the compiler cannot stall on a full
             // pipe.
             string diagnostic = compiler.StandardError.ReadToEnd().Trim();
