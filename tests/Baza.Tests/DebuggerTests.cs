@@ -10,7 +10,7 @@ public class DebuggerTests
     {
         var directory = Cli.TempDirectory();
         File.WriteAllText(Path.Combine(directory, name), source);
-        File.WriteAllText(Path.Combine(directory, "сценарий.lldb"), "run\nregister read eax\ncontinue\n");
+        File.WriteAllText(Path.Combine(directory, "сценарий.lldb"), "run\nregister read eax\nframe variable\ncontinue\n");
         return Cli.RunIn(directory, null, ["отладить", .. options, "--сценарий", "сценарий.lldb", name]);
     }
 
@@ -34,16 +34,14 @@ public class DebuggerTests
         Assert.Equal(0, code);
         Assert.Contains("at счёт.ф:3", output);
         Assert.Contains("program`ф.Шаг", output);
+        Assert.Contains("(long) x = 1", output);
     }
 
     [Fact]
     public void StopsOnlyWhenTheConditionHolds()
     {
-        var directory = Cli.TempDirectory();
         // A quote in the file name is escaped inside the lldb command and still resolves.
-        File.WriteAllText(Path.Combine(directory, "с\"чётом.ф"), Fort);
-        File.WriteAllText(Path.Combine(directory, "сценарий.lldb"), "run\nframe variable счёт\ncontinue\n");
-        var (code, output, _) = Cli.RunIn(directory, null, "отладить", "--точка", "с\"чётом.ф:8", "--условие", "счёт == 2", "--сценарий", "сценарий.lldb", "с\"чётом.ф");
+        var (code, output, _) = Debug(Fort, "с\"чётом.ф", "--точка", "с\"чётом.ф:8", "--условие", "счёт == 2");
         Assert.Equal(0, code);
         Assert.Contains("с\\\"чётом.ф\" --line 8 --condition \"счёт == 2LL\"", output);
         Assert.Contains("(long) счёт = 2", output);
