@@ -12,8 +12,9 @@ namespace Baza;
 /// which the image writers turn into a target file. A front end feeds it Baza source text.
 /// Each reference to a label is a 32-bit field patched in <see cref="Finish"/>, so every
 /// instruction has its final size when it is written and one pass is enough.
+/// The target names the build (Compiler.Targets) that C layouts (структура_с) must be written for.
 /// </summary>
-internal sealed class BazaAssembler
+internal sealed class BazaAssembler(string buildTarget)
 {
     internal readonly List<byte> Code = new();
     internal readonly Dictionary<string, int> Labels = new(StringComparer.Ordinal);
@@ -34,6 +35,8 @@ internal sealed class BazaAssembler
     // After: the bytes of the instruction behind the field; the value is relative to its end.
     private readonly List<(int Field, Token Name, string Source, int Line, int After, bool Data)> references = new();
     private readonly Dictionary<string, (string Source, int Line)> definitions = new(StringComparer.Ordinal);
+    // The numbers of C layouts: ИМЯ.размер and ИМЯ.ПОЛЕ (the field's offset).
+    private readonly Dictionary<string, long> constants = new(StringComparer.Ordinal);
     private (Token Name, int Start, int Line)? function;
     private (int Field, Token Label)? address;
     private string source = "";
@@ -245,6 +248,20 @@ internal sealed class BazaAssembler
                 references.Add((-1, Name(1), source, line, 0, false));
                 references.Add((-1, Name(2), source, line, 0, false));
                 return;
+            case "структура_с":
+                // структура_с ИМЯ РАЗМЕР ВЫРАВНИВАНИЕ ЦЕЛЬ, as baza привязка writes it for one target.
+                End(5);
+                string built = buildTarget.Replace("-obj", "");
+                if (At(4).Text != built) throw Error($"Размещение C «{Name(1).Text}» записано для цели «{At(4).Text}», а собирается «{built}»", At(4));
+                Number(At(3));
+                Define(new Token(Name(1).Text + ".размер", Name(1).Column, false), Number(At(2)));
+                return;
+            case "поле_с":
+                // поле_с ИМЯ ПОЛЕ СМЕЩЕНИЕ РАЗМЕР: ИМЯ.ПОЛЕ is the offset.
+                End(5);
+                Number(At(4));
+                Define(new Token(Name(1).Text + "." + Name(2).Text, At(2).Column, false), Number(At(3)));
+                return;
             case "если" or "если_знак":
                 Compare(tokens, first.Text == "если_знак");
                 return;
@@ -298,12 +315,13 @@ internal sealed class BazaAssembler
         Code.AddRange(new byte[4]);
     }
 
-    private void Define(Token name)
+    private void Define(Token name, long? value = null)
     {
         if (definitions.TryGetValue(name.Text, out var first))
             throw Error($"Метка «{name.Text}» уже определена ({first.Source}:{first.Line})", name);
         definitions[name.Text] = (source, line);
-        Labels[name.Text] = Code.Count;
+        if (value is { } number) constants[name.Text] = number;
+        else Labels[name.Text] = Code.Count;
     }
 
     /// <summary>
@@ -345,7 +363,7 @@ internal sealed class BazaAssembler
                     else if (operand.Index < 0 && register.Number != 4) operand.Index = register.Number;
                     else throw Error("Слишком много регистров в адресе", term);
                 }
-                else if (!negative && operand.Label is null && (term.Quoted || char.IsLetter(term.Text[0]) || term.Text[0] == '_')) operand.Label = term;
+                else if (!negative && operand.Label is null && !constants.ContainsKey(term.Text) && (term.Quoted || char.IsLetter(term.Text[0]) || term.Text[0] == '_')) operand.Label = term;
                 else operand.Value += negative ? -Number(term) : Number(term);
                 if (Peek(index) == "]") break;
                 if (Peek(index) is not ("+" or "-")) throw Error("Ожидается «+», «-» или «]» в адресе", index < tokens.Count ? tokens[index] : term);
@@ -365,6 +383,7 @@ internal sealed class BazaAssembler
     {
         string text = token.Text;
         bool hex = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+        if (!token.Quoted && constants.TryGetValue(text, out long constant)) return constant;
         if (!token.Quoted && (hex ? ulong.TryParse(text.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out ulong unsigned)
                 : ulong.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out unsigned)))
             return unchecked((long)unsigned);

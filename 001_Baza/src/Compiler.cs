@@ -27,7 +27,7 @@ public static class Compiler
     {
         string target = options.Target;
         CheckTarget(target);
-        var assembler = new BazaAssembler();
+        var assembler = new BazaAssembler(target);
         if (target == "linux64") assembler.Add(new Source("вход-linux64.бз", LinuxStart));
         var fort = new List<Source>();
         foreach (var source in sources)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace Baza.Tests;
@@ -45,6 +46,31 @@ public class BindingTests
         var fort = Path.Combine(Path.GetDirectoryName(header)!, target + ".ф");
         var (code, _, errors) = Cli.Run("привязка", "--цель", target, "--заголовок", header, "--функции", functions, "-o", fort);
         return code == 0 ? File.ReadAllText(fort) : errors;
+    }
+
+    [Fact]
+    public void BazaLayoutGivesItsOffsetsAndSizeToTheCodeOfItsTargetOnly()
+    {
+        var header = Header();
+        var directory = Path.GetDirectoryName(header)!;
+        File.WriteAllText(Path.Combine(directory, "main.бз"), "код\nэкспорт baza\nфункция baza\n    rsp -= point.размер\n    64 [rsp + point.y] <- 40\n" +
+            "    r10d <- 2\n    32 [rsp + point.x] <- r10d\n    rax <- 64 [rsp + point.y]\n    r10d <- 32 [rsp + point.x]\n    eax += r10d\n    rsp += point.размер\n    возврат\nконец_функции\n");
+        File.WriteAllText(Path.Combine(directory, "форт.проект"), "{ \"исходники\": [\"точка.бз\", \"main.бз\"], \"цели\": { \"linux64\": { \"выход\": \"программа\" } } }");
+        (int, string, string) Build(string target)
+        {
+            Assert.Equal(0, Cli.Run("привязка", "--цель", target, "--заголовок", header, "--структура", "point", "--поля", "x,y", "-o", Path.ChangeExtension(header, ".бз")).Code);
+            return Cli.RunIn(directory, null, "проект", "форт.проект", "linux64");
+        }
+        var (code, output, errors) = Build("linux64");
+        Assert.True(code == 0, errors);
+        using (var program = Process.Start(output.Trim())!)
+        {
+            program.WaitForExit();
+            Assert.Equal(42, program.ExitCode);
+        }
+        (code, _, errors) = Build("rv32i");
+        Assert.Equal(1, code);
+        Assert.Contains("точка.бз:2:24: Размещение C «point» записано для цели «rv32i», а собирается «linux64»", errors);
     }
 
     [Theory]
