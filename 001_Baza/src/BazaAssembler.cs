@@ -20,6 +20,8 @@ internal sealed class BazaAssembler
     internal readonly Dictionary<string, int> FunctionSizes = new(StringComparer.Ordinal);
     internal readonly List<string> Exports = new();
     internal readonly HashSet<string> Externals = new(StringComparer.Ordinal);
+    /// <summary>The DLL that a win64 executable imports an external name from (a Fort C function's «из»).</summary>
+    internal readonly Dictionary<string, string> Libraries = new(StringComparer.Ordinal);
     /// <summary>
     /// 32-bit PC-relative fields that the linker fills with the address of an external name: After
     /// counts the instruction's bytes behind the field, Data marks an address operand ([имя]) rather

@@ -38,9 +38,10 @@ public static class Compiler
         // Fort sources lower to Baza text whose rows name the .ф lines, and bring the runtime along.
         if (fort.Count > 0)
         {
-            var (text, origins, variables) = FortCompiler.Lower(fort, options);
+            var (text, origins, variables, libraries) = FortCompiler.Lower(fort, options);
             assembler.Add(new Source("форт.бз", text), origins);
             assembler.Variables.AddRange(variables);
+            foreach (var (name, library) in libraries) assembler.Libraries[name] = library;
             assembler.Add(Runtime(target.StartsWith("win64", StringComparison.Ordinal) ? "ядро-win64.бз" : "ядро-linux64.бз"));
             if (options.Forms) assembler.Add(Runtime("формы-win64.бз"));
         }

@@ -61,7 +61,7 @@ internal static class DwarfWriter
             info.Write((byte)encoding);
             info.Write((byte)size);
         }
-        types[FortType.Int32] = types[FortType.Int64];
+        types[FortType.Int32] = types[FortType.Address] = types[FortType.Int64];
         foreach (var function in code.Variables.GroupBy(variable => variable.Function))
         {
             if (!code.Labels.TryGetValue(function.Key, out int start) || !code.FunctionSizes.TryGetValue(function.Key, out int size)) continue;

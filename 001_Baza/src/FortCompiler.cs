@@ -15,11 +15,11 @@ namespace Baza;
 public static class FortCompiler
 {
     /// <summary>Baza text for the Fort sources and, for each of its lines, the Fort line it came from.</summary>
-    internal static (string Text, List<(Source Original, int Line)> Origins, List<(string Function, string Name, int Offset, FortType Type)> Variables) Lower(IReadOnlyList<Source> sources, BuildOptions options)
+    internal static (string Text, List<(Source Original, int Line)> Origins, List<(string Function, string Name, int Offset, FortType Type)> Variables, Dictionary<string, string> Libraries) Lower(IReadOnlyList<Source> sources, BuildOptions options)
     {
-        var lowering = new FortLowering(sources, options.ReadFortImport) { Forms = options.Forms };
+        var lowering = new FortLowering(sources, options.ReadFortImport) { Forms = options.Forms, Target = options.Target };
         lowering.Run();
-        return (lowering.Text, lowering.Origins, lowering.Variables);
+        return (lowering.Text, lowering.Origins, lowering.Variables, lowering.Libraries);
     }
 
     /// <summary>The symbol (method, parameter, variable, constant) whose name is at the point, or null.</summary>
@@ -99,7 +99,8 @@ public static class FortCompiler
 /// Values travel in RAX (число&lt;32&gt; kept sign-extended, булево 0 or 1, строка a pointer to
 /// an 8-byte length and the UTF-8 bytes). Arguments are pushed left to right and the caller
 /// removes them; each variable has a 64-bit slot below RBP. R14 and R15 hold the runtime's heap and
-/// are never touched here; the runtime (ядро) takes its arguments in RDI and RSI.
+/// are never touched here; the runtime (ядро) takes its arguments in RDI and RSI. A C function
+/// (внешняя функция) is called by the target's C convention, see <see cref="CallC"/>.
 /// </remarks>
 internal sealed class FortLowering
 {
@@ -158,6 +159,9 @@ internal sealed class FortLowering
 
     internal List<Symbol> Symbols { get; } = new();
     internal bool Forms { get; init; }
+    /// <summary>The target being built (null: names only, as for --символ); the C functions' DLLs by name.</summary>
+    internal string? Target { get; init; }
+    internal Dictionary<string, string> Libraries { get; } = new(StringComparer.Ordinal);
     /// <summary>Each function's variables and parameters with their RBP offsets, for debug information.</summary>
     internal List<(string Function, string Name, int Offset, FortType Type)> Variables { get; } = new();
     internal string Text => string.Join("\n", output.Select(item => item.Text)) + "\n";
@@ -178,7 +182,8 @@ internal sealed class FortLowering
             {
                 var symbol = Global(declared.Name, "метод", declared.Result, declared.Public);
                 symbol.Method = declared;
-                symbol.Label = "ф." + FullName(declared.Name.Text);
+                symbol.Label = declared.External ? declared.Name.Text : "ф." + FullName(declared.Name.Text);
+                if (declared.External) External(declared);
             }
         }
         // Top-level constants with values known while compiling are visible everywhere, also in methods.
@@ -201,13 +206,27 @@ internal sealed class FortLowering
             }
         }
         foreach (var item in units)
-            foreach (var declared in item.Methods)
+            foreach (var declared in item.Methods.Where(declared => !declared.External))
             {
                 unit = item;
                 Method(declared);
             }
         Root();
         foreach (var item in data) output.Add(item);
+    }
+
+    /// <summary>
+    /// A C function's name becomes an external symbol: the linker finds it in the project's
+    /// libraries, a win64 executable imports it from the DLL named after «из».
+    /// </summary>
+    private void External(FortMethod declared)
+    {
+        if (Target == "linux64")
+            throw Error($"Внешняя функция «{declared.Name.Text}» недоступна статической программе linux64: соберите проект компоновщиком с её библиотекой в «библиотеки»", declared.At);
+        if (Target == "win64" && declared.Library is null)
+            throw Error($"Для win64 укажите библиотеку внешней функции «{declared.Name.Text}»: из \"БИБЛИОТЕКА.dll\"", declared.At);
+        if (declared.Library is not null) Libraries[declared.Name.Text] = declared.Library;
+        output.Add(("внешний " + declared.Name.Text, (unit.Source, declared.At.Line)));
     }
 
     /// <summary>Parses the sources and, once each, the files that they include (подключить "файл.ф").</summary>
@@ -632,11 +651,11 @@ internal sealed class FortLowering
             if (binary.Operator == "/" && y == 0) throw Error("Деление на ноль", binary.Right.At);
             return Constant(type, unchecked(binary.Operator switch { "+" => x + y, "-" => x - y, "*" => x * y, _ => y == -1 ? -x : x / y }));
         }
-        bool truths = left.Type == FortType.Bool && right.Type == FortType.Bool && binary.Operator is "==" or "!=";
+        bool truths = left.Type == right.Type && left.Type is FortType.Bool or FortType.Address && binary.Operator is "==" or "!=";
         if (!truths && !(IsNumber(left) && IsNumber(right)))
         {
-            if (IsNumber(left) || left.Type == FortType.Bool && binary.Operator is "==" or "!=") Expect(right, left.Type, binary.Right.At);
-            throw Error("Сравниваются два числа или, на равенство, два булевых значения", binary.At);
+            if (IsNumber(left) || left.Type is FortType.Bool or FortType.Address && binary.Operator is "==" or "!=") Expect(right, left.Type, binary.Right.At);
+            throw Error("Сравниваются два числа или, на равенство, два булевых значения или два адреса", binary.At);
         }
         Op("инструкция cmp rax, rcx");
         Op(binary.Operator switch { "==" => "инструкция sete al", "!=" => "инструкция setne al", "<" => "инструкция setl al", "<=" => "инструкция setle al", ">" => "инструкция setg al", _ => "инструкция setge al" });
@@ -746,9 +765,40 @@ internal sealed class FortLowering
             Expect(Evaluate(call.Arguments[index]), declared.Parameters[index].Type, call.Arguments[index].At);
             Op("инструкция push rax");
         }
-        Op("вызов " + symbol.Label);
+        if (declared.External) CallC(symbol.Label, call.Arguments.Count);
+        else Op("вызов " + symbol.Label);
         if (call.Arguments.Count > 0) Op(Invariant($"инструкция add rsp, {8 * call.Arguments.Count}"));
+        // C leaves the upper half of RAX undefined for an int.
+        if (declared.External && declared.Result == FortType.Int32) Op("инструкция cdqe");
         if (needed && declared.Result == FortType.None) throw Error($"Метод «{name}» не возвращает значения", call.At);
         return new Value(declared.Result);
+    }
+
+    /// <summary>
+    /// Calls a C function with the arguments pushed left to right: RSP is aligned to 16 below the
+    /// old RSP, which is kept above the outgoing area; the arguments go to RDI, RSI, RDX, RCX, R8, R9
+    /// (System V) or RCX, RDX, R8, R9 above 32 bytes of shadow space (win64), the rest to the stack.
+    /// </summary>
+    private void CallC(string label, int count)
+    {
+        bool windows = Target?.StartsWith("win64", StringComparison.Ordinal) == true;
+        string[] registers = windows ? ["rcx", "rdx", "r8", "r9"] : ["rdi", "rsi", "rdx", "rcx", "r8", "r9"];
+        int shadow = windows ? 32 : 0, area = (shadow + 8 * Math.Max(0, count - registers.Length) + 23) / 16 * 16 - 8;
+        Op("инструкция mov rax, rsp");
+        Op("инструкция and rsp, -16");
+        Op("инструкция push rax");
+        Op(Invariant($"инструкция sub rsp, {area}"));
+        for (int index = 0; index < count; ++index)
+        {
+            string argument = Invariant($"[rax + {8 * (count - 1 - index)}]");
+            if (index < registers.Length) Op($"инструкция mov {registers[index]}, {argument}");
+            else
+            {
+                Op($"инструкция mov r11, {argument}");
+                Op(Invariant($"инструкция mov [rsp + {shadow + 8 * (index - registers.Length)}], r11"));
+            }
+        }
+        Op("вызов " + label);
+        Op(Invariant($"инструкция mov rsp, [rsp + {area}]"));
     }
 }

@@ -6,8 +6,8 @@ using System.Text;
 
 namespace Baza;
 
-/// <summary>The value types of the Fort subset; None is the "result" of a method without one.</summary>
-internal enum FortType { None, Int32, Int64, Bool, String }
+/// <summary>The value types of the Fort subset; None is the "result" of a method without one; Address a C pointer (адрес).</summary>
+internal enum FortType { None, Int32, Int64, Bool, String, Address }
 
 /// <summary>A place in a Fort source: line and column from 1.</summary>
 internal readonly record struct FortPos(int Line, int Column);
@@ -36,7 +36,8 @@ internal sealed record FortWhile(FortPos At, FortExpr Condition, List<FortStatem
 internal sealed record FortFor(FortPos At, FortName Counter, FortType? Type, FortExpr From, FortExpr To, List<FortStatement> Body, int End) : FortStatement(At);
 internal sealed record FortBreak(FortPos At) : FortStatement(At);
 internal sealed record FortCallStatement(FortPos At, FortCall Call) : FortStatement(At);
-internal sealed record FortMethod(FortPos At, bool Public, FortName Name, List<(FortName Name, FortType Type)> Parameters, FortType Result, List<FortStatement> Body, int End) : FortStatement(At);
+/// <summary>A method, or with External a C function (внешняя функция, no body) from Library when named.</summary>
+internal sealed record FortMethod(FortPos At, bool Public, FortName Name, List<(FortName Name, FortType Type)> Parameters, FortType Result, List<FortStatement> Body, int End, bool External = false, string? Library = null) : FortStatement(At);
 
 /// <summary>One parsed .ф file: its namespace, what it includes, its methods and its top-level statements.</summary>
 internal sealed class FortUnit(Source source)
@@ -61,7 +62,7 @@ internal sealed class FortParser
     private static readonly HashSet<string> Keywords = new(StringComparer.Ordinal)
     {
         "метод", "функция", "пер", "кон", "вернуть", "если", "иначеЕсли", "иначе", "пока", "для", "по", "прервать",
-        "истина", "ложь", "не", "публично", "пространство", "подключить", "число", "булево", "строка"
+        "истина", "ложь", "не", "публично", "пространство", "подключить", "число", "булево", "строка", "внешняя", "адрес"
     };
 
     private readonly Source source;
@@ -82,7 +83,7 @@ internal sealed class FortParser
 
     internal static string TypeName(FortType type) => type switch
     {
-        FortType.Int32 => "число<32>", FortType.Int64 => "число<64>", FortType.Bool => "булево", FortType.String => "строка", _ => "нет значения"
+        FortType.Int32 => "число<32>", FortType.Int64 => "число<64>", FortType.Bool => "булево", FortType.String => "строка", FortType.Address => "адрес", _ => "нет значения"
     };
 
     private CompilationException Error(string message, FortPos at) => new(message, source.Name, at.Line, at.Column);
@@ -198,9 +199,9 @@ internal sealed class FortParser
             else
             {
                 bool isPublic = Accept("публично");
-                if (isPublic && Peek.Text is not ("кон" or "метод" or "функция"))
+                if (isPublic && Peek.Text is not ("кон" or "метод" or "функция" or "внешняя"))
                     throw Error("«публично» ставится перед кон, метод или функция верхнего уровня", start.At);
-                if (Peek.Text is "метод" or "функция" && Peek.Kind == Kind.Name) unit.Methods.Add(Method(isPublic, start.At));
+                if (Peek.Text is "метод" or "функция" or "внешняя" && Peek.Kind == Kind.Name) unit.Methods.Add(Method(isPublic, start.At));
                 else unit.Statements.Add(Statement(isPublic));
             }
             first = false;
@@ -234,7 +235,8 @@ internal sealed class FortParser
 
     private FortMethod Method(bool isPublic, FortPos at)
     {
-        Token opener = Take();
+        bool external = Accept("внешняя");
+        Token opener = external ? Expect("функция") : Take();
         FortName name = Name();
         var parameters = new List<(FortName, FortType)>();
         Expect("(");
@@ -249,7 +251,9 @@ internal sealed class FortParser
             Expect(")");
         }
         FortType result = Accept(":") ? Type() : FortType.None;
+        string? library = !external || !Accept("из") ? null : Peek.Kind == Kind.Text ? Take().Value : throw Unexpected("имя библиотеки в кавычках");
         EndOfLine();
+        if (external) return new FortMethod(at, isPublic, name, parameters, result, [], at.Line, true, library);
         var body = Block(opener, out int end);
         return new FortMethod(at, isPublic, name, parameters, result, body, end);
     }
@@ -364,7 +368,8 @@ internal sealed class FortParser
     {
         if (Accept("булево")) return FortType.Bool;
         if (Accept("строка")) return FortType.String;
-        if (!Accept("число")) throw Unexpected("тип (число, число<32>, число<64>, булево или строка)");
+        if (Accept("адрес")) return FortType.Address;
+        if (!Accept("число")) throw Unexpected("тип (число, число<32>, число<64>, булево, строка или адрес)");
         if (!Accept("<")) return FortType.Int64;
         Token bits = Take();
         if (bits.Text is not ("32" or "64")) throw Error("Ожидается число<32> или число<64>", bits.At);

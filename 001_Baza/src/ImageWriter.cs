@@ -134,7 +134,7 @@ internal static class ImageWriter
 
     /// <summary>
     /// Gives each external name of a win64 executable a thunk at the end of the code, jmp [slot],
-    /// through which calls reach the function of kernel32.dll of that name; PeExecutable fills in
+    /// through which calls reach the function of that name in its <see cref="Library"/>; PeExecutable fills in
     /// the slots' import table. Call before Finish, which then finds the names defined.
     /// </summary>
     internal static List<(string Name, int Thunk)> ImportThunks(BazaAssembler code)
@@ -197,7 +197,7 @@ internal static class ImageWriter
         {
             // 1: the import directory (a descriptor per library and the closing one); 12: the IAT, which the
             // loader fills in.
-            int libraries = imports.Select(import => Library(import.Name)).Distinct().Count();
+            int libraries = imports.Select(import => Library(code, import.Name)).Distinct().Count();
             (directories[2], directories[3], directories[24], directories[25]) = (idata, 20 * (libraries + 1), iat, (imports.Count + libraries) * 8);
         }
         foreach (int value in directories) writer.Write(value);
@@ -222,8 +222,9 @@ internal static class ImageWriter
         }
     }
 
-    /// <summary>The library that serves an imported name: the forms runtime for fort_forms_*, else kernel32.</summary>
-    internal static string Library(string name) => name.StartsWith("fort_forms_", System.StringComparison.Ordinal) ? "fort_forms.dll" : "KERNEL32.dll";
+    /// <summary>The library that serves an imported name: the one declared for it, the forms runtime for fort_forms_*, else kernel32.</summary>
+    internal static string Library(BazaAssembler code, string name) => code.Libraries.TryGetValue(name, out var library) ? library
+        : name.StartsWith("fort_forms_", System.StringComparison.Ordinal) ? "fort_forms.dll" : "KERNEL32.dll";
 
     /// <summary>
     /// The .idata at <paramref name="address"/>: descriptors, lookup tables, IAT, hint/name entries
@@ -233,7 +234,7 @@ internal static class ImageWriter
     private static byte[] ImportTable(BazaAssembler code, IReadOnlyList<(string Name, int Thunk)> imports, int address, out int iat)
     {
         // One descriptor a library; each library's lookup and address tables end with a zero slot.
-        var groups = imports.Select((import, index) => (import.Name, Index: index)).GroupBy(import => Library(import.Name)).ToList();
+        var groups = imports.Select((import, index) => (import.Name, Index: index)).GroupBy(import => Library(code, import.Name)).ToList();
         int slots = (imports.Count + groups.Count) * 8, lookup = address + 20 * (groups.Count + 1);
         iat = lookup + slots;
         var names = new List<byte>();

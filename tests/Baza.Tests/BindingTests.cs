@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Reflection.PortableExecutable;
 using Xunit;
 
 namespace Baza.Tests;
@@ -62,5 +64,47 @@ public class BindingTests
         var (code, _, errors) = Cli.Run(args);
         Assert.Equal(1, code);
         Assert.Contains(message, errors);
+    }
+
+    /// <summary>
+    /// The .ф function binding of a clang-built library in a linux64 project (ints, longs and a
+    /// pointer passed through) runs; for win64 the program imports the functions from the DLL.
+    /// </summary>
+    [Fact]
+    public void FunctionBindingBuildsAndRuns()
+    {
+        var directory = Cli.TempDirectory();
+        File.WriteAllText(Path.Combine(directory, "my.h"), "int add(int, int);\nlong scale(long, unsigned);\nint *first(void);\nint *ptrfn(int *p);\nint get(int *p);\n");
+        File.WriteAllText(Path.Combine(directory, "my.c"), "static int cells[] = {10, 20};\nint add(int a, int b) { return a + b; }\nlong scale(long x, unsigned k) { return x * k; }\n" +
+            "int *first(void) { return cells; }\nint *ptrfn(int *p) { return p + 1; }\nint get(int *p) { return *p; }\n");
+        using (var clang = Process.Start("clang", ["-shared", "-fPIC", "-o", Path.Combine(directory, "libmy.so"), Path.Combine(directory, "my.c")])) clang.WaitForExit();
+        string[] Binding(string target, string library) => ["привязка", "--цель", target, "--заголовок", "my.h", "--функции", "add,scale,first,ptrfn,get", "--библиотека", library, "-o", target + ".ф"];
+        Assert.Equal(0, Cli.RunIn(directory, null, Binding("linux64", "libmy.so")).Code);
+        string main = "сообщить(Связи.C.add(2, 3))\nсообщить(Связи.C.scale(7, 3))\nпер p: адрес = Связи.C.ptrfn(Связи.C.first())\nсообщить(Связи.C.get(p))\nсообщить(?(p != Связи.C.first(), 1, 0))\n";
+        File.WriteAllText(Path.Combine(directory, "главный.ф"), main);
+        File.WriteAllText(Path.Combine(directory, "форт.проект"), "{ \"исходники\": [\"linux64.ф\", \"главный.ф\"], \"цели\": { \"linux64\": { \"выход\": \"вывод/п\", \"библиотеки\": [\"libmy.so\"], \"файлы\": [\"libmy.so\"] } } }");
+        var (built, output, errors) = Cli.RunIn(directory, null, "проект", "форт.проект", "linux64");
+        Assert.True(built == 0, errors);
+        using var program = Process.Start(new ProcessStartInfo(output.Trim()) { RedirectStandardOutput = true })!;
+        Assert.Equal("5\n21\n20\n1\n", program.StandardOutput.ReadToEnd());
+
+        Assert.Equal(0, Cli.RunIn(directory, null, Binding("win64", "my.dll")).Code);
+        using var pe = new PEReader(new MemoryStream(Compiler.Compile([SourceFiles.Read(Path.Combine(directory, "win64.ф")), new Source("главный.ф", main)], new BuildOptions("win64"))));
+        var imports = pe.PEHeaders.PEHeader!.ImportTableDirectory;
+        var table = System.Text.Encoding.ASCII.GetString(pe.GetSectionData(imports.RelativeVirtualAddress).GetContent().ToArray());
+        Assert.All(new[] { "my.dll", "add", "scale", "ptrfn", "KERNEL32.dll" }, name => Assert.Contains(name + "\0", table));
+    }
+
+    /// <summary>A C function called with a wrong argument count, unreachable from a static linux64 program, or from win64 without a library.</summary>
+    [Theory]
+    [InlineData("linux64-obj", "пер y = add(1)", "«add» ожидает 2 аргумент(ов), передано 1", 2, 9)]
+    [InlineData("linux64", "", "Внешняя функция «add» недоступна статической программе linux64", 1, 1)]
+    [InlineData("win64", "", "Для win64 укажите библиотеку внешней функции «add»", 1, 1)]
+    public void RefusesExternalFunctionsWithPosition(string target, string call, string message, int line, int column)
+    {
+        var source = new Source("п.ф", "публично внешняя функция add(a: число<32>, b: число<32>): число<32>\n" + call);
+        var problem = Assert.Throws<CompilationException>(() => Compiler.Compile([source], new BuildOptions(target)));
+        Assert.Contains(message, problem.Message);
+        Assert.Equal(("п.ф", line, column), (problem.SourceName, problem.Line, problem.Column));
     }
 }
