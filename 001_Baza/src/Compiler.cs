@@ -46,9 +46,10 @@ public static class Compiler
         }
         bool executable = !target.EndsWith("-obj", StringComparison.Ordinal);
         var imports = target == "win64" ? ImageWriter.ImportThunks(assembler) : new List<(string, int)>();
-        assembler.Finish(executable);
+        // Checked before Finish, whose first unresolved name would otherwise be the entry stub's call of baza.
         if (executable && !assembler.Labels.ContainsKey("baza"))
             throw new CompilationException("В программе нет корневой процедуры baza");
+        assembler.Finish(executable);
         byte[] image = target switch
         {
             "linux64" => ImageWriter.ElfExecutable(assembler),

@@ -68,10 +68,10 @@ internal static class ImportProcess
         async Task WriteInput()
         {
             // The child may exit or close its stdin before reading everything. Closing the stream
-            // signals end of input either way.
+            // signals end of input either way; closing after such a child fails the same way as the write.
             try { await process.StandardInput.BaseStream.WriteAsync(input, limits.Token).ConfigureAwait(false); }
             catch (IOException) { }
-            finally { process.StandardInput.Close(); }
+            finally { try { process.StandardInput.Close(); } catch (IOException) { } }
         }
 
         // Both pipes are drained at the same time, so a child that fills one pipe's buffer cannot

@@ -29,8 +29,10 @@ internal static class Program
                 default: throw new CompilationException(Usage);
             }
         }
-        catch (CompilationException problem)
+        // Files, processes and encodings refused at run time end as messages too, without a location.
+        catch (Exception error) when (error is CompilationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Text.DecoderFallbackException or JsonException)
         {
+            CompilationException problem = error as CompilationException ?? new(error.Message);
             string message = CliLanguage.Diagnostic(problem.Message);
             if (json)
                 Console.Error.WriteLine(JsonSerializer.Serialize(new { message, file = problem.SourceName, line = problem.Line, column = problem.Column },

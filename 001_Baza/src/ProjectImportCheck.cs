@@ -52,7 +52,7 @@ internal static class ProjectImportCheck
     {
         Plan? plan;
         try { plan = JsonSerializer.Deserialize<Plan>(File.ReadAllText(file), ReadOptions); }
-        catch (JsonException ex) { throw new CompilationException(ex.Message, file, ex.LineNumber is long l ? checked((int)l) : 0); }
+        catch (JsonException ex) { throw new CompilationException(ex.Message, file, ex.LineNumber is long l ? checked((int)l) + 1 : 0); }
         var root = Path.GetDirectoryName(file) ?? ".";
         // Repetitions start at 3 so every median has real samples. Warmups may be 0.
         if (plan is null || plan.Variants is null || plan.Cases is null || plan.Variants.Length is < 1 or > 7 || plan.Cases.Length is < 1 or > 100
@@ -151,17 +151,18 @@ internal static class ProjectImportCheck
                 test.Spec.Weight * Median(samples.Where(s => s.Program == command.Name && s.Case == test.Spec.Name && !s.Warmup).Select(s => s.Milliseconds!.Value))) : null,
                 command.FortSource, command.Optimization, command.StdoutEncoding, command.StderrEncoding)).ToArray();
         var fastest = ratings.Where(r => r.Eligible).MinBy(r => r.WeightedMedianMs);
-        var execution = string.Join(" ", new[]
+        var notes = new[]
         {
             plan.Repetitions < 30 ? "Повторений меньше 30: это только предварительная разведка." : "",
             differences.Count == 0 ? "" : "Есть расхождения по коду, stdout или stderr.",
             fastest is null ? "Рекомендация не сформирована: нет допустимого варианта." : ""
-        }.Where(s => s.Length is not 0));
+        }.Where(s => s.Length is not 0);
+        var execution = string.Join(" ", notes);
         File.WriteAllText(report, JsonSerializer.Serialize(new
         {
             mode = "наблюдение", execution, recommended = fastest?.Name, differences, ratings, samples
         }, ReportOptions));
-        Console.Error.WriteLine(execution.Length == 0 ? "Сверка перенесена." : execution);
+        Console.Error.WriteLine(execution.Length == 0 ? CliLanguage.Diagnostic("Сверка перенесена.") : string.Join(" ", notes.Select(CliLanguage.Diagnostic)));
         // The exit code is 0 only when nothing differs and at least one variant is eligible.
         return differences.Count == 0 && fastest is not null ? 0 : 1;
     }
@@ -225,6 +226,8 @@ internal static class ProjectImportCheck
     private static System.Text.Encoding? ReadEncoding(string? name, string file)
     {
         if (name is null) return null;
+        // Code pages such as windows-1251 and cp866 resolve only once their provider is registered.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         try { return System.Text.Encoding.GetEncoding(name, System.Text.EncoderFallback.ExceptionFallback, System.Text.DecoderFallback.ExceptionFallback); }
         catch (ArgumentException) { throw new CompilationException("Неизвестная кодировка вывода «" + name + "».", file); }
     }

@@ -26,11 +26,16 @@ internal static class NativeStandIn
                 [var word, "--проект", .. var rest] when word.StartsWith("--синтаксис", StringComparison.Ordinal) => FortTools.Run([word, .. rest]),
                 ["--дополнить", var target, var line, var column, var path] => Complete(target, line, column, path),
                 ["форма", var project, var output, var runtime, var forms, var source] => Form(project, output, runtime, forms, source),
+                // The form named in ПЕРЕНОС.md of an imported WPF project, with the runtime and forms library beside this program.
+                ["форма", var form, "-o", var output] => Form(form, output, Path.Combine(AppContext.BaseDirectory, "ядро-win64.бз"), Path.Combine(AppContext.BaseDirectory, "fort_forms.dll"), form),
+                ["сверить-перенос", .. var rest] => ProjectImportCheck.Run(rest),
                 _ => Compile(args)
             };
         }
-        catch (CompilationException problem)
+        // Files, processes and encodings refused at run time end as messages too, without a location.
+        catch (Exception error) when (error is CompilationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Text.DecoderFallbackException or JsonException)
         {
+            CompilationException problem = error as CompilationException ?? new(error.Message);
             string message = CliLanguage.Diagnostic(problem.Message);
             Console.Error.WriteLine(json
                 ? JsonSerializer.Serialize(new { message, file = problem.SourceName, line = problem.Line, column = problem.Column },

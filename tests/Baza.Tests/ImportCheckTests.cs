@@ -36,6 +36,23 @@ public class ImportCheckTests
         Assert.NotEqual("пока", report.GetProperty("recommended").GetString());
     }
 
+    /// <summary>Programs that end without reading their input are compared like any other, with input and inputFile.</summary>
+    [Fact]
+    public void ComparesProgramsThatLeaveTheirInputUnread()
+    {
+        var directory = Cli.TempDirectory();
+        File.WriteAllText(Path.Combine(directory, "ввод.txt"), new string('x', 1 << 20));
+        File.WriteAllText(Path.Combine(directory, "план.json"), """
+            { "original": { "file": "/bin/true" }, "variants": [ { "file": "/bin/false", "name": "ложь" } ],
+              "cases": [ { "name": "строка", "input": "1 2 3\n" }, { "name": "файл", "inputFile": "ввод.txt" } ], "repetitions": 3, "warmups": 0 }
+            """);
+        var (code, _, errors) = Cli.RunIn(directory, null, "сверить-перенос", "план.json", "отчёт.json");
+        Assert.True(code == 1, errors);
+        var differences = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, "отчёт.json"))).RootElement.GetProperty("differences");
+        Assert.Equal(6, differences.GetArrayLength());
+        Assert.All(differences.EnumerateArray(), difference => Assert.Equal("вывод отличается: код завершения", difference.GetProperty("reason").GetString()));
+    }
+
     [Fact]
     public void RecordsATimedOutRunAsAFailure()
     {
