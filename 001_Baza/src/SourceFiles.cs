@@ -36,7 +36,12 @@ public static class SourceFiles
     {
         Write(path, bytes, atomic);
         if (target == "linux64" && !OperatingSystem.IsWindows())
+#if NETFRAMEWORK
+            // The Studio under Mono: Polyfill's Get/SetUnixFileMode start stat and chmod through ArgumentList, which Mono ignores.
+            new Mono.Unix.UnixFileInfo(path).FileAccessPermissions |= Mono.Unix.FileAccessPermissions.UserExecute | Mono.Unix.FileAccessPermissions.GroupExecute | Mono.Unix.FileAccessPermissions.OtherExecute;
+#else
             File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+#endif
     }
 
     /// <summary>Атомарная запись: во временный файл рядом, затем замена, так что читатель видит старый или новый файл целиком.</summary>

@@ -73,6 +73,61 @@ public class ColoursAndFoldingTests
     }
 
     [Fact]
+    public void ColoursReachTheEditorAfterALoadAndAfterApply()
+    {
+        var folder = Studio.Folder(("к.ф", "пер а = 1\n"), ("синяя.форт-цвета.tsv", "keyword\t#1E90FF\n"));
+        try
+        {
+            using var studio = new Studio(Path.Combine(folder, "к.ф"));
+            int Keyword() { Thread.Sleep(400); Studio.Pump(); studio.Editor.Select(1, 1); return studio.Editor.SelectionColor.ToArgb(); }
+            Assert.Equal(((Dictionary<string, Color>)studio.Call("SyntaxOverrides", (object?)null)!)["keyword"].ToArgb(), Keyword());
+            Through(() => studio.Call("EditSyntaxColors"),
+                ("Цвета синтаксиса «Форта»", dialog => Click(dialog, "Открыть схему…")),
+                ("Открыть схему цветов синтаксиса", files => Choose(files, Path.Combine(folder, "синяя.форт-цвета.tsv"), "Open")),
+                ("Цвета синтаксиса «Форта»", dialog => Click(dialog, "Применить")));
+            Assert.Equal(Color.FromArgb(30, 144, 255).ToArgb(), Keyword());
+        }
+        finally { File.Delete(Profile); }
+    }
+
+    /// <summary>
+    /// Started as Program.Main starts it: the mouse over the designer's empty «Код событий» box, and a
+    /// damaged scheme opened by a click delivered as Mono's message loop delivers it, leave the Studio
+    /// running; the scheme's message is shown.
+    /// </summary>
+    [Fact]
+    public void HoverOverAnEmptyBoxAndADamagedSchemeLeaveTheStudioRunning()
+    {
+        var scheme = Path.Combine(Studio.Folder(("плохая.форт-цвета.tsv", "keyword\tсиний\n")), "плохая.форт-цвета.tsv");
+        var (shown, running) = ("", false);
+        using var start = new System.Windows.Forms.Timer { Interval = 100 };
+        // What fails here is thrown out of the tick, and Mono passes it on out of Main.
+        start.Tick += (_, _) =>
+        {
+            start.Stop();
+            var studio = Application.OpenForms.OfType<StudioForm>().Single();
+            Through(() =>
+                {
+                    Studio.Invoke(typeof(StudioForm), "OpenDesigner", studio, (object?)null);
+                    using var designer = (FormDesigner)Studio.Member(typeof(StudioForm), "formDesigner", studio)!;
+                    ((TabControl)Studio.Member(typeof(FormDesigner), "tabs", designer)!).SelectedIndex = 1;   // Код событий
+                    Studio.Invoke(typeof(Control), "OnMouseMove", Studio.Member(typeof(FormDesigner), "code", designer), new MouseEventArgs(MouseButtons.None, 0, 20, 20, 0));
+                    Studio.Invoke(typeof(StudioForm), "EditSyntaxColors", studio);
+                },
+                ("Цвета синтаксиса «Форта»", dialog => Press(Controls(dialog).OfType<Button>().Single(button => button.Text == "Открыть схему…"))),
+                ("Открыть схему цветов синтаксиса", files => Choose(files, scheme, "Open")),
+                ("Mono", error => { shown = string.Join("\n", Controls(error).Select(control => control.Text)); error.DialogResult = DialogResult.Ignore; }),
+                ("Цвета синтаксиса «Форта»", dialog => dialog.Close()));
+            running = !studio.IsDisposed;
+            studio.Dispose();
+        };
+        start.Start();
+        Studio.Invoke(typeof(Program), "Main", null, new object[] { Array.Empty<string>() });
+        Assert.Contains("Файл схемы повреждён.", shown);
+        Assert.True(running);
+    }
+
+    [Fact]
     public void DamagedProfileLeavesColouringOnWithTheThemeColours()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Profile)!);
@@ -104,7 +159,7 @@ public class ColoursAndFoldingTests
     /// window is on top, through the message loop so that it may open another; a window that no
     /// step expects is cancelled after five seconds.
     /// </summary>
-    static void Through(Action open, params (string Title, Action<Form> Act)[] steps)
+    internal static void Through(Action open, params (string Title, Action<Form> Act)[] steps)
     {
         var answering = typeof(Studio).GetField("answering", BindingFlags.NonPublic | BindingFlags.Static)!;
         var (next, ticks) = (0, 0);
@@ -132,8 +187,16 @@ public class ColoursAndFoldingTests
 
     static void Click(Form dialog, string text) => Controls(dialog).OfType<Button>().Single(button => button.Text == text).PerformClick();
 
+    /// <summary>A left click as Mono's message loop delivers it: through NativeWindow.WndProc, which hands an exception to Application.OnThreadException.</summary>
+    static void Press(Button button)
+    {
+        var deliver = typeof(NativeWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Static)!;
+        foreach (var (message, keys) in new[] { (0x0201, 1), (0x0202, 0) })   // WM_LBUTTONDOWN, WM_LBUTTONUP
+            deliver.Invoke(null, [button.Handle, Enum.ToObject(deliver.GetParameters()[1].ParameterType, message), (IntPtr)keys, (IntPtr)0x00050005]);
+    }
+
     /// <summary>Mono's file dialog: the file name box is its second plain combo box.</summary>
-    static void Choose(Form files, string path, string button)
+    internal static void Choose(Form files, string path, string button)
     {
         Controls(files).Where(control => control.GetType() == typeof(ComboBox)).ElementAt(1).Text = path;
         Click(files, button);

@@ -40,6 +40,17 @@ public class MenuTests
         return text;
     }
 
+    [Fact]
+    public void Linux64ExportIsAProgramThatRuns()
+    {
+        using var studio = Native(Saved("привет.ф", Hello));
+        studio.Call("Build", false);
+        var file = Path.Combine(Studio.Folder(), "привет.elf");
+        ColoursAndFoldingTests.Through(() => studio.Call("Export"), ("Save As", files => ColoursAndFoldingTests.Choose(files, file, "Save")));
+        Assert.Equal("Записано " + file, Output(studio));
+        Assert.Equal("Привет\n5\n", Run(file));
+    }
+
     [Theory]
     [InlineData("linux64", "7F 45 4C 46")]
     [InlineData("win64", "4D 5A")]

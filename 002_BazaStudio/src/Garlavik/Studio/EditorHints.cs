@@ -89,7 +89,8 @@ internal sealed partial class EditorHints : IDisposable
                 return;
             }
             int index = editor.GetCharIndexFromPosition(args.Location);
-            Point position = editor.GetPositionFromCharIndex(index);
+            // Mono throws IndexOutOfRangeException for an empty box, where .NET answers an empty point.
+            Point position = editor.TextLength == 0 ? Point.Empty : editor.GetPositionFromCharIndex(index);
             // The nearest index is returned even over blank space past the line end. The pointer
             // therefore counts as over a character only inside a cell one "0" wide and one line
             // high at that character.
