@@ -29,8 +29,7 @@ internal static class Program
                 default: throw new CompilationException(Usage);
             }
         }
-        // Files, processes and encodings refused at run time end as messages too, without a location.
-        catch (Exception error) when (error is CompilationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Text.DecoderFallbackException or JsonException)
+        catch (Exception error) when (Refused(error))
         {
             CompilationException problem = error as CompilationException ?? new(error.Message);
             string message = CliLanguage.Diagnostic(problem.Message);
@@ -43,4 +42,8 @@ internal static class Program
             return 1;
         }
     }
+
+    /// <summary>Files, processes and encodings refused at run time end as messages too, without a location (also in baza-native).</summary>
+    internal static bool Refused(Exception error) =>
+        error is CompilationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Text.DecoderFallbackException or JsonException;
 }

@@ -32,8 +32,7 @@ internal static class NativeStandIn
                 _ => Compile(args)
             };
         }
-        // Files, processes and encodings refused at run time end as messages too, without a location.
-        catch (Exception error) when (error is CompilationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Text.DecoderFallbackException or JsonException)
+        catch (Exception error) when (Program.Refused(error))
         {
             CompilationException problem = error as CompilationException ?? new(error.Message);
             string message = CliLanguage.Diagnostic(problem.Message);
