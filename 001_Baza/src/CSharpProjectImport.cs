@@ -529,7 +529,7 @@ internal sealed class CSharpProjectImport
                 } assignment when SymbolEqualityComparer.Default.Equals(type, assignment.Value.Type):
                 var target = Expression(assignment.Target);
                 return target + " = " + Arithmetic(MathOperator(assignment.OperatorKind, syntax), target,
-                    Expression(assignment.Value), assignment.Type, assignment.IsChecked, syntax);
+                    Expression(assignment.Value, assignment.OperatorKind == BinaryOperatorKind.Multiply ? 5 : 4), assignment.Type, assignment.IsChecked, syntax);
             case IInvocationOperation { TargetMethod.ReturnsVoid: true } call:
                 return Call(call);
             default:
@@ -598,7 +598,7 @@ internal sealed class CSharpProjectImport
                 // Multiplication ranks 4 and addition or subtraction ranks 3. The right operand
                 // gets one level more, so a - (b - c) keeps its parentheses.
                 var precedence = arithmetic.OperatorKind == BinaryOperatorKind.Multiply ? 4 : 3;
-                var wraps = arithmetic.Type.SpecialType == SpecialType.System_Int32 && !arithmetic.IsChecked;
+                var wraps = arithmetic.Type.SpecialType is SpecialType.System_Int32 or SpecialType.System_Int64 && !arithmetic.IsChecked;
                 var left = Expression(arithmetic.LeftOperand, wraps ? precedence : 0);
                 var right = Expression(arithmetic.RightOperand, wraps ? precedence + 1 : 0);
                 var inside = Arithmetic(MathOperator(arithmetic.OperatorKind, op.Syntax),

@@ -117,11 +117,18 @@ internal static class ProjectImportCheck
                     }
                     var result = await ImportProcess.Run(command.File!, [.. command.Arguments ?? [], .. test.Spec.Arguments ?? []],
                         test.Directory, test.Input, timeout, timeoutAsResult: true);
-                    var output = result.TimedOut ? null : new Output(result.ExitCode,
-                        Digest(result.Output, encodings[index].Item1, plan.NormalizeLineEndings),
-                        Digest(result.Errors, encodings[index].Item2, plan.NormalizeLineEndings));
+                    Output? output;
+                    // Output that does not decode in its declared encoding is recorded as a failed run.
+                    try
+                    {
+                        output = result.TimedOut ? null : new Output(result.ExitCode,
+                            Digest(result.Output, encodings[index].Item1, plan.NormalizeLineEndings),
+                            Digest(result.Errors, encodings[index].Item2, plan.NormalizeLineEndings));
+                    }
+                    catch (System.Text.DecoderFallbackException) { output = null; }
                     samples.Add(new(test.Spec.Name, round, warmup, command.Name!, output,
-                        result.TimedOut ? null : Math.Round(result.Elapsed.TotalMilliseconds, 3), result.TimedOut ? "больше лимита" : null));
+                        output is null ? null : Math.Round(result.Elapsed.TotalMilliseconds, 3),
+                        result.TimedOut ? "больше лимита" : output is null ? "вывод не в объявленной кодировке" : null));
                 }
         }
         var differences = new List<Difference>();

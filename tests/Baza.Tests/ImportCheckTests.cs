@@ -53,13 +53,15 @@ public class ImportCheckTests
         Assert.All(differences.EnumerateArray(), difference => Assert.Equal("вывод отличается: код завершения", difference.GetProperty("reason").GetString()));
     }
 
-    [Fact]
-    public void RecordsATimedOutRunAsAFailure()
+    [Theory]
+    [InlineData("""{ "file": "/bin/sleep", "arguments": ["5"] }""", ", \"timeoutMs\": 300", "sleep", "больше лимита")]
+    [InlineData("""{ "file": "/usr/bin/printf", "arguments": ["привет\\n"], "stdoutEncoding": "us-ascii" }""", "", "printf", "вывод не в объявленной кодировке")]
+    public void RecordsATimedOutOrUndecodableRunAsAFailure(string variant, string extra, string program, string error)
     {
-        var (code, report, _) = Check("""{ "file": "/bin/sleep", "arguments": ["5"] }""", ", \"timeoutMs\": 300");
+        var (code, report, _) = Check(variant, extra);
         Assert.Equal(1, code);
-        var sample = report.GetProperty("samples").EnumerateArray().First(item => item.GetProperty("program").GetString() == "sleep");
-        Assert.Equal("больше лимита", sample.GetProperty("error").GetString());
+        var sample = report.GetProperty("samples").EnumerateArray().First(item => item.GetProperty("program").GetString() == program);
+        Assert.Equal(error, sample.GetProperty("error").GetString());
         Assert.Equal(JsonValueKind.Null, sample.GetProperty("milliseconds").ValueKind);
     }
 

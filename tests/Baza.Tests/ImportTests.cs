@@ -40,6 +40,7 @@ public class ImportTests
         "    сообщить(Базовая.Служебная.СоединитьТекст(cs_s_3, \"b\"))\n;\n\ncs_Main_2()\n", "1\n3\n5\nab\n")]
     [InlineData("main.cpp=#include <cstdio>\n\nstatic long long twice(long long n) { return n * 2; }\n\nint main() {\n    for (long long i = 0; i < 3; i++) std::printf(\"%lld\\n\", twice(i) + 1);\n    std::puts(\"Готово\");\n    return 0;\n}\n", null, "1\n3\n5\nГотово\n")]
     [InlineData("P.cs=static class P\n{\n    static int Sq(int x) => x * x;\n    static void Main()\n    {\n        int big = int.MaxValue;\n        big = big + 1;\n        long total = 0;\n        for (int i = 1; i <= 10; i++) total += Sq(i);\n        System.Console.WriteLine(big);\n        System.Console.WriteLine(total);\n    }\n}\n", null, "-2147483648\n385\n")]
+    [InlineData("P.cs=static class P\n{\n    static void Main()\n    {\n        long a = 10, b = 4, c = 3;\n        long x = a - (b - c);\n        x *= b + c;\n        System.Console.WriteLine(x);\n    }\n}\n", null, "63\n")]
     public void Imports_each_language_into_a_fort_project(string file, string? expected, string output)
     {
         var (code, errors, target) = Import(file.StartsWith("P.cs") ? [file, "p.csproj=" + Project] : [file]);
