@@ -323,8 +323,12 @@ internal sealed partial class StudioForm : Form
         if (menu.Items.Count == 0) { menu.Dispose(); return; }
         completionMenu = menu;
         // A newer menu may already have replaced this one, so the field is cleared only if it
-        // still points here.
-        menu.Closed += (_, _) => { if (ReferenceEquals(completionMenu, menu)) completionMenu = null; };
+        // still points here. A closed menu is disposed once the click that closed it is handled.
+        menu.Closed += (_, _) =>
+        {
+            if (ReferenceEquals(completionMenu, menu)) completionMenu = null;
+            if (IsHandleCreated) BeginInvoke(menu.Dispose);
+        };
         StudioTheme.PaintMenu(menu);
         Point point = editor.GetPositionFromCharIndex(caret);
         // The menu opens just below the caret's line.

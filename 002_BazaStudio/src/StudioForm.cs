@@ -275,13 +275,16 @@ sealed partial class StudioForm : Form
 				new Rectangle(24, args.Bounds.Top, x - 28, args.Bounds.Height),
 				ForeColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 			var text = list.Items[args.Index]?.ToString() ?? "";
-			var width = args.Bounds.Right - x - TextRenderer.MeasureText(text, Font).Width - 32;
+			var width = args.Bounds.Right - x - 32;
 			TextRenderer.DrawText(args.Graphics, text, Font, new Rectangle(x, args.Bounds.Top, Math.Max(20, width), args.Bounds.Height),
 				selected ? StudioTheme.Current.SelectionText : ForeColor,
 				TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 			if (args.State.HasFlag(DrawItemState.Focus))
-				args.Graphics.DrawRectangle(new Pen(StudioTheme.Current.Link, Math.Max(1, this.DeviceDpi / 96)),
+			{
+				using var focus = new Pen(StudioTheme.Current.Link, Math.Max(1, this.DeviceDpi / 96));
+				args.Graphics.DrawRectangle(focus,
 					args.Bounds.Left + 1, args.Bounds.Top + 1, args.Bounds.Width - 3, args.Bounds.Height - 3);
+			}
 		};
 		// A chapter's title is its first line with leading '#' and spaces removed, so "## Intro"
 		// becomes "Intro".

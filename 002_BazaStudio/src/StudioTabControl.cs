@@ -29,7 +29,7 @@ internal sealed class StudioTabControl : TabControl {
             else {
                 args.Graphics.DrawRectangle(marker, bounds);
             }
-            Color color = active ? palette.SelectionText : ForeColor;
+            Color color = active ? palette.SelectionText : palette.Text;
             TextRenderer.DrawText(args.Graphics, TabPages[index].Text, Font, Rectangle.Inflate(bounds, -3, 0), color,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
         }

@@ -63,6 +63,26 @@ public class HelpTests
         }
     }
 
+    /// <summary>The course's chapter list draws each title to its end in the reader's own layout.</summary>
+    [Fact]
+    public void ChapterTitlesAreDrawnWhole()
+    {
+        using var studio = new Studio();
+        var (reader, _) = OpenReader(studio, "Курс «Форта»");
+        using (reader)
+        {
+            var list = Controls(reader).OfType<ListBox>().Single();
+            var titles = list.Items.Cast<string>().ToList();
+            var longest = titles.OrderBy(title => TextRenderer.MeasureText(title, studio.Form.Font).Width).Last();
+            using var image = new Bitmap(list.ClientSize.Width, list.ItemHeight);
+            using (var graphics = Graphics.FromImage(image))
+                Studio.Invoke(typeof(ListBox), "OnDrawItem", list, new DrawItemEventArgs(graphics, list.Font,
+                    new Rectangle(Point.Empty, image.Size), titles.IndexOf(longest), DrawItemState.None, Color.Black, Color.White));
+            var inked = Enumerable.Range(0, image.Width).Last(x => Enumerable.Range(0, image.Height).Any(y => image.GetPixel(x, y).ToArgb() != Color.White.ToArgb()));
+            Assert.True(inked >= 57 + TextRenderer.MeasureText(longest, studio.Form.Font).Width * 9 / 10, longest + ": " + inked);
+        }
+    }
+
     [Theory]
     [InlineData("сообщить(имя)", 3, "Найдено 2", "Форт.сообщить\n")]
     [InlineData("пер имя: строка = \"Мир\"", 11, "Найдено ", "Форт.строка\n")]
