@@ -528,6 +528,7 @@ internal sealed class CSharpProjectImport
                     Target.Type: var type
                 } assignment when SymbolEqualityComparer.Default.Equals(type, assignment.Value.Type):
                 var target = Expression(assignment.Target);
+                // The value is the right operand, one rank above its operator as in Expression (* 4, + - 3).
                 return target + " = " + Arithmetic(MathOperator(assignment.OperatorKind, syntax), target,
                     Expression(assignment.Value, assignment.OperatorKind == BinaryOperatorKind.Multiply ? 5 : 4), assignment.Type, assignment.IsChecked, syntax);
             case IInvocationOperation { TargetMethod.ReturnsVoid: true } call:
