@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 
 /// <summary>
@@ -22,7 +21,7 @@ internal static class BaseEmitter
         if (!method.Attributes.HasFlag(MethodAttributes.Static)
             || method.Signature.GenericParameterCount != 0
             || method.Signature.ReturnType != "Int32"
-            || !method.Signature.ParameterTypes.SequenceEqual(ImmutableCollectionsMarshal.AsImmutableArray(["Int32[]"])))
+            || method.Signature.ParameterTypes is not ["Int32[]"])
             throw new NotSupportedException(method.Name + ": ожидается статический метод Int32(Int32[]).");
         // The name is written into the listing, so control characters and long names are refused.
         // At most 32 locals keeps each array-local bit inside the uint mask.
@@ -168,9 +167,9 @@ internal static class BaseEmitter
         var entries = Analyze(method, body);
         var name = method.Name.Replace("\\", "\\\\", StringComparison.Ordinal)
             .Replace("\"", "\\\"", StringComparison.Ordinal);
-        // + binds tighter than &, so this rounds up to 16. Example: 2 locals and MaxStack 3 give
-        // 16 + 40 = 56, +15 = 71, & ~15 = 64. The minimum is 32.
-        var frame = Math.Max(32, 16 + (body.LocalTypes.Length + body.MaxStack) * 8 + 15 & ~15);
+        // Rounded up to 16. Example: 2 locals and MaxStack 3 give 16 + 40 = 56, +15 = 71,
+        // & ~15 = 64. The minimum is 32.
+        var frame = Math.Max(32, (16 + (body.LocalTypes.Length + body.MaxStack) * 8 + 15) & ~15);
         var prologue = new byte[] { 0x55, 0x48, 0x89, 0xE5, 0x48, 0x81, 0xEC, 0, 0, 0, 0 };
         // The frame size goes little-endian into the four zero bytes at offset 7. The exit adds
         // the same amount back.
@@ -178,7 +177,7 @@ internal static class BaseEmitter
         var label = $"il_{method.Token:x8}";
         var contract = label + "_вне_контракта";
         var exitLabel = label + "_выход";
-        var failure = label + "_конец";
+        var end = label + "_конец";
         // These are offsets. A div at one of them can be entered by more than one path, so the
         // preceding constant is not a reliable divisor.
         var targets = body.IL.Where(instruction => IsBranch(instruction.Op) && instruction.Operand is not null)
@@ -233,25 +232,24 @@ internal static class BaseEmitter
                 continue;
             var instruction = body.IL[location];
             var op = instruction.Op;
-            // The stack depth on entry selects the eval slots: the top value is at Eval(base0 -
-            // 1).
-            var base0 = incoming.Stack.Length;
+            // The stack depth on entry selects the eval slots: the top value is at Eval(depth - 1).
+            var depth = incoming.Stack.Length;
             Line($"{label}_{instruction.Offset:x4}:");
             Op($"# {op} {instruction.Operand}".TrimEnd());
             if (IsConstant(op))
             {
                 Op($"eax <- {Constant(instruction)}");
-                Op($"32 [rsp + {Eval(base0)}] <- eax");
+                Op($"32 [rsp + {Eval(depth)}] <- eax");
                 continue;
             }
             if (IsLoadLocal(op))
             {
-                Copy(Local(instruction), Eval(base0), LocalType(method, body, instruction));
+                Copy(Local(instruction), Eval(depth), LocalType(method, body, instruction));
                 continue;
             }
             if (IsStoreLocal(op))
             {
-                Copy(Eval(base0 - 1), Local(instruction), LocalType(method, body, instruction));
+                Copy(Eval(depth - 1), Local(instruction), LocalType(method, body, instruction));
                 continue;
             }
             switch (op)
@@ -259,26 +257,26 @@ internal static class BaseEmitter
                 case "conv.i4" or "nop":
                     break;
                 case "ldarg.0":
-                    Copy(0, Eval(base0), Value.Int32Array);
+                    Copy(0, Eval(depth), Value.Int32Array);
                     break;
                 case "ldlen":
                     // Every array is the argument, so the length comes from the saved EDX. It
                     // overwrites the array's slot, which conv.i4 then leaves in place.
-                    Copy(8, Eval(base0 - 1), Value.Int32);
+                    Copy(8, Eval(depth - 1), Value.Int32);
                     break;
                 case "ldelem.i4":
-                    Op($"rcx <- 64 [rsp + {Eval(base0 - 2)}]");
-                    Op($"edx <- 32 [rsp + {Eval(base0 - 1)}]");
+                    Op($"rcx <- 64 [rsp + {Eval(depth - 2)}]");
+                    Op($"edx <- 32 [rsp + {Eval(depth - 1)}]");
                     Op("eax <- 32 [rsp + 8]");
                     // The index is checked against the saved count; an index past the end leaves
                     // through the -1 exit.
                     Op($"если edx >= eax {contract}");
                     Op("инструкция mov eax, [rcx + rdx * 4]");
-                    Op($"32 [rsp + {Eval(base0 - 2)}] <- eax");
+                    Op($"32 [rsp + {Eval(depth - 2)}] <- eax");
                     break;
                 case "add" or "sub" or "mul" or "div":
-                    Op($"eax <- 32 [rsp + {Eval(base0 - 2)}]");
-                    Op($"r10d <- 32 [rsp + {Eval(base0 - 1)}]");
+                    Op($"eax <- 32 [rsp + {Eval(depth - 2)}]");
+                    Op($"r10d <- 32 [rsp + {Eval(depth - 1)}]");
                     if (op == "div")
                     {
                         // Constant divisor example: ldc.i4 5 then div emits neither guard. Only 0
@@ -303,13 +301,13 @@ internal static class BaseEmitter
                     else
                         Op("eax " + op switch { "add" => "+=", "sub" => "-=", _ => "*=" } + " r10d");
 
-                    Op($"32 [rsp + {Eval(base0 - 2)}] <- eax");
+                    Op($"32 [rsp + {Eval(depth - 2)}] <- eax");
                     break;
                 case "br" or "br.s":
                     Op($"прыжок {label}_{instruction.Operand:x4}");
                     break;
                 case "ret":
-                    Op($"eax <- 32 [rsp + {Eval(base0 - 1)}]");
+                    Op($"eax <- 32 [rsp + {Eval(depth - 1)}]");
                     Op("прыжок " + exitLabel);
                     break;
                 default:
@@ -324,8 +322,8 @@ internal static class BaseEmitter
                         "beq" => "==",
                         _ => "!="
                     };
-                    Op($"eax <- 32 [rsp + {Eval(base0 - 2)}]");
-                    Op($"r10d <- 32 [rsp + {Eval(base0 - 1)}]");
+                    Op($"eax <- 32 [rsp + {Eval(depth - 2)}]");
+                    Op($"r10d <- 32 [rsp + {Eval(depth - 1)}]");
                     Op($"если_знак eax {relation} r10d {label}_{instruction.Operand:x4}");
                     break;
             }
@@ -336,8 +334,8 @@ internal static class BaseEmitter
         Op($"rsp += {frame}");
         Op("из_стека rbp");
         Op("возврат");
-        Line(failure + ":");
-        Line($"раскрутка_форт \"{name}\" \"{failure}\"");
+        Line(end + ":");
+        Line($"раскрутка_форт \"{name}\" \"{end}\"");
         return result.ToString();
     }
 

@@ -143,11 +143,10 @@ internal static class ManagedIl
                 value = (ushort)(0xfe00 | code[offset++]);
             }
 
-            if (!Opcodes.TryGetValue(value, out var onOp))
-
+            if (!Opcodes.TryGetValue(value, out var opcode))
                 throw Malformed(method, start);
 
-            int width = onOp.OperandType switch
+            int width = opcode.OperandType switch
             {
                 OperandType.InlineNone => 0,
                 OperandType.ShortInlineBrTarget or OperandType.ShortInlineI or OperandType.ShortInlineVar => 1,
@@ -170,11 +169,11 @@ internal static class ManagedIl
             // and switch leaves the operand null.
             long? operand = width switch
             {
-                1 when onOp.OperandType == OperandType.ShortInlineVar => code[offset],
+                1 when opcode.OperandType == OperandType.ShortInlineVar => code[offset],
                 1 => unchecked((sbyte)code[offset]),
                 2 => BinaryPrimitives.ReadUInt16LittleEndian(code[offset..]),
-                4 when onOp.OperandType != OperandType.InlineSwitch => BinaryPrimitives.ReadInt32LittleEndian(code[offset..]),
-                8 when onOp.OperandType != OperandType.InlineSwitch => BinaryPrimitives.ReadInt64LittleEndian(code[offset..]),
+                4 when opcode.OperandType != OperandType.InlineSwitch => BinaryPrimitives.ReadInt32LittleEndian(code[offset..]),
+                8 when opcode.OperandType != OperandType.InlineSwitch => BinaryPrimitives.ReadInt64LittleEndian(code[offset..]),
                 _ => null
             };
 
@@ -182,10 +181,10 @@ internal static class ManagedIl
             // Branch displacements count from the end of the whole instruction, so they are added
             // after the operand width. For example, br.s at 0x10 with displacement 5 ends at 0x12
             // and targets 0x17; a displacement of -2 targets 0x10 itself.
-            if (onOp.OperandType is OperandType.InlineBrTarget or OperandType.ShortInlineBrTarget)
+            if (opcode.OperandType is OperandType.InlineBrTarget or OperandType.ShortInlineBrTarget)
                 operand = checked(operand + offset);
 
-            instructions.Add(new(start, onOp.Name!, operand));
+            instructions.Add(new(start, opcode.Name!, operand));
         }
 
         return instructions.ToArray();
@@ -231,9 +230,7 @@ internal sealed record ManagedBody(
     bool InitLocals,
     int ExceptionRegions);
 
-internal sealed record IlInstruction(int Offset, string Op, long? Operand)
-{
-}
+internal sealed record IlInstruction(int Offset, string Op, long? Operand);
 
 /// <summary>Имя типа сигнатуры: полное имя, «+» для вложенных.</summary>
 internal sealed class TypeNames : ISignatureTypeProvider<string, object?>, IConstructedTypeProvider<string>
@@ -281,9 +278,9 @@ internal sealed class TypeNames : ISignatureTypeProvider<string, object?>, ICons
     public string GetGenericTypeParameter(object? genericContext, int index) => "!" + index;
 
     /// <summary>
-    /// 0x11 is the ECMA-335 value-type element kind. Every other kind prints as class.
+    /// Value types print as valuetype, every other kind as class.
     /// </summary>
-    private static string NamedType(string name, byte kind) => (kind == 0x11 ? "valuetype " : "class ") + name;
+    private static string NamedType(string name, byte kind) => (kind == (byte)SignatureTypeKind.ValueType ? "valuetype " : "class ") + name;
 
     public string GetModifiedType(string modifier, string unmodifiedType, bool isRequired)
     {
