@@ -95,9 +95,9 @@ static partial class CBinding {
         source.AppendLine("};");
         // rv32i needs an explicit ISA and the ilp32 ABI so sizes and offsets follow the 32-bit
         // layout; the x64 triples use Clang's defaults.
-        string[] output_options = target == "rv32i" ? ["-march=rv32i", "-mabi=ilp32", "-S", "-emit-llvm", "-o", "-"]
+        string[] outputOptions = target == "rv32i" ? ["-march=rv32i", "-mabi=ilp32", "-S", "-emit-llvm", "-o", "-"]
             : ["-S", "-emit-llvm", "-o", "-"];
-        var match = Declaration().Match(RunClang(clang, triple, flags, source.ToString(), output_options));
+        var match = Declaration().Match(RunClang(clang, triple, flags, source.ToString(), outputOptions));
         if (!match.Success) throw new CompilationException("В машинно-независимом выводе Clang отсутствует таблица размещения C", null, 0, 0);
         var elements = match.Groups["values"].Value.Split(',').Select(text => Element().Match(text)).ToArray();
         // There must be exactly 2 + 2 × fields. For 3 fields that is 8 values, and field i sits at
@@ -157,13 +157,13 @@ static partial class CBinding {
         }
     }
     private static void AppendFortFunctions(StringBuilder binding, string ast, string names, string? library, string target, string header) {
-        var names_split = names.Split(',', StringSplitOptions.TrimEntries);
-        if (names_split.Any(name => !CName().IsMatch(name)) || names_split.Distinct(StringComparer.Ordinal).Count() != names_split.Length)
+        var requestedNames = names.Split(',', StringSplitOptions.TrimEntries);
+        if (requestedNames.Any(name => !CName().IsMatch(name)) || requestedNames.Distinct(StringComparer.Ordinal).Count() != requestedNames.Length)
             throw new CompilationException("Укажите уникальные имена функций C через запятую", null, 0, 0);
         using var document = JsonDocument.Parse(ast, new JsonDocumentOptions { MaxDepth = 512 });
         // Only top-level declarations are searched, and the first FunctionDecl with the name wins.
         var declarations = document.RootElement.GetProperty("inner").EnumerateArray().ToArray();
-        foreach (string name in names_split) {
+        foreach (string name in requestedNames) {
             var declaration = declarations.FirstOrDefault(node =>
                 node.GetProperty("kind").GetString() == "FunctionDecl" && node.GetProperty("name").GetString() == name);
             // FirstOrDefault yields a default JsonElement, whose kind is Undefined, when nothing

@@ -27,9 +27,9 @@ internal sealed class CSharpProjectImport
         var reference = Reference("System.Runtime");
         var console = Reference("System.Console");
         converter.LoadProject(projectFiles[0], source.FullName, loaded, loading, order, [reference, console]);
-        var source_program = converter.Translate(order);
+        var program = converter.Translate(order);
         // The listed source files are relative to the selected folder.
-        SourceProjectImport.WriteProject(source, target, "C#", source_program,
+        SourceProjectImport.WriteProject(source, target, "C#", program,
             [.. order.SelectMany(project => project.Trees).Select(tree => Path.GetRelativePath(source.FullName, tree.FilePath!))],
             converter.optimizations);
     }

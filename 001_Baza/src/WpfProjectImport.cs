@@ -120,13 +120,13 @@ internal sealed class WpfProjectImport(string layout)
             // Names the one extra attribute each kind may carry: Click for buttons and IsChecked
             // for check boxes. Labels and text boxes get their text key again, so they allow
             // nothing extra.
-            var event_ = kind switch
+            var extraAttribute = kind switch
             {
                 FortElementKind.Button => "Click",
                 FortElementKind.CheckBox => "IsChecked",
                 _ => legacy,
             };
-            Attributes(item, Xaml + "Name", "Name", "Canvas.Left", "Canvas.Top", "Width", "Height", legacy, event_);
+            Attributes(item, Xaml + "Name", "Name", "Canvas.Left", "Canvas.Top", "Width", "Height", legacy, extraAttribute);
             var source = (string?)item.Attribute(Xaml + "Name") ?? (string?)item.Attribute("Name");
             var fortElement = new FortFormElement
             {
