@@ -37,13 +37,13 @@ internal sealed class CSharpProjectImport
     internal static string TranslateIntermediate(string source, string name)
     {
         var tree = CSharpSyntaxTree.ParseText(source, new CSharpParseOptions(LanguageVersion.Preview), name);
-        var model = CSharpCompilation.Create("FortImport", [tree], [Reference("System.Runtime"), Reference("System.Console")],
+        var compilation = CSharpCompilation.Create("FortImport", [tree], [Reference("System.Runtime"), Reference("System.Console")],
             new CSharpCompilationOptions(OutputKind.ConsoleApplication));
-        var error = model.GetDiagnostics().FirstOrDefault(d => d.Severity == DiagnosticSeverity.Error);
+        var error = compilation.GetDiagnostics().FirstOrDefault(d => d.Severity == DiagnosticSeverity.Error);
         if (error != null)
             throw Failure(error.Location, "Перенос не прошёл проверку типов: " + error.GetMessage(CultureInfo.InvariantCulture));
         var converter = new CSharpProjectImport();
-        return converter.Translate([new LoadedProject(model, [tree])]);
+        return converter.Translate([new LoadedProject(compilation, [tree])]);
     }
     private readonly Dictionary<ISymbol, string> names = new(SymbolEqualityComparer.Default);
     private readonly StringBuilder definitions = new();
@@ -564,8 +564,8 @@ internal sealed class CSharpProjectImport
             case IConversionOperation { Conversion.IsIdentity: false, Type.SpecialType: SpecialType.System_Int64,
                 Operand.Type.SpecialType: SpecialType.System_Int32 } conversion:
                 return "число<64>(" + Expression(conversion.Operand) + ")";
-            case IConversionOperation { Conversion.IsIdentity: true } useless:
-                return Expression(useless.Operand, parentPrecedence);
+            case IConversionOperation { Conversion.IsIdentity: true } identity:
+                return Expression(identity.Operand, parentPrecedence);
             // A checked narrowing keeps the число<32> conversion. An unchecked one wraps through
             // the helper.
             case IConversionOperation { Type.SpecialType: SpecialType.System_Int32, Operand.Type.SpecialType: SpecialType.System_Int64 } narrowing:

@@ -66,8 +66,8 @@ internal static class NativeProject
             Path.GetExtension(output).ToLowerInvariant() is ".ф" or ".бз")
             throw new CompilationException("Укажите отдельный путь результата и уникальные имена файлов развёртывания");
 
-        BuildOptions options64 = new(mode, 0, false) { ReadFortImport = SourceFiles.ReadFortImport };
-        byte[] main = Compiler.Compile(sources.Select(SourceFiles.Read), options64);
+        BuildOptions buildOptions = new(mode, 0, false) { ReadFortImport = SourceFiles.ReadFortImport };
+        byte[] main = Compiler.Compile(sources.Select(SourceFiles.Read), buildOptions);
         DirectoryInfo temp = Directory.CreateTempSubdirectory("baza-project-");
         try
         {
@@ -81,7 +81,7 @@ internal static class NativeProject
                 string entry = Path.Combine(temp.FullName, "entry.o");
                 // clang links the C runtime, which starts at main, so a small compiled stub
                 // supplies main and forwards to baza.
-                SourceFiles.WriteArtifact(entry, mode, Compiler.Compile([new Source("вход.бз", LinuxMain)], options64), true);
+                SourceFiles.WriteArtifact(entry, mode, Compiler.Compile([new Source("вход.бз", LinuxMain)], buildOptions), true);
                 // $ORIGIN lets the executable find the .so files copied beside it.
                 linkerArguments = ["-no-pie", "-Wl,-rpath,$ORIGIN", "-o", executable, entry, artifact];
             }

@@ -31,7 +31,7 @@ internal static class PythonPackages
       var lockPath = Path.Combine(project, "форт.lock");
       // The exclusive handle serialises concurrent runs on the same project, so two runs cannot
       // read and rewrite форт.lock at once. It is held until Run returns.
-      using var mutation = new FileStream(Path.Combine(project, ".форт-python.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+      using var projectLock = new FileStream(Path.Combine(project, ".форт-python.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
       var lockFile = ReadLock(lockPath);
       var current = lockFile.Targets.GetValueOrDefault(target);
       // Without --обновить, an existing lock entry must match the current CPython version and

@@ -88,8 +88,8 @@ internal sealed class WpfProjectImport(string layout)
     private FortForm Form(XElement node)
     {
         Attributes(node, Xaml + "Class", "Title", "Width", "Height", "ResizeMode");
-        var child = node.Elements().ToArray();
-        if (child is not [XElement canvas] || canvas.Name != Wpf + "Canvas")
+        var children = node.Elements().ToArray();
+        if (children is not [XElement canvas] || canvas.Name != Wpf + "Canvas")
             throw Failure(node, "Первый этап переноса WPF поддерживает окно с одним Canvas.");
         Attributes(canvas);
         var resize = (string?)node.Attribute("ResizeMode");
@@ -109,7 +109,7 @@ internal sealed class WpfProjectImport(string layout)
             // rejected.
             if (item.Name.Namespace != Wpf || item.HasElements || !string.IsNullOrWhiteSpace(item.Value))
                 throw Failure(item, "Ожидается простой элемент без вложенного содержимого.");
-            var (kind, legacy) = item.Name.LocalName switch
+            var (kind, textAttribute) = item.Name.LocalName switch
             {
                 "TextBlock" => (FortElementKind.Label, "Text"),
                 "Button" => (FortElementKind.Button, "Content"),
@@ -124,15 +124,15 @@ internal sealed class WpfProjectImport(string layout)
             {
                 FortElementKind.Button => "Click",
                 FortElementKind.CheckBox => "IsChecked",
-                _ => legacy,
+                _ => textAttribute,
             };
-            Attributes(item, Xaml + "Name", "Name", "Canvas.Left", "Canvas.Top", "Width", "Height", legacy, extraAttribute);
-            var source = (string?)item.Attribute(Xaml + "Name") ?? (string?)item.Attribute("Name");
+            Attributes(item, Xaml + "Name", "Name", "Canvas.Left", "Canvas.Top", "Width", "Height", textAttribute, extraAttribute);
+            var xamlName = (string?)item.Attribute(Xaml + "Name") ?? (string?)item.Attribute("Name");
             var fortElement = new FortFormElement
             {
                 Name = "Элемент" + (form.Elements.Count + 1),
                 Kind = kind,
-                Text = Text(item, legacy, ""),
+                Text = Text(item, textAttribute, ""),
                 X = Number(item, "Canvas.Left", 0),
                 Y = Number(item, "Canvas.Top", 0),
                 Width = Number(item, "Width"),
@@ -148,7 +148,7 @@ internal sealed class WpfProjectImport(string layout)
             }
             // Unnamed elements are not recorded, so handler code cannot refer to them. A repeated
             // x:Name or Name is rejected.
-            if (source != null && !elements.TryAdd(source, fortElement))
+            if (xamlName != null && !elements.TryAdd(xamlName, fortElement))
                 throw Failure(item, "Имя элемента повторяется.");
             if (item.Attribute("Click") is { } click)
             {
