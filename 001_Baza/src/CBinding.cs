@@ -23,13 +23,13 @@ static partial class CBinding {
             var key = parts[0];
             if (key is not ("--clang" or "--цель" or "--поля" or "--флаг" or "--заголовок" or "--структура"
                     or "--функции" or "--пространство" or "--библиотека" or "-o"))
-                throw new CompilationException($"Неизвестный параметр привязки «{key}»", null, 0, 0);
+                throw new CompilationException($"Неизвестный параметр привязки «{key}»");
             // A value comes either after '=' or from the next argument. Only --флаг may repeat.
             string value = parts.Length == 2 ? parts[1]
-                : ++i < args.Length ? args[i] : throw new CompilationException($"Укажите значение «{key}»", null, 0, 0);
+                : ++i < args.Length ? args[i] : throw new CompilationException($"Укажите значение «{key}»");
             if (key == "--флаг") flags.Add(value);
             else if (!options.TryAdd(key, value))
-                throw new CompilationException($"Повторный параметр «{key}»", null, 0, 0);
+                throw new CompilationException($"Повторный параметр «{key}»");
         }
         string clang = options.GetValueOrDefault("--clang", "clang");
         string target = Required("--цель");
@@ -37,51 +37,51 @@ static partial class CBinding {
             "win64" => "x86_64-pc-windows-msvc",
             "linux64" => "x86_64-linux-gnu",
             "rv32i" => "riscv32-unknown-elf",
-            _ => throw new CompilationException("Привязка C поддерживает цели win64, linux64 и rv32i", null, 0, 0)
+            _ => throw new CompilationException("Привязка C поддерживает цели win64, linux64 и rv32i")
         };
         // The path is placed inside a quoted #include line, so quotes and line breaks are
         // rejected. Slashes are unified so the comparison with the output path below works.
         string header = Path.GetFullPath(Required("--заголовок")).Replace('\\', '/');
         if (header.Any(ch => ch is '\n' or '\r' or '"') || !File.Exists(header))
-            throw new CompilationException($"Заголовок C не найден или путь недопустим: {header}", null, 0, 0);
+            throw new CompilationException($"Заголовок C не найден или путь недопустим: {header}");
         string output = Required("-o");
         bool fortBinding = Path.GetExtension(output).Equals(".ф", StringComparison.OrdinalIgnoreCase);
         // The output must be a separate .бз or .ф file and must never be the header itself. The
         // case-insensitive comparison also catches the same file written with different case.
         if (!fortBinding && !Path.GetExtension(output).Equals(".бз", StringComparison.OrdinalIgnoreCase)
             || Path.GetFullPath(output).Replace('\\', '/').Equals(header, StringComparison.OrdinalIgnoreCase))
-            throw new CompilationException("Для привязки укажите отдельный файл .бз или .ф", null, 0, 0);
+            throw new CompilationException("Для привязки укажите отдельный файл .бз или .ф");
 
         var binding = new StringBuilder();
         if (fortBinding) {
             // The function types in Convert only handle win64 and linux64 widths.
             if (target == "rv32i")
-                throw new CompilationException("Объявления «Форта» требуют цели x64", null, 0, 0);
+                throw new CompilationException("Объявления «Форта» требуют цели x64");
             string name = options.GetValueOrDefault("--пространство", "Связи.C");
             // Each dot-separated part must start with a letter or '_'. An empty part, as in
             // "a..b", fails both tests.
             if (!name.Split('.').All(part => CName().IsMatch(part) || part.Length > 0 && (char.IsLetter(part[0]) || part[0] == '_') && part.All(ch => char.IsLetterOrDigit(ch) || ch == '_')))
-                throw new CompilationException("Укажите корректное пространство имён «Форта»", null, 0, 0);
+                throw new CompilationException("Укажите корректное пространство имён «Форта»");
             binding.AppendLine($"пространство {name}").AppendLine();
             if (options.TryGetValue("--функции", out string? functionNames)) {
                 string? functionLibrary = options.GetValueOrDefault("--библиотека");
                 if (functionLibrary is not null && (functionLibrary.Length == 0 || functionLibrary.Any(ch => !char.IsAsciiLetterOrDigit(ch) && ch is not ('-' or '.' or '_'))))
-                    throw new CompilationException("Укажите имя динамической библиотеки без пути", null, 0, 0);
+                    throw new CompilationException("Укажите имя динамической библиотеки без пути");
                 string functionAst = RunClang(clang, triple, flags, $"#include \"{header}\"\n", ["-fsyntax-only", "-Xclang", "-ast-dump=json"]);
                 AppendFortFunctions(binding, functionAst, functionNames, functionLibrary, target, header);
             }
             // With only --функции, the file is written here and the struct options stay optional.
             if (!options.ContainsKey("--структура")) {
-                if (!options.ContainsKey("--функции")) throw new CompilationException("Укажите --функции или --структура и --поля", null, 0, 0);
+                if (!options.ContainsKey("--функции")) throw new CompilationException("Укажите --функции или --структура и --поля");
                 SourceFiles.Save(output, binding.ToString(), true);
                 return;
             }
         } else if (options.ContainsKey("--функции") || options.ContainsKey("--пространство") || options.ContainsKey("--библиотека"))
-            throw new CompilationException("Для функций, пространства имён или библиотеки укажите выходной файл .ф", null, 0, 0);
+            throw new CompilationException("Для функций, пространства имён или библиотеки укажите выходной файл .ф");
         string structure = Required("--структура");
         string[] fields = Required("--поля").Split(',', StringSplitOptions.TrimEntries);
         if (!CName().IsMatch(structure) || fields.Any(field => !CName().IsMatch(field)) || fields.Distinct(StringComparer.Ordinal).Count() != fields.Length)
-            throw new CompilationException("Укажите имя struct и уникальные имена простых полей C через запятую", null, 0, 0);
+            throw new CompilationException("Укажите имя struct и уникальные имена простых полей C через запятую");
 
         var source = new StringBuilder($"#include \"{header}\"\n");
         // The table holds sizeof and _Alignof of the struct, then an offsetof and sizeof pair for
@@ -98,19 +98,19 @@ static partial class CBinding {
         string[] outputOptions = target == "rv32i" ? ["-march=rv32i", "-mabi=ilp32", "-S", "-emit-llvm", "-o", "-"]
             : ["-S", "-emit-llvm", "-o", "-"];
         var match = Declaration().Match(RunClang(clang, triple, flags, source.ToString(), outputOptions));
-        if (!match.Success) throw new CompilationException("В машинно-независимом выводе Clang отсутствует таблица размещения C", null, 0, 0);
+        if (!match.Success) throw new CompilationException("В машинно-независимом выводе Clang отсутствует таблица размещения C");
         var elements = match.Groups["values"].Value.Split(',').Select(text => Element().Match(text)).ToArray();
         // There must be exactly 2 + 2 × fields. For 3 fields that is 8 values, and field i sits at
         // indices 2 + 2i (offset) and 3 + 2i (size).
         if (elements.Length != 2 + 2 * fields.Length || elements.Any(element => !element.Success))
-            throw new CompilationException("Clang вернул неподдерживаемую таблицу размещения C", null, 0, 0);
+            throw new CompilationException("Clang вернул неподдерживаемую таблицу размещения C");
         // Parsing through ulong turns the matched digits into a canonical decimal, so "007"
         // becomes "7". A value above ulong.MaxValue throws OverflowException.
         string Number(int index) =>
             ulong.Parse(elements[index].Groups["number"].Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
         // An empty value counts as a missing option.
         string Required(string key) => options.TryGetValue(key, out string? value) && value.Length > 0
-            ? value : throw new CompilationException($"Укажите параметр «{key}»", null, 0, 0);
+            ? value : throw new CompilationException($"Укажите параметр «{key}»");
         if (fortBinding) {
             binding.AppendLine($"публично кон {structure}_размер: число = {Number(0)}");
             binding.AppendLine($"публично кон {structure}_выравнивание: число = {Number(1)}");
@@ -152,14 +152,14 @@ static partial class CBinding {
             process.StandardInput.Close();
             process.WaitForExit();
             if (process.ExitCode != 0)
-                throw new CompilationException("Clang отклонил описание C. Поддерживаются именованные поля фиксированного размера.\n" + errors.GetAwaiter().GetResult().Trim(), null, 0, 0);
+                throw new CompilationException("Clang отклонил описание C. Поддерживаются именованные поля фиксированного размера.\n" + errors.GetAwaiter().GetResult().Trim());
             return output.GetAwaiter().GetResult();
         }
     }
     private static void AppendFortFunctions(StringBuilder binding, string ast, string names, string? library, string target, string header) {
         var requestedNames = names.Split(',', StringSplitOptions.TrimEntries);
         if (requestedNames.Any(name => !CName().IsMatch(name)) || requestedNames.Distinct(StringComparer.Ordinal).Count() != requestedNames.Length)
-            throw new CompilationException("Укажите уникальные имена функций C через запятую", null, 0, 0);
+            throw new CompilationException("Укажите уникальные имена функций C через запятую");
         using var document = JsonDocument.Parse(ast, new JsonDocumentOptions { MaxDepth = 512 });
         // Only top-level declarations are searched, and the first FunctionDecl with the name wins.
         var declarations = document.RootElement.GetProperty("inner").EnumerateArray().ToArray();

@@ -43,8 +43,7 @@ internal sealed class ClangProjectImport
         // Exactly one file of the chosen language is allowed, and none of the other.
         if (sources.Length != 1 || Files(project, !cpp).Length != 0)
             throw new CompilationException(
-                "Поддерживается проект с одной единицей трансляции C или C++.",
-                null, 0, 0);
+                "Поддерживается проект с одной единицей трансляции C или C++.");
 
         FileInfo source = sources[0];
         string language = cpp ? "c++" : "c";
@@ -57,8 +56,7 @@ internal sealed class ClangProjectImport
 
         if (tree.ExitCode != 0)
             throw new CompilationException(
-                Encoding.UTF8.GetString(tree.Errors).TrimEnd(),
-                null, 0, 0);
+                Encoding.UTF8.GetString(tree.Errors).TrimEnd());
 
         using JsonDocument document = JsonDocument.Parse(tree.Output,
             new JsonDocumentOptions { MaxDepth = 512 });
@@ -115,7 +113,7 @@ internal sealed class ClangProjectImport
         if (defined.Count(node => Text(node, "name") == "main") != 1)
             throw new CompilationException(
                 "В файле C/C++ нужна одна функция main.",
-                path, 0, 0);
+                path);
 
         HashSet<(string, string)> available = defined
             .Select(node => (Text(node, "name"), TypeOf(node))).ToHashSet();
@@ -125,7 +123,7 @@ internal sealed class ClangProjectImport
         if (functions.Keys.Any(key => !available.Contains(key)))
             throw new CompilationException(
                 "Обнаружена функция без определения в выбранном исходнике.",
-                path, 0, 0);
+                path);
 
         // Functions are emitted in source order, which C# allows because members can be used
         // before they are declared.
