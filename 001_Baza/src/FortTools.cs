@@ -70,7 +70,7 @@ internal static class FortTools {
         string[] suggestions = results.Length == 0 ? Suggestions(query, searchable) : [];
         if (json)
             Console.WriteLine(
-JsonSerializer.Serialize(new { query, matches = results, suggestions }, OutputJson));
+                JsonSerializer.Serialize(new { query, matches = results, suggestions }, OutputJson));
         else if (results.Length == 0) {
             Console.Error.WriteLine(
                 English ? $"No reference entries match “{query}”." : $"В справочнике нет совпадений для «{query}».");
@@ -79,7 +79,7 @@ JsonSerializer.Serialize(new { query, matches = results, suggestions }, OutputJs
         } else
             foreach (FortReferenceCard card in results)
                 Console.WriteLine(
-$"{card.Name}\t{card.Signature}\t{card.Description}\t{card.Example.Replace("\n", "↵")}");
+                    $"{card.Name}\t{card.Signature}\t{card.Description}\t{card.Example.Replace("\n", "↵")}");
         // Exit code 1 means no matches, for both text and JSON output.
         return results.Length == 0 ? 1 : 0;
     }

@@ -10,7 +10,9 @@ internal static class PythonPackages
    internal static int Run(string[] args)
    {
       if (args.Length != 3) throw new CompilationException("Ожидаются форт.проект, цель и выход или --обновить");
-      var projectPath = Path.GetFullPath(args[0]);      var target = args[1]; var update = args[2] is "--обновить";
+      var projectPath = Path.GetFullPath(args[0]);
+      var target = args[1];
+      var update = args[2] is "--обновить";
       var project = Path.GetDirectoryName(projectPath)!;
       using var document = ReadJson(projectPath);
       var packages = Required(Required(document.RootElement, "python"), "пакеты");
@@ -318,10 +320,10 @@ internal static class PythonPackages
       {
          var output = process.StandardOutput.ReadToEndAsync();
          var error = process.StandardError.ReadToEndAsync();
-      // Both streams are already being drained asynchronously. Waiting before reading them avoids
-      // a deadlock when CPython fills one pipe buffer while the other is unread.
-      process.WaitForExit();
-      if (process.ExitCode != 0) throw new CompilationException($"CPython завершился с кодом {process.ExitCode}. {error.GetAwaiter().GetResult().Trim()}");
+         // Both streams are already being drained asynchronously. Waiting before reading them avoids
+         // a deadlock when CPython fills one pipe buffer while the other is unread.
+         process.WaitForExit();
+         if (process.ExitCode != 0) throw new CompilationException($"CPython завершился с кодом {process.ExitCode}. {error.GetAwaiter().GetResult().Trim()}");
          return output.GetAwaiter().GetResult();
       }
    }

@@ -6,7 +6,7 @@ using System.Text;
 /// <summary>Переносит папку с одним файлом Python через встроенный сценарий разбора, выполняемый в изолированном CPython.</summary>
 static class PythonProjectImport
 {
-	/// <summary>Запускает встроенный сценарий для файла .py и записывает его вывод как Форт-проект.</summary>
+    /// <summary>Запускает встроенный сценарий для файла .py и записывает его вывод как Форт-проект.</summary>
     internal static void Convert(DirectoryInfo project, string target, string? tool)
     {
         // Reparse points are skipped so a link cannot bring in a file from outside the folder;

@@ -269,7 +269,8 @@ internal sealed class WpfProjectImport(string layout)
 
     private CompilationException Failure(XObject node, string message)
     {
-        IXmlLineInfo line = node; return new(message, layoutFile, line.LineNumber, line.LinePosition);
+        IXmlLineInfo line = node;
+        return new(message, layoutFile, line.LineNumber, line.LinePosition);
     }
 
     private static CompilationException Error(SyntaxNode node, string file, string message)
