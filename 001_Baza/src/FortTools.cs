@@ -168,7 +168,7 @@ internal static class FortTools {
             : Path.Combine(AppContext.BaseDirectory, "форт", "курс", "примеры", "проверка-агента");
         // The same options are used for reading, so the scenario file uses camelCase keys such as
         // "sources" and "output".
-        Example[] examples = System.Text.Json.JsonSerializer.Deserialize<Example[]>(
+        Example[] examples = JsonSerializer.Deserialize<Example[]>(
             File.ReadAllText(Path.Combine(examplePath, "проверки.json")), OutputJson) ??
             throw new CompilationException("Проверочные сценарии отсутствуют");
         bool windows = OperatingSystem.IsWindows();

@@ -46,7 +46,7 @@ internal static class GoProjectImport
             arguments.AddRange(production.Select(file => file.FullName));
             // A null tool falls back to "go" on PATH. Stdin is empty, and the run is limited to
             // two minutes and to the default output size per stream.
-            ImportProcess.Execution execution = ImportProcess.Run(tool ?? "go", arguments.ToArray(), holder.FullName, Array.Empty<byte>(), TimeSpan.FromMinutes(2), environment: environment).GetAwaiter().GetResult();
+            ImportProcess.Execution execution = ImportProcess.Run(tool ?? "go", arguments, holder.FullName, Array.Empty<byte>(), TimeSpan.FromMinutes(2), environment: environment).GetAwaiter().GetResult();
             // go run adds its own "exit status N" line after the translator's message.
             if (execution.ExitCode != 0) throw new CompilationException(System.Text.RegularExpressions.Regex.Replace(Encoding.UTF8.GetString(execution.Errors).TrimEnd(), @"\s*exit status \d+$", ""));
             string intermediate = CSharpProjectImport.TranslateIntermediate(Encoding.UTF8.GetString(execution.Output), production[0].FullName);

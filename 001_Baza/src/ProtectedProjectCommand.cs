@@ -11,7 +11,7 @@ internal static class ProtectedProjectCommand
     internal static int Run(string[] args)
     {
         // Key generation accepts only this exact two-argument form and skips option parsing.
-        if (args.Length == 2 && args[0] == "ключ") { string keyPath = args[1]; ProtectedProject.GenerateKey(keyPath); return 0; }
+        if (args.Length == 2 && args[0] == "ключ") { ProtectedProject.GenerateKey(args[1]); return 0; }
         var options = new Dictionary<string, string>(StringComparer.Ordinal); var paths = new List<string>(); bool reader = false;
         // Each value option consumes the next argument. A missing value or a repeated option falls
         // through to the usage error, and so does a second pipe flag.
