@@ -52,7 +52,7 @@ internal sealed class ClangProjectImport
              cpp ? "-std=c++20" : "-std=c17",
              "-fsyntax-only", "-fno-color-diagnostics",
              "-Xclang", "-ast-dump=json", "--", source.FullName],
-            project.FullName, [], TimeSpan.FromSeconds(30), 33554432, null).GetAwaiter().GetResult();
+            project.FullName, [], TimeSpan.FromSeconds(30), 32 * 1024 * 1024).GetAwaiter().GetResult();
 
         if (tree.ExitCode != 0)
             throw new CompilationException(
