@@ -24,9 +24,9 @@ internal sealed class CSharpProjectImport
         var loaded = new Dictionary<string, LoadedProject>(PathComparer);
         var loading = new HashSet<string>(PathComparer);
         var order = new List<LoadedProject>();
-        var reference = Reference("System.Runtime");
+        var runtime = Reference("System.Runtime");
         var console = Reference("System.Console");
-        converter.LoadProject(projectFiles[0], source.FullName, loaded, loading, order, [reference, console]);
+        converter.LoadProject(projectFiles[0], source.FullName, loaded, loading, order, [runtime, console]);
         var program = converter.Translate(order);
         // The listed source files are relative to the selected folder.
         SourceProjectImport.WriteProject(source, target, "C#", program,
