@@ -47,18 +47,18 @@ internal sealed class ClangProjectImport
 
         FileInfo source = sources[0];
         string language = cpp ? "c++" : "c";
-        ImportProcess.Execution tree = ImportProcess.Run(tool ?? "clang",
+        ImportProcess.Execution execution = ImportProcess.Run(tool ?? "clang",
             ["-x", language,
              cpp ? "-std=c++20" : "-std=c17",
              "-fsyntax-only", "-fno-color-diagnostics",
              "-Xclang", "-ast-dump=json", "--", source.FullName],
             project.FullName, [], TimeSpan.FromSeconds(30), 32 * 1024 * 1024).GetAwaiter().GetResult();
 
-        if (tree.ExitCode != 0)
+        if (execution.ExitCode != 0)
             throw new CompilationException(
-                Encoding.UTF8.GetString(tree.Errors).TrimEnd());
+                Encoding.UTF8.GetString(execution.Errors).TrimEnd());
 
-        using JsonDocument document = JsonDocument.Parse(tree.Output,
+        using JsonDocument document = JsonDocument.Parse(execution.Output,
             new JsonDocumentOptions { MaxDepth = 512 });
 
         ClangProjectImport importer = new(source.FullName);
