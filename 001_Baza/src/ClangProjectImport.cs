@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -44,24 +43,22 @@ internal sealed class ClangProjectImport
         // Exactly one file of the chosen language is allowed, and none of the other.
         if (sources.Length != 1 || Files(project, !cpp).Length != 0)
             throw new CompilationException(
-                "Поддерживается проект с одной единицей трансляции C или C++.",
-                null, 0, 0);
+                "Поддерживается проект с одной единицей трансляции C или C++.");
 
         FileInfo source = sources[0];
         string language = cpp ? "c++" : "c";
-        ImportProcess.Execution tree = ImportProcess.Run(tool ?? "clang",
+        ImportProcess.Execution execution = ImportProcess.Run(tool ?? "clang",
             ["-x", language,
              cpp ? "-std=c++20" : "-std=c17",
              "-fsyntax-only", "-fno-color-diagnostics",
              "-Xclang", "-ast-dump=json", "--", source.FullName],
-            project.FullName, [], TimeSpan.FromSeconds(30), 33554432, null).GetAwaiter().GetResult();
+            project.FullName, [], TimeSpan.FromSeconds(30), 32 * 1024 * 1024).GetAwaiter().GetResult();
 
-        if (tree.ExitCode != 0)
+        if (execution.ExitCode != 0)
             throw new CompilationException(
-                Encoding.UTF8.GetString(tree.Errors).TrimEnd(),
-                null, 0, 0);
+                Encoding.UTF8.GetString(execution.Errors).TrimEnd());
 
-        using JsonDocument document = JsonDocument.Parse(tree.Output,
+        using JsonDocument document = JsonDocument.Parse(execution.Output,
             new JsonDocumentOptions { MaxDepth = 512 });
 
         ClangProjectImport importer = new(source.FullName);
@@ -116,7 +113,7 @@ internal sealed class ClangProjectImport
         if (defined.Count(node => Text(node, "name") == "main") != 1)
             throw new CompilationException(
                 "В файле C/C++ нужна одна функция main.",
-                path, 0, 0);
+                path);
 
         HashSet<(string, string)> available = defined
             .Select(node => (Text(node, "name"), TypeOf(node))).ToHashSet();
@@ -126,7 +123,7 @@ internal sealed class ClangProjectImport
         if (functions.Keys.Any(key => !available.Contains(key)))
             throw new CompilationException(
                 "Обнаружена функция без определения в выбранном исходнике.",
-                path, 0, 0);
+                path);
 
         // Functions are emitted in source order, which C# allows because members can be used
         // before they are declared.

@@ -70,7 +70,7 @@ internal static class FortTools {
         string[] suggestions = results.Length == 0 ? Suggestions(query, searchable) : [];
         if (json)
             Console.WriteLine(
-JsonSerializer.Serialize(new { query, matches = results, suggestions }, OutputJson));
+                JsonSerializer.Serialize(new { query, matches = results, suggestions }, OutputJson));
         else if (results.Length == 0) {
             Console.Error.WriteLine(
                 English ? $"No reference entries match “{query}”." : $"В справочнике нет совпадений для «{query}».");
@@ -79,7 +79,7 @@ JsonSerializer.Serialize(new { query, matches = results, suggestions }, OutputJs
         } else
             foreach (FortReferenceCard card in results)
                 Console.WriteLine(
-$"{card.Name}\t{card.Signature}\t{card.Description}\t{card.Example.Replace("\n", "↵")}");
+                    $"{card.Name}\t{card.Signature}\t{card.Description}\t{card.Example.Replace("\n", "↵")}");
         // Exit code 1 means no matches, for both text and JSON output.
         return results.Length == 0 ? 1 : 0;
     }
@@ -168,7 +168,7 @@ $"{card.Name}\t{card.Signature}\t{card.Description}\t{card.Example.Replace("\n",
             : Path.Combine(AppContext.BaseDirectory, "форт", "курс", "примеры", "проверка-агента");
         // The same options are used for reading, so the scenario file uses camelCase keys such as
         // "sources" and "output".
-        Example[] examples = System.Text.Json.JsonSerializer.Deserialize<Example[]>(
+        Example[] examples = JsonSerializer.Deserialize<Example[]>(
             File.ReadAllText(Path.Combine(examplePath, "проверки.json")), OutputJson) ??
             throw new CompilationException("Проверочные сценарии отсутствуют");
         bool windows = OperatingSystem.IsWindows();

@@ -10,7 +10,9 @@ internal static class PythonPackages
    internal static int Run(string[] args)
    {
       if (args.Length != 3) throw new CompilationException("Ожидаются форт.проект, цель и выход или --обновить");
-      var projectPath = Path.GetFullPath(args[0]);      var target = args[1]; var update = args[2] is "--обновить";
+      var projectPath = Path.GetFullPath(args[0]);
+      var target = args[1];
+      var update = args[2] is "--обновить";
       var project = Path.GetDirectoryName(projectPath)!;
       using var document = ReadJson(projectPath);
       var packages = Required(Required(document.RootElement, "python"), "пакеты");
@@ -31,7 +33,7 @@ internal static class PythonPackages
       var lockPath = Path.Combine(project, "форт.lock");
       // The exclusive handle serialises concurrent runs on the same project, so two runs cannot
       // read and rewrite форт.lock at once. It is held until Run returns.
-      using var mutation = new FileStream(Path.Combine(project, ".форт-python.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+      using var projectLock = new FileStream(Path.Combine(project, ".форт-python.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
       var lockFile = ReadLock(lockPath);
       var current = lockFile.Targets.GetValueOrDefault(target);
       // Without --обновить, an existing lock entry must match the current CPython version and
@@ -318,10 +320,10 @@ internal static class PythonPackages
       {
          var output = process.StandardOutput.ReadToEndAsync();
          var error = process.StandardError.ReadToEndAsync();
-      // Both streams are already being drained asynchronously. Waiting before reading them avoids
-      // a deadlock when CPython fills one pipe buffer while the other is unread.
-      process.WaitForExit();
-      if (process.ExitCode != 0) throw new CompilationException($"CPython завершился с кодом {process.ExitCode}. {error.GetAwaiter().GetResult().Trim()}");
+         // Both streams are already being drained asynchronously. Waiting before reading them avoids
+         // a deadlock when CPython fills one pipe buffer while the other is unread.
+         process.WaitForExit();
+         if (process.ExitCode != 0) throw new CompilationException($"CPython завершился с кодом {process.ExitCode}. {error.GetAwaiter().GetResult().Trim()}");
          return output.GetAwaiter().GetResult();
       }
    }
