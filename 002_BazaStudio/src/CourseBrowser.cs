@@ -1,8 +1,6 @@
-using System.Drawing;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 namespace Baza.Studio;
 

@@ -1,5 +1,3 @@
-using System.Buffers;
-
 namespace Baza.Studio;
 
 internal sealed partial class StudioForm : Form {

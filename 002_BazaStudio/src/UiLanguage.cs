@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Baza.Studio;
 
