@@ -138,7 +138,7 @@ internal sealed class FormCanvas : Control
         if (Selected is FortFormElement selected)
         {
             Rectangle outline = Rectangle.Inflate(BoundsOf(selected), 2, 2);
-            using Pen dash = new(palette.Link) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
+            using Pen dash = new(palette.Link) { DashStyle = DashStyle.Dash };
             using SolidBrush blue = new(palette.Link);
             graphics.DrawRectangle(dash, outline);
             graphics.FillRectangle(blue, HandleOf(selected));

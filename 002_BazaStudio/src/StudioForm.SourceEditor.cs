@@ -34,7 +34,7 @@ internal sealed partial class StudioForm : Form
     /// dates come before identifiers so "дата(...)" is one token. An unclosed quote colours up to
     /// the end of the line.
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex Tokens = new(
+    static readonly Regex Tokens = new(
         @"(?<comment>//[^\r\n]*)|(?<date>\bдата[ \t]*\([ \t]*(?:""(?:\\.|[^""\\\r\n])*""|[0-9, \t]+)[ \t]*\))|(?<string>""(?:\\.|[^""\\\r\n])*""?|'(?:\\.|[^'\\\r\n])*'?)|(?<number>\b(?:0[xX][0-9a-fA-F_]+|0[bB][01_]+|[0-9][0-9_]*(?:\.[0-9][0-9_]*)?)(?:[eE][+-]?[0-9]+)?)|(?<identifier>[\p{L}_][\p{L}\p{N}_]*)|(?<operator>![:=]?|[+\-*/%<>=&|^~?:;.,\[\](){}])");
     /// <summary>
     /// keys is only display text; it does not register a shortcut.
@@ -50,7 +50,7 @@ internal sealed partial class StudioForm : Form
 
     sealed class SourceEditor : RichTextBox
     {
-        readonly record struct ColorRange(int Index, int Length, string Key) : IEquatable<ColorRange>;
+        readonly record struct ColorRange(int Index, int Length, string Key);
         [StructLayout(LayoutKind.Sequential, Size = 116)]
         struct CharacterFormat
         {
@@ -419,7 +419,7 @@ internal sealed partial class StudioForm : Form
 
         static IEnumerable<ColorRange> ColorRanges(string text)
         {
-            foreach (System.Text.RegularExpressions.Match match in Tokens.Matches(text))
+            foreach (Match match in Tokens.Matches(text))
             {
                 var key = match.Groups["identifier"].Success
                     ? Keywords.Contains(match.Value) ? "keyword" : Types.Contains(match.Value) ? "type" : "identifier"

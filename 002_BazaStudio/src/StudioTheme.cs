@@ -362,7 +362,7 @@ internal static class StudioTheme
         var selected = args.State.HasFlag(DrawItemState.Selected);
         var background = selected ? c.Selection : c.Surface;
         var foreground = selected ? c.SelectionText : list.Enabled ? c.Text : c.Muted;
-        using var fill = new System.Drawing.SolidBrush(background);
+        using var fill = new SolidBrush(background);
         args.Graphics.FillRectangle(fill, args.Bounds);
         // Insets the text by 3 px on each side. For example, bounds 200 px wide leave 194 px for
         // text.
@@ -382,7 +382,7 @@ internal static class StudioTheme
         var selected = args.State.HasFlag(TreeNodeStates.Selected) && (tree.Focused || !tree.HideSelection);
         var background = selected ? c.Selection : c.Surface;
         var foreground = selected ? c.SelectionText : c.Text;
-        using var fill = new System.Drawing.SolidBrush(background);
+        using var fill = new SolidBrush(background);
         args.Graphics.FillRectangle(fill, args.Bounds);
         TextRenderer.DrawText(args.Graphics, node.Text, node.NodeFont ?? tree.Font, args.Bounds, foreground,
             TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
