@@ -45,7 +45,7 @@ internal sealed class FormCanvas : Control
     public void SetProject(FortForm model)
     {
         project = model;
-        Size = new(project.Width + Edge * 2 + 6, project.Height + 40 + Caption + 6);
+        Size = new(project.Width + Edge * 2 + 6, project.Height + Edge * 2 + Caption + 6);
         Invalidate();
     }
 
@@ -54,14 +54,14 @@ internal sealed class FormCanvas : Control
         base.OnPaint(e);
         Graphics graphics = e.Graphics;
         StudioTheme.Palette palette = StudioTheme.Current;
-        (int window, int panel, int fill) = project.Palette;
-        Color windowColor = FromRgb(window);
-        Color panelColor = FromRgb(panel);
-        Color fillColor = FromRgb(fill);
-        Color surface = Light(windowColor) ? Color.White : Color.FromArgb(57, 66, 83);
+        (int background, int foreground, int accent) = project.Palette;
+        Color backgroundColor = FromRgb(background);
+        Color foregroundColor = FromRgb(foreground);
+        Color accentColor = FromRgb(accent);
+        Color surface = Light(backgroundColor) ? Color.White : Color.FromArgb(57, 66, 83);
         // The client area starts below the caption: Edge 20 + Caption 36 = 56.
-        Rectangle content = new(Edge, 56, project.Width, project.Height);
-        using SolidBrush border = new(palette.Border), back = new(palette.Panel), clientBrush = new(windowColor);
+        Rectangle content = new(Edge, Edge + Caption, project.Width, project.Height);
+        using SolidBrush border = new(palette.Border), back = new(palette.Panel), clientBrush = new(backgroundColor);
         // The shadow, offset 5 px, is painted first so the caption and client area cover all but
         // its lower-right strip.
         graphics.FillRectangle(border, Edge + 5, Edge + 5, project.Width, project.Height + Caption);
@@ -77,14 +77,14 @@ internal sealed class FormCanvas : Control
         foreach (FortFormElement element in project.Elements)
         {
             Rectangle bounds = BoundsOf(element);
-            Color textColor = panelColor;
+            Color textColor = foregroundColor;
             Rectangle text = Rectangle.Inflate(bounds, -3, 0);
             TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
             if (element.Kind is FortElementKind.Button)
             {
-                using SolidBrush button = new(fillColor);
+                using SolidBrush button = new(accentColor);
                 graphics.FillRectangle(button, bounds);
-                textColor = Light(fillColor) ? Color.Black : Color.White;
+                textColor = Light(accentColor) ? Color.Black : Color.White;
                 flags |= TextFormatFlags.HorizontalCenter;
             }
             else if (element.Kind is FortElementKind.Input or FortElementKind.Diff
@@ -109,9 +109,9 @@ internal sealed class FormCanvas : Control
                     Rectangle original = new(bounds.Left + 5, bounds.Top, bounds.Width / 2 - 10, bounds.Height);
                     Rectangle next = new(split + 5, bounds.Top, original.Width, bounds.Height);
                     TextRenderer.DrawText(graphics, UiLanguage.Localize("Исходный текст", "Original text"),
-                        Font, original, panelColor, flags);
+                        Font, original, foregroundColor, flags);
                     TextRenderer.DrawText(graphics, UiLanguage.Localize("Новый текст", "New text"),
-                        Font, next, panelColor, flags);
+                        Font, next, foregroundColor, flags);
                     continue;
                 }
             }
@@ -125,7 +125,7 @@ internal sealed class FormCanvas : Control
                 ControlPaint.DrawBorder(graphics, box, palette.Border, ButtonBorderStyle.Solid);
                 if (element.Checked)
                 {
-                    using Pen check = new(panelColor, 1.5f);
+                    using Pen check = new(foregroundColor, 1.5f);
                     int left = box.Left, top = box.Top;
                     graphics.DrawLines(check, new Point[] { new(left + 3, top + 6), new(left + 5, top + 9), new(left + 10, top + 3) });
                 }
@@ -139,9 +139,9 @@ internal sealed class FormCanvas : Control
         {
             Rectangle outline = Rectangle.Inflate(BoundsOf(selected), 2, 2);
             using Pen dash = new(palette.Link) { DashStyle = DashStyle.Dash };
-            using SolidBrush blue = new(palette.Link);
+            using SolidBrush handle = new(palette.Link);
             graphics.DrawRectangle(dash, outline);
-            graphics.FillRectangle(blue, HandleOf(selected));
+            graphics.FillRectangle(handle, HandleOf(selected));
         }
     }
 

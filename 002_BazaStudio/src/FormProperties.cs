@@ -30,26 +30,26 @@ internal class FormEnumConverter : EnumConverter
 // Свойства окна; из них строится таблица редактора страницы.
 internal sealed class FormProperties
 {
-    private readonly FortForm _f;
-    public FormProperties(FortForm form) { _f = form; }
+    private readonly FortForm form;
+    public FormProperties(FortForm form) { this.form = form; }
 
     [FormCategory("Окно"), FormLabel("Заголовок")]
-    public string Title { get => _f.Title; set => _f.Title = value; }
+    public string Title { get => form.Title; set => form.Title = value; }
 
     [FormCategory("Размер"), FormLabel("Ширина"), RefreshProperties(RefreshProperties.All)]
     public int Width
     {
-        get => _f.Width;
+        get => form.Width;
         set
         {
             // The window stays within 240..1920, then elements are shrunk and pulled left so none
             // crosses the new right edge. At width 300, an element 400 wide at X 50 becomes 300
             // wide at X 0. Width is cut before X, so X never goes negative.
-            _f.Width = Math.Clamp(value, 240, 1920);
-            foreach (var el in _f.Elements)
+            form.Width = Math.Clamp(value, 240, 1920);
+            foreach (var element in form.Elements)
             {
-                el.Width = Math.Min(el.Width, _f.Width);
-                el.X = Math.Min(el.X, _f.Width - el.Width);
+                element.Width = Math.Min(element.Width, form.Width);
+                element.X = Math.Min(element.X, form.Width - element.Width);
             }
         }
     }
@@ -57,16 +57,16 @@ internal sealed class FormProperties
     [FormCategory("Размер"), FormLabel("Высота"), RefreshProperties(RefreshProperties.All)]
     public int Height
     {
-        get => _f.Height;
+        get => form.Height;
         set
         {
             // Same rule vertically within 160..1080: height is cut before Y, so Y cannot go
             // negative.
-            _f.Height = Math.Clamp(value, 160, 1080);
-            foreach (var el in _f.Elements)
+            form.Height = Math.Clamp(value, 160, 1080);
+            foreach (var element in form.Elements)
             {
-                el.Height = Math.Min(el.Height, _f.Height);
-                el.Y = Math.Min(el.Y, _f.Height - el.Height);
+                element.Height = Math.Min(element.Height, form.Height);
+                element.Y = Math.Min(element.Y, form.Height - element.Height);
             }
         }
     }
@@ -74,21 +74,21 @@ internal sealed class FormProperties
     [FormCategory("Положение"), FormLabel("Изменяемый размер")]
     public bool Resizable
     {
-        get => _f.Resizable;
+        get => form.Resizable;
         set
         {
-            _f.Resizable = value;
+            form.Resizable = value;
             // Stretching is kept only in a resizable window, so turning resizing off clears it on
             // every element. The stretch setters in ElementProperties keep the same rule from the
             // other side.
             if (!value)
-                foreach (var el in _f.Elements)
-                    el.StretchWidth = el.StretchHeight = false;
+                foreach (var element in form.Elements)
+                    element.StretchWidth = element.StretchHeight = false;
         }
     }
 
     [FormCategory("Оформление"), FormLabel("Тема"), TypeConverter(typeof(FormThemeConverter)), RefreshProperties(RefreshProperties.All)]
-    public FortFormTheme Theme { get => _f.Theme; set => _f.Theme = value; }
+    public FortFormTheme Theme { get => form.Theme; set => form.Theme = value; }
 
     /// <summary>
     /// Editing any colour switches Theme to Custom, so every row is reread.
@@ -96,36 +96,36 @@ internal sealed class FormProperties
     [FormCategory("Оформление"), FormLabel("Фон"), RefreshProperties(RefreshProperties.All)]
     public Color Background
     {
-        get => FormCanvas.FromRgb(_f.Palette.Item1);
-        set { UseCustomTheme(); _f.Background = ColorCode(value); }
+        get => FormCanvas.FromRgb(form.Palette.Background);
+        set { UseCustomTheme(); form.Background = ColorCode(value); }
     }
 
     [FormCategory("Оформление"), FormLabel("Текст"), RefreshProperties(RefreshProperties.All)]
     public Color Foreground
     {
-        get => FormCanvas.FromRgb(_f.Palette.Item2);
-        set { UseCustomTheme(); _f.Foreground = ColorCode(value); }
+        get => FormCanvas.FromRgb(form.Palette.Foreground);
+        set { UseCustomTheme(); form.Foreground = ColorCode(value); }
     }
 
     [FormCategory("Оформление"), FormLabel("Акцент кнопок"), RefreshProperties(RefreshProperties.All)]
     public Color Accent
     {
-        get => FormCanvas.FromRgb(_f.Palette.Item3);
-        set { UseCustomTheme(); _f.Accent = ColorCode(value); }
+        get => FormCanvas.FromRgb(form.Palette.Accent);
+        set { UseCustomTheme(); form.Accent = ColorCode(value); }
     }
 
     private void UseCustomTheme()
     {
         // Already custom, so the stored colours are the ones shown and nothing needs copying.
-        if (_f.Theme == FortFormTheme.Custom) return;
+        if (form.Theme == FortFormTheme.Custom) return;
         // The palette is captured before Theme changes, and all three colours are written. That
         // way the two not being edited keep the values they had under the previous theme. X6 gives
         // six hex digits: 0x1E90FF becomes "#1E90FF".
-        var p = _f.Palette;
-        _f.Theme = FortFormTheme.Custom;
-        _f.Background = $"#{p.Item1:X6}";
-        _f.Foreground = $"#{p.Item2:X6}";
-        _f.Accent = $"#{p.Item3:X6}";
+        var palette = form.Palette;
+        form.Theme = FortFormTheme.Custom;
+        form.Background = $"#{palette.Background:X6}";
+        form.Foreground = $"#{palette.Foreground:X6}";
+        form.Accent = $"#{palette.Accent:X6}";
     }
 
     /// <summary>
@@ -137,12 +137,12 @@ internal sealed class FormProperties
 // Свойства элемента; свойства конкретного вида добавляют наследники.
 internal class ElementProperties
 {
-    private readonly FortForm Form;
+    private readonly FortForm form;
     protected FortFormElement Item { get; }
 
     public ElementProperties(FortForm form, FortFormElement item)
     {
-        Form = form;
+        this.form = form;
         Item = item;
     }
 
@@ -160,29 +160,29 @@ internal class ElementProperties
     /// may sit at X 0 to 540.
     /// </summary>
     [FormCategory("Положение"), FormLabel("Слева")]
-    public int X { get => Item.X; set => Item.X = Math.Clamp(value, 0, Form.Width - Item.Width); }
+    public int X { get => Item.X; set => Item.X = Math.Clamp(value, 0, form.Width - Item.Width); }
 
     [FormCategory("Положение"), FormLabel("Сверху")]
-    public int Y { get => Item.Y; set => Item.Y = Math.Clamp(value, 0, Form.Height - Item.Height); }
+    public int Y { get => Item.Y; set => Item.Y = Math.Clamp(value, 0, form.Height - Item.Height); }
 
     /// <summary>
     /// At least 24, and at most what fits right of X. Height below works the same way with a
     /// minimum of 20.
     /// </summary>
     [FormCategory("Положение"), FormLabel("Ширина")]
-    public int Width { get => Item.Width; set => Item.Width = Math.Clamp(value, 24, Form.Width - Item.X); }
+    public int Width { get => Item.Width; set => Item.Width = Math.Clamp(value, 24, form.Width - Item.X); }
 
     [FormCategory("Положение"), FormLabel("Высота")]
-    public int Height { get => Item.Height; set => Item.Height = Math.Clamp(value, 20, Form.Height - Item.Y); }
+    public int Height { get => Item.Height; set => Item.Height = Math.Clamp(value, 20, form.Height - Item.Y); }
 
     /// <summary>
     /// Stretching forces the window to be resizable.
     /// </summary>
     [FormCategory("Положение"), FormLabel("Растянуть по ширине")]
-    public bool StretchWidth { get => Item.StretchWidth; set { Item.StretchWidth = value; if (value) Form.Resizable = true; } }
+    public bool StretchWidth { get => Item.StretchWidth; set { Item.StretchWidth = value; if (value) form.Resizable = true; } }
 
     [FormCategory("Положение"), FormLabel("Растянуть по высоте")]
-    public bool StretchHeight { get => Item.StretchHeight; set { Item.StretchHeight = value; if (value) Form.Resizable = true; } }
+    public bool StretchHeight { get => Item.StretchHeight; set { Item.StretchHeight = value; if (value) form.Resizable = true; } }
 }
 
 internal sealed class DiffProperties : ElementProperties
