@@ -21,13 +21,13 @@ internal sealed partial class EditorHints : IDisposable
     /// The table is loaded on first use, so it keeps the language that was active at that moment.
     /// </summary>
     private static readonly Lazy<Dictionary<string, string>> Commands = new(ReadCommands);
-    private static readonly Lazy<FortSyntaxCard[]> syntaxCards = new(() => [.. FortReferenceCatalog.GetCards(UiLanguage.IsEnglish)
+    private static readonly Lazy<FortSyntaxCard[]> SyntaxCards = new(() => [.. FortReferenceCatalog.GetCards(UiLanguage.IsEnglish)
         .Select(card => new FortSyntaxCard(card.Name, card.Signature, card.Description, card.Example) { Section = card.Section })]);
     /// <summary>
     /// Indexing a name that is absent gives an empty sequence, not an exception.
     /// </summary>
     private static readonly Lazy<ILookup<string, FortSyntaxCard>> CardsByName =
-        new(() => syntaxCards.Value.ToLookup(card => card.Name, StringComparer.Ordinal));
+        new(() => SyntaxCards.Value.ToLookup(card => card.Name, StringComparer.Ordinal));
 
     public EditorHints() => hints.Draw += (_, args) =>
     {
@@ -166,7 +166,7 @@ internal sealed partial class EditorHints : IDisposable
             {
                 if (name is "Консоль.сообщить" or "Базовая.Консоль.сообщить")
                     return ForCard(CardsByName.Value["сообщить"].First());
-                if (syntaxCards.Value.FirstOrDefault(card =>
+                if (SyntaxCards.Value.FirstOrDefault(card =>
                     card.Signature.StartsWith(name + "(", StringComparison.Ordinal)
                     || card.Signature.StartsWith("Базовая." + name + "(", StringComparison.Ordinal)) is { } syntax)
                     return ForCard(syntax);
@@ -201,8 +201,8 @@ internal sealed partial class EditorHints : IDisposable
             {
                 // The key is also registered with the part after its first colon localized, or the
                 // whole key when there is no colon. TryAdd keeps an entry read from the file.
-                int name2 = parts[0].IndexOf(':') + 1;
-                result.TryAdd(parts[0][..name2] + UiLanguage.Localize(parts[0][name2..]), parts[1]);
+                int nameStart = parts[0].IndexOf(':') + 1;
+                result.TryAdd(parts[0][..nameStart] + UiLanguage.Localize(parts[0][nameStart..]), parts[1]);
             }
         }
         return result;

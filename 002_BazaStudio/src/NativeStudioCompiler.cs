@@ -324,9 +324,9 @@ internal sealed class NativeStudioCompiler
         {
             // Only rows with exactly four tab-separated fields are kept. This drops the trailing
             // empty line.
-            if (row.Split('\t') is [string kind, string name, string change, string detail])
+            if (row.Split('\t') is [string name, string signature, string description, string example])
             {
-                cards.Add(new FortSyntaxCard(kind, name, change, detail));
+                cards.Add(new FortSyntaxCard(name, signature, description, example));
             }
         }
         return cards;
@@ -367,10 +367,10 @@ internal sealed class NativeStudioCompiler
             {
                 info.ArgumentList.Add("--листинг");
                 info.ArgumentList.Add(listing);
-                if (lines is var (start, scopeEnd))
+                if (lines is var (start, end))
                 {
                     info.ArgumentList.Add("--строки");
-                    info.ArgumentList.Add(FormattableString.Invariant($"{start}-{scopeEnd}"));
+                    info.ArgumentList.Add(FormattableString.Invariant($"{start}-{end}"));
                 }
             }
             using Process compiler = Process.Start(info.WithArgumentList()) ?? throw new IOException(UiLanguage.Localize("Не удалось запустить нативный компилятор"));

@@ -524,7 +524,7 @@ internal sealed partial class StudioForm : Form
             var stderr = process.StandardError.ReadToEndAsync();
             await process.WaitForExitAsync();
             // The last line of standard output is taken as the migrated project folder.
-            var output = (await stdout).TrimEnd('\r', '\n');
+            var folder = (await stdout).TrimEnd('\r', '\n');
             var message = (await stderr).TrimEnd('\r', '\n');
             // The form may close while the tool runs, so nothing touches the UI after that.
             if (IsDisposed)
@@ -532,10 +532,10 @@ internal sealed partial class StudioForm : Form
             if (process.ExitCode != 0)
                 throw new IOException(message.Length > 0 ? message : UiLanguage.Localize("Перенос завершился с ошибкой.", "The project import failed."));
             // The migrated entry is preferred as главная.форма, then главный.ф.
-            SetProjectFolder(output);
-            var projectEntry = Path.Combine(output, "главная.форма");
-            if (LoadPath(File.Exists(projectEntry) ? projectEntry : Path.Combine(output, "главный.ф")))
-                this.output.Text = UiLanguage.Localize("Перенесённый проект создан в " + output + ". Отчёт — ПЕРЕНОС.md.", "Project migrated to " + output + ". See ПЕРЕНОС.md for details.");
+            SetProjectFolder(folder);
+            var entry = Path.Combine(folder, "главная.форма");
+            if (LoadPath(File.Exists(entry) ? entry : Path.Combine(folder, "главный.ф")))
+                output.Text = UiLanguage.Localize("Перенесённый проект создан в " + folder + ". Отчёт — ПЕРЕНОС.md.", "Project migrated to " + folder + ". See ПЕРЕНОС.md for details.");
         }
         catch (Exception error) when (IsFileError(error) || error is System.ComponentModel.Win32Exception)
         {

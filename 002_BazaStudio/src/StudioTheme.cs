@@ -252,7 +252,7 @@ internal static class StudioTheme
             styled.DrawMode = TreeViewDrawMode.OwnerDrawText;
             styled.DrawNode += DrawTreeNode;
         }
-        if (control is ToolStrip taskbar) PaintMenu(taskbar);
+        if (control is ToolStrip strip) PaintMenu(strip);
         if (control is CourseBrowser browser) browser.SetPalette(c);
         if (control.ContextMenuStrip is { } contextMenu) PaintMenu(contextMenu);
         // ScrollableControl also covers panels and other containers.
@@ -270,7 +270,7 @@ internal static class StudioTheme
         foreach (Control child in control.Controls) PaintTree(child);
         // This runs after the children are painted, so the grid's own colour properties are
         // applied last.
-        if (control is PropertyGrid details) PaintProperties(details, c);
+        if (control is PropertyGrid grid) PaintProperties(grid, c);
     }
 
     private static void PaintAddedControl(object? sender, ControlEventArgs args)
