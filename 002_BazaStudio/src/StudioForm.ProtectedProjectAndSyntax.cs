@@ -401,7 +401,7 @@ internal sealed partial class StudioForm : Form
     /// <summary>
     /// Every category's colour: the override if there is one, else the current theme's default.
     /// </summary>
-    private Dictionary<string, Color> SyntaxOverrides(Dictionary<string, Color>? overrides) =>
+    private Dictionary<string, Color> EffectiveSyntaxColors(Dictionary<string, Color>? overrides) =>
         SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, overrides ?? []), StringComparer.Ordinal);
 
     /// <summary>

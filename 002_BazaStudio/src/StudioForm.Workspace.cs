@@ -10,7 +10,7 @@ internal sealed partial class StudioForm
     {
         // The dialog edits this copy; syntaxOverrides and syntaxEnabled change only when Apply is
         // pressed, so closing the dialog any other way discards the edits.
-        var colors = SyntaxOverrides(syntaxOverrides);
+        var colors = EffectiveSyntaxColors(syntaxOverrides);
         using var dialog = new Form
         {
             Text = UiLanguage.Localize("Цвета синтаксиса «Форта»"),
@@ -157,7 +157,7 @@ internal sealed partial class StudioForm
         {
             // Reassigns the captured local, so RefreshPreview and the swatch handlers see the new
             // dictionary. Nothing is persisted until Apply.
-            colors = new Dictionary<string, Color>(SyntaxOverrides(null), StringComparer.Ordinal);
+            colors = new Dictionary<string, Color>(EffectiveSyntaxColors(null), StringComparer.Ordinal);
             enabled.Checked = true;
             RefreshPreview();
         }));

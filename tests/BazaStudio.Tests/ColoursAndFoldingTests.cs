@@ -80,7 +80,7 @@ public class ColoursAndFoldingTests
         {
             using var studio = new Studio(Path.Combine(folder, "к.ф"));
             int Keyword() { Thread.Sleep(400); Studio.Pump(); studio.Editor.Select(1, 1); return studio.Editor.SelectionColor.ToArgb(); }
-            Assert.Equal(((Dictionary<string, Color>)studio.Call("SyntaxOverrides", (object?)null)!)["keyword"].ToArgb(), Keyword());
+            Assert.Equal(((Dictionary<string, Color>)studio.Call("EffectiveSyntaxColors", (object?)null)!)["keyword"].ToArgb(), Keyword());
             Through(() => studio.Call("EditSyntaxColors"),
                 ("Цвета синтаксиса «Форта»", dialog => Click(dialog, "Открыть схему…")),
                 ("Открыть схему цветов синтаксиса", files => Choose(files, Path.Combine(folder, "синяя.форт-цвета.tsv"), "Open")),
