@@ -243,8 +243,8 @@ sealed class FormDesigner : Form
         if (project.Elements.Count == 256)
         {
             status.Text = UiLanguage.Localize(
-                $"На форме можно разместить до {256} элементов",
-                $"A form can contain up to {256} controls.");
+                "На форме можно разместить до 256 элементов",
+                "A form can contain up to 256 controls.");
             return;
         }
         if (kind == FortElementKind.Diff &&
@@ -347,7 +347,7 @@ sealed class FormDesigner : Form
             code.SelectedText = "\r\n\r\nметод " + handler + "(): число<32>\r\n    вернуть 0\r\n;\r\n";
             // The suffix has the same length as the tail of the inserted stub. This leaves the
             // caret at the start of the stub's body line.
-            code.Select(code.TextLength - "    вернуть 0\r\n}\r\n".Length, 0);
+            code.Select(code.TextLength - "    вернуть 0\r\n;\r\n".Length, 0);
         }
         code.Focus();
         code.ScrollToCaret();
@@ -431,7 +431,7 @@ sealed class FormDesigner : Form
         {
             Filter = UiLanguage.Localize("Программы Windows (*.exe)|*.exe"),
             DefaultExt = "exe",
-            FileName = path == null ? UiLanguage.Localize("Окно.exe") : Path.GetFileNameWithoutExtension(path!) + ".exe"
+            FileName = path == null ? UiLanguage.Localize("Окно.exe") : Path.GetFileNameWithoutExtension(path) + ".exe"
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         try

@@ -1,5 +1,6 @@
 namespace Baza.Studio;
 
-internal sealed partial class StudioForm : Form {
+internal sealed partial class StudioForm : Form
+{
     private sealed partial record ProjectItem;
 }

@@ -22,7 +22,8 @@ internal static class StudioMessage
             MinimizeBox = false,
             AutoScaleMode = AutoScaleMode.Dpi,
         };
-        var iconImage = icon switch
+        // Disposes the bitmap after the dialog closes. A null icon is allowed here.
+        using var iconImage = icon switch
         {
             MessageBoxIcon.Error => SystemIcons.Error.ToBitmap(),
             MessageBoxIcon.Warning => SystemIcons.Warning.ToBitmap(),
@@ -30,8 +31,6 @@ internal static class StudioMessage
             MessageBoxIcon.Question => SystemIcons.Question.ToBitmap(),
             _ => null,
         };
-        // Disposes the bitmap after the dialog closes. A null icon is allowed here.
-        using var _1 = iconImage;
         const int TextWidth = 416;
         // Measured at the label's width with NoPrefix, matching UseMnemonic = false, so "&" is
         // counted as it is drawn.

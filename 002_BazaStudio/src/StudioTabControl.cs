@@ -2,8 +2,7 @@ namespace Baza.Studio;
 
 /// Document strip which keeps every tab label legible against Studio's themed surface.
 internal sealed class StudioTabControl : TabControl {
-    public StudioTabControl() :
-        base() {
+    public StudioTabControl() {
         // UserPaint routes all drawing through OnPaint; AllPaintingInWmPaint skips the separate
         // background erase.
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);

@@ -38,7 +38,6 @@ static partial class UiLanguage
         return english;
     }
 
-
     /// <summary>Меню выбора языка интерфейса; выбор сохраняется в файл настроек и применяется при следующем запуске.</summary>
     public static ToolStripMenuItem LanguageMenuItem(IWin32Window owner)
     {
