@@ -261,7 +261,7 @@ internal sealed partial class StudioForm
         return workspace;
     }
 
-    void AddDocument(string name, string content, bool fort = true)
+    void AddDocument(string? name, string content, bool fort = true)
     {
         // Buffers hold CRLF text. SaveProjectFiles converts back to LF on disk.
         var document = new DocumentBuffer(name, content

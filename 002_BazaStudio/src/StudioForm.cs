@@ -18,7 +18,7 @@ sealed partial class StudioForm : Form
 	readonly ToolStripMenuItem export = new(UiLanguage.Localize("Экспорт…")) { Enabled = false };
 	readonly StudioButton run = new() { Text = UiLanguage.Localize("Выполнить"), AutoSize = true };
 	readonly StudioButton stop = new() { Text = UiLanguage.Localize("Остановить"), AutoSize = true, Enabled = false };
-	readonly NativeStudioCompiler nativeCompiler;
+	readonly NativeStudioCompiler? nativeCompiler;
 	readonly SortedDictionary<int, Breakpoint> breakpoints = [];
 	string? previousSource;
 	string? path;
