@@ -6,7 +6,7 @@ namespace Baza.Studio;
 /// <summary>
 /// Shows command descriptions as tooltips for controls, menu items and the Fort source under the pointer.
 /// </summary>
-internal sealed partial class EditorHints : IDisposable
+internal sealed class EditorHints : IDisposable
 {
     private readonly ToolTip hints = new()
     {

@@ -378,7 +378,7 @@ internal sealed partial class StudioForm : Form
                 throw new FormatException(UiLanguage.Localize("Некорректный цвет категории «" + parts[0] + "».", "Invalid color for the " + parts[0] + " category."));
             // Alpha is forced to 255, so "#1E90FF" parses to 0x001E90FF and becomes the opaque
             // 0xFF1E90FF.
-            colors[parts[0]] = Color.FromArgb((int)((uint)Color.FromArgb(argb).ToArgb() | 0xFF000000));
+            colors[parts[0]] = Color.FromArgb((int)((uint)argb | 0xFF000000));
         }
         return (enabled, colors);
     }

@@ -3,7 +3,7 @@ using System.Text;
 namespace Baza.Studio;
 
 /// <summary>Язык интерфейса: русский или английский, выбранный пользователем и сохранённый в файле настроек.</summary>
-static partial class UiLanguage
+static class UiLanguage
 {
     static readonly string PreferencesPath = Path.Combine(Path.GetDirectoryName(StudioTheme.PreferenceFile)!, "language.txt");
 
