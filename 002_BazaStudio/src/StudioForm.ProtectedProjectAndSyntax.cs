@@ -165,17 +165,17 @@ internal sealed partial class StudioForm : Form
             })
             if (save.ShowDialog(window) == DialogResult.OK)
             {
-                string? output = null;
-                // When there is no native compiler, the project builds itself; output stays null
+                string? built = null;
+                // When there is no native compiler, the project builds itself; built stays null
                 // unless the task completes.
                 RunStudioTask(UiLanguage.Localize("Компиляция…"), () =>
                 {
                     var chosen = (string)target.SelectedItem!;
                     if (nativeCompiler is null) SourceFiles.WriteArtifact(save.FileName, chosen, project.Build(chosen), true);
                     else nativeCompiler.BuildProtected(project, chosen, save.FileName);
-                    output = save.FileName;
+                    built = save.FileName;
                 });
-                if (output is not null) StudioMessage.Show(this, UiLanguage.Localize("Сборка завершена:\n") + output, window.Text);
+                if (built is not null) StudioMessage.Show(this, UiLanguage.Localize("Сборка завершена:\n") + built, window.Text);
             }
         };
         toolbar.Controls.Add(new Label { Text = UiLanguage.Localize("Цель"), AutoSize = true, Margin = new Padding(6, 8, 2, 0) });
