@@ -1,14 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Baza.Studio;
 
 /// <summary>Язык интерфейса: русский или английский, выбранный пользователем и сохранённый в файле настроек.</summary>
-static partial class UiLanguage
+static class UiLanguage
 {
     static readonly string PreferencesPath = Path.Combine(Path.GetDirectoryName(StudioTheme.PreferenceFile)!, "language.txt");
 
@@ -42,7 +37,6 @@ static partial class UiLanguage
         if (!IsEnglish) return russian;
         return english;
     }
-
 
     /// <summary>Меню выбора языка интерфейса; выбор сохраняется в файл настроек и применяется при следующем запуске.</summary>
     public static ToolStripMenuItem LanguageMenuItem(IWin32Window owner)

@@ -1,8 +1,5 @@
-using System.Drawing.Drawing2D;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Baza.Studio;
@@ -168,17 +165,17 @@ internal sealed partial class StudioForm : Form
             })
             if (save.ShowDialog(window) == DialogResult.OK)
             {
-                string? output = null;
-                // When there is no native compiler, the project builds itself; output stays null
+                string? built = null;
+                // When there is no native compiler, the project builds itself; built stays null
                 // unless the task completes.
                 RunStudioTask(UiLanguage.Localize("Компиляция…"), () =>
                 {
                     var chosen = (string)target.SelectedItem!;
                     if (nativeCompiler is null) SourceFiles.WriteArtifact(save.FileName, chosen, project.Build(chosen), true);
                     else nativeCompiler.BuildProtected(project, chosen, save.FileName);
-                    output = save.FileName;
+                    built = save.FileName;
                 });
-                if (output is not null) StudioMessage.Show(this, UiLanguage.Localize("Сборка завершена:\n") + output, window.Text);
+                if (built is not null) StudioMessage.Show(this, UiLanguage.Localize("Сборка завершена:\n") + built, window.Text);
             }
         };
         toolbar.Controls.Add(new Label { Text = UiLanguage.Localize("Цель"), AutoSize = true, Margin = new Padding(6, 8, 2, 0) });
@@ -381,7 +378,7 @@ internal sealed partial class StudioForm : Form
                 throw new FormatException(UiLanguage.Localize("Некорректный цвет категории «" + parts[0] + "».", "Invalid color for the " + parts[0] + " category."));
             // Alpha is forced to 255, so "#1E90FF" parses to 0x001E90FF and becomes the opaque
             // 0xFF1E90FF.
-            colors[parts[0]] = Color.FromArgb((int)((uint)Color.FromArgb(argb).ToArgb() | 0xFF000000));
+            colors[parts[0]] = Color.FromArgb((int)((uint)argb | 0xFF000000));
         }
         return (enabled, colors);
     }
@@ -404,7 +401,7 @@ internal sealed partial class StudioForm : Form
     /// <summary>
     /// Every category's colour: the override if there is one, else the current theme's default.
     /// </summary>
-    private Dictionary<string, Color> SyntaxOverrides(Dictionary<string, Color>? overrides) =>
+    private Dictionary<string, Color> EffectiveSyntaxColors(Dictionary<string, Color>? overrides) =>
         SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, overrides ?? []), StringComparer.Ordinal);
 
     /// <summary>

@@ -1,7 +1,6 @@
-using System.Buffers;
-
 namespace Baza.Studio;
 
-internal sealed partial class StudioForm : Form {
+internal sealed partial class StudioForm : Form
+{
     private sealed partial record ProjectItem;
 }
