@@ -19,7 +19,7 @@ static class PythonProjectImport
         tool ??= OperatingSystem.IsWindows() ? "py" : "python3";
         // -I ignores PYTHON* environment variables and user site-packages, -S skips importing
         // site, and -X utf8 makes the script's output UTF-8 to match the decoding below.
-        var execution = ImportProcess.Run(tool, ["-I", "-S", "-X", "utf8", "-c", reader.ReadToEnd(), files[0].FullName], project.FullName, [], TimeSpan.FromSeconds(30), 8 << 20).GetAwaiter().GetResult();
+        var execution = ImportProcess.Run(tool, ["-I", "-S", "-X", "utf8", "-c", reader.ReadToEnd(), files[0].FullName], project.FullName, [], TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
         if (execution.ExitCode != 0) throw new CompilationException(Encoding.UTF8.GetString(execution.Errors).TrimEnd());
         SourceProjectImport.WriteProject(project, target, "Python", Encoding.UTF8.GetString(execution.Output), [files[0].Name], []);
     }
