@@ -2,7 +2,6 @@ namespace Baza;
 
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 

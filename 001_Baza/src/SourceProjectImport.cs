@@ -1,6 +1,5 @@
 namespace Baza;
 
-using System.IO;
 using System.Text;
 
 /// <summary>Переносит проекты на других языках в Форт-проект рядом с исходной папкой.</summary>
