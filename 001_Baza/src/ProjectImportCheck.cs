@@ -93,7 +93,7 @@ internal static class ProjectImportCheck
         }).ToArray();
         if (!Unique(variants.Select(c => c.Name!)) || !Unique(cases.Select(c => c.Spec.Name))) throw new CompilationException(
             "Имена случаев и программ должны быть уникальны.", file);
-        var encodings = variants.Select(c => (ReadEncoding(c.StdoutEncoding, file), ReadEncoding(c.StderrEncoding, file))).ToArray();
+        var encodings = variants.Select(c => (Stdout: ReadEncoding(c.StdoutEncoding, file), Stderr: ReadEncoding(c.StderrEncoding, file))).ToArray();
         var failures = await BuildVariants(variants, report);
         var timeout = TimeSpan.FromMilliseconds(plan.TimeoutMs);
         var samples = new List<Sample>();
@@ -121,8 +121,8 @@ internal static class ProjectImportCheck
                     try
                     {
                         output = result.TimedOut ? null : new Output(result.ExitCode,
-                            Digest(result.Output, encodings[index].Item1, plan.NormalizeLineEndings),
-                            Digest(result.Errors, encodings[index].Item2, plan.NormalizeLineEndings));
+                            Digest(result.Output, encodings[index].Stdout, plan.NormalizeLineEndings),
+                            Digest(result.Errors, encodings[index].Stderr, plan.NormalizeLineEndings));
                     }
                     catch (System.Text.DecoderFallbackException) { output = null; }
                     samples.Add(new(test.Spec.Name, round, warmup, command.Name!, output,
