@@ -42,13 +42,13 @@ internal static class PythonPackages
       if (current is not null && !update && (current.Python != pythonVersion ||
          current.Requested is null || !current.Requested.OrderBy(item => item.Key, StringComparer.Ordinal).SequenceEqual(requested)))
          throw new CompilationException($"Зависимости для «{target}» расходятся с форт.lock. Выполните «baza-native пакет обновить»");
-      var envExecutable = Environment.GetEnvironmentVariable(EnvironmentVariable);
-      var usesPythonLauncher = envExecutable is null && OperatingSystem.IsWindows();
-      if (envExecutable is null) envExecutable = usesPythonLauncher ? "py.exe" : "python" + pythonVersion;
+      var executable = Environment.GetEnvironmentVariable(EnvironmentVariable);
+      var usesPythonLauncher = executable is null && OperatingSystem.IsWindows();
+      if (executable is null) executable = usesPythonLauncher ? "py.exe" : "python" + pythonVersion;
       // The py launcher on Windows selects the version through a leading "-3.12" argument. A path
       // from FORT_CPYTHON gets no prefix.
       var launcherPrefix = usesPythonLauncher ? new[] { "-" + pythonVersion } : Array.Empty<string>();
-      using var identity = JsonDocument.Parse(Execute(envExecutable, launcherPrefix,
+      using var identity = JsonDocument.Parse(Execute(executable, launcherPrefix,
          ["-X", "utf8", "-I", "-c", "import json,sys,sysconfig; print(json.dumps([sys.implementation.name, '%d.%d'%sys.version_info[:2], sysconfig.get_platform(),sys.base_prefix]))"]));
       // The interpreter must report cpython, the exact major.minor and the platform tag of the
       // target. Its base_prefix (element 3) is later the source of the copied runtime.
@@ -61,12 +61,12 @@ internal static class PythonPackages
          // Resolution happens only on first use of a target or on --обновить. Otherwise the locked
          // wheels are reused as they are.
          var profile = current is null || update ? new Profile(pythonVersion, requested,
-            Resolve(envExecutable, launcherPrefix, requested, target, work.FullName)) : current;
+            Resolve(executable, launcherPrefix, requested, target, work.FullName)) : current;
          Validate(profile, requested, target);
          if (!update)
          {
             var output = Path.GetDirectoryName(Path.GetFullPath(args[2]))!;
-            Install(envExecutable, launcherPrefix, profile, target, work.FullName,
+            Install(executable, launcherPrefix, profile, target, work.FullName,
                Path.Combine(output, "fort-python"), Path.Combine(project, ".форт", "wheels"), identity.RootElement[3].GetString()!);
          }
          // The lock file is written only when a profile was freshly resolved. With --обновить
