@@ -177,8 +177,8 @@ static partial class CBinding {
             string qualType = declaration.GetProperty("type").GetProperty("qualType").GetString()!;
             // qualType looks like "int (int, char *)", so the text before '(' is the return type.
             // "(*" right at that point means the return type is itself a function pointer.
-            int parameters = qualType.IndexOf('(');
-            if (parameters < 0 || qualType.AsSpan(parameters).StartsWith("(*", StringComparison.Ordinal)
+            int openBracket = qualType.IndexOf('(');
+            if (openBracket < 0 || qualType.AsSpan(openBracket).StartsWith("(*", StringComparison.Ordinal)
                     || qualType.Contains("...", StringComparison.Ordinal) || qualType.Contains("__attribute__", StringComparison.Ordinal)
                     || declaration.TryGetProperty("storageClass", out var storage) && storage.GetString() == "static")
                 throw new CompilationException($"«{name}» требует внешнего символа и стандартного соглашения C с фиксированным числом параметров", header, line, column);
@@ -201,7 +201,7 @@ static partial class CBinding {
             // The desugared type is preferred so typedef names resolve to base types. Parameters
             // are named by position, not by their C names.
             string Parameter(JsonElement node, int index) => $"аргумент{index + 1}: {Convert((node.GetProperty("type").TryGetProperty("desugaredQualType", out var desugared) ? desugared : node.GetProperty("type").GetProperty("qualType")).GetString()!)}";
-            string result = Convert(qualType[..parameters].Trim());
+            string result = Convert(qualType[..openBracket].Trim());
             string source = library is null ? "" : " из \"" + library + "\"";
             binding.AppendLine($"публично внешняя функция {name}({string.Join(", ", parameterTypes.Select(Parameter))}): {result}{source}");
         }

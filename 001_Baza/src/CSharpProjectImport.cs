@@ -376,8 +376,8 @@ internal sealed class CSharpProjectImport
                 } local when modifiers.All(m => m.IsKind(SyntaxKind.ConstKeyword)):
                 Declare(local.Declaration, local.IsConst);
                 break;
-            case ExpressionStatementSyntax expressions:
-                Line(Effect(expressions.Expression));
+            case ExpressionStatementSyntax expressionStatement:
+                Line(Effect(expressionStatement.Expression));
                 break;
             case ReturnStatementSyntax { Expression: not RefExpressionSyntax } returned:
                 Line(returned.Expression == null ? "вернуть" : "вернуть " + Expression(Operation(returned.Expression)));

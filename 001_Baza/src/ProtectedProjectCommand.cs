@@ -14,14 +14,14 @@ internal static class ProtectedProjectCommand
         if (args.Length == 2 && args[0] == "ключ") { ProtectedProject.GenerateKey(args[1]); return 0; }
         var options = new Dictionary<string, string>(StringComparer.Ordinal);
         var paths = new List<string>();
-        bool reader = false;
+        bool piped = false;
         // Each value option consumes the next argument. A missing value or a repeated option falls
         // through to the usage error, and so does a second pipe flag.
         for (int i = 0; i < args.Length; i++)
         {
             string item = args[i];
             if (!item.StartsWith('-')) paths.Add(item);
-            else if (item == "--ввод-из-канала" && !reader) reader = true;
+            else if (item == "--ввод-из-канала" && !piped) piped = true;
             else if ((item == "-o" || item == "-target" || item == "--ключ" || item == "--новый-ключ" || item == "--файл") && ++i != args.Length && options.TryAdd(item, args[i])) { }
             else throw new CompilationException(Usage);
         }
@@ -32,12 +32,12 @@ internal static class ProtectedProjectCommand
         // "читать" accepts and requires "--файл".
         bool ok = command switch { "создать" => output is not null && target is null && newKey is null, "проверить" or "список" or "читать" => output is null && target is null && newKey is null,
             "собрать" => output is not null && target is "win64" or "linux64" && newKey is null, "сменить-ключ" => output is null && target is null, _ => false };
-        if (!ok || (command == "читать") != (file is not null) || reader && (key is not null || command == "сменить-ключ")) throw new CompilationException(Usage);
+        if (!ok || (command == "читать") != (file is not null) || piped && (key is not null || command == "сменить-ключ")) throw new CompilationException(Usage);
         if (command == "создать" && key is not null) ProtectedProject.CheckKeyLocation(path, key);
         // Confirmation is asked only when creating a project.
         byte[] secret;
         ProtectedProject.KeyKind kind;
-        if (!reader) (secret, kind) = ReadSecret(key, CliLanguage.Text("Парольная фраза проекта", "Project passphrase"), command == "создать");
+        if (!piped) (secret, kind) = ReadSecret(key, CliLanguage.Text("Парольная фраза проекта", "Project passphrase"), command == "создать");
         else { secret = ReadPipedPassphrase(); kind = ProtectedProject.KeyKind.Passphrase; }
         try
         {
