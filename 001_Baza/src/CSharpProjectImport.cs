@@ -42,8 +42,7 @@ internal sealed class CSharpProjectImport
         var error = compilation.GetDiagnostics().FirstOrDefault(d => d.Severity == DiagnosticSeverity.Error);
         if (error != null)
             throw Failure(error.Location, "Перенос не прошёл проверку типов: " + error.GetMessage(CultureInfo.InvariantCulture));
-        var converter = new CSharpProjectImport();
-        return converter.Translate([new LoadedProject(compilation, [tree])]);
+        return new CSharpProjectImport().Translate([new LoadedProject(compilation, [tree])]);
     }
     private readonly Dictionary<ISymbol, string> names = new(SymbolEqualityComparer.Default);
     private readonly StringBuilder definitions = new();

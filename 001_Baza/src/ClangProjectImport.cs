@@ -61,9 +61,8 @@ internal sealed class ClangProjectImport
         using JsonDocument document = JsonDocument.Parse(execution.Output,
             new JsonDocumentOptions { MaxDepth = 512 });
 
-        ClangProjectImport importer = new(source.FullName);
         string translated = CSharpProjectImport.TranslateIntermediate(
-            importer.Convert(document.RootElement), source.FullName);
+            new ClangProjectImport(source.FullName).Convert(document.RootElement), source.FullName);
         SourceProjectImport.WriteProject(project, target,
             cpp ? "C++" : "C", translated, [source.Name], [], null);
     }
