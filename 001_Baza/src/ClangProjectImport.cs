@@ -64,7 +64,7 @@ internal sealed class ClangProjectImport
         string translated = CSharpProjectImport.TranslateIntermediate(
             new ClangProjectImport(source.FullName).Convert(document.RootElement), source.FullName);
         SourceProjectImport.WriteProject(project, target,
-            cpp ? "C++" : "C", translated, [source.Name], [], null);
+            cpp ? "C++" : "C", translated, [source.Name], []);
     }
 
     // Переносит главный файл, включая предварительные объявления функций.
