@@ -60,7 +60,7 @@ static class SourceDebugger
         string[] commands = points.Select(point => Breakpoint(inputs[0], point.Position, point.Condition)).ToArray();
 
         string artifactTarget = windows ? "win64-obj" : "linux64-obj";
-        var options = new BuildOptions(artifactTarget, 0) { ReadFortImport = SourceFiles.ReadFortImport };
+        var options = new BuildOptions(artifactTarget) { ReadFortImport = SourceFiles.ReadFortImport };
         var application = Compiler.Compile(inputs.Select(path => SourceFiles.Read(Path.GetFullPath(path))).ToArray(), options);
         // The finally block deletes only the top-level files and then the folder, so nothing may
         // create subfolders inside it.
