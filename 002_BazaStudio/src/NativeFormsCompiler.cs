@@ -12,7 +12,7 @@ internal sealed class NativeFormsCompiler(string directory)
 
     public byte[] Compile(string source, FortForm form)
     {
-        string platform = RequiredFile("baza-native.exe");
+        string executable = RequiredFile("baza-native.exe");
         string runtime = RequiredFile("ядро-win64.бз");
         string forms = RequiredFile("fort_forms.dll");
         // формы.ф is only checked for presence. It is not passed to the compiler.
@@ -25,7 +25,7 @@ internal sealed class NativeFormsCompiler(string directory)
         try
         {
             FortForms.Save(project, form);
-            ProcessStartInfo startInfo = new(platform)
+            ProcessStartInfo startInfo = new(executable)
             {
                 WorkingDirectory = directory,
                 UseShellExecute = false,
