@@ -141,8 +141,8 @@ internal sealed class EditorHints : IDisposable
 
     private static (int Line, string Text)? BlockOpener(string source, int index)
     {
-        int[] layout = FortBlockLayout.LineStarts(source);
-        return FortBlockLayout.Opener(source, layout, FortBlockLayout.Find(source, layout), index);
+        int[] starts = FortBlockLayout.LineStarts(source);
+        return FortBlockLayout.Opener(source, starts, FortBlockLayout.Find(source, starts), index);
     }
 
     internal static string ForCode(string source, int index)
