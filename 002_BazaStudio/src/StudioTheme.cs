@@ -108,9 +108,9 @@ internal static class StudioTheme
                     var dir = Path.GetDirectoryName(file)!;
                     Directory.CreateDirectory(dir);
                     // временный файл рядом и замена путём переименования: чтение всегда видит целый файл
-                    var tmp = Path.Combine(dir, $"theme-{Guid.NewGuid():N}.tmp");
-                    try { File.WriteAllText(tmp, mode.ToString()); File.Move(tmp, file, overwrite: true); }
-                    finally { File.Delete(tmp); }
+                    var temporary = Path.Combine(dir, $"theme-{Guid.NewGuid():N}.tmp");
+                    try { File.WriteAllText(temporary, mode.ToString()); File.Move(temporary, file, overwrite: true); }
+                    finally { File.Delete(temporary); }
                     // Applies the new choice at once instead of waiting for the next 750 ms tick.
                     Refresh();
                 }
