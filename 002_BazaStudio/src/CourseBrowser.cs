@@ -111,12 +111,11 @@ internal sealed class CourseBrowser : WebBrowser
         var colors = palette ?? StudioTheme.Current;
         // Alpha is dropped, so Color.FromArgb(255, 30, 144, 255) becomes "#1e90ff". The x6 format
         // keeps leading zeros, so black is "#000000".
-        string hex(Color color) => $"#{color.ToArgb() & 0xFFFFFF:x6}";
-        var background = hex(colors.Surface);
-        var text = hex(colors.Text);
-        var panel = hex(colors.Panel);
-        var border = hex(colors.Border);
-        var link = hex(colors.Link);
+        var background = HtmlColor(colors.Surface);
+        var text = HtmlColor(colors.Text);
+        var panel = HtmlColor(colors.Panel);
+        var border = HtmlColor(colors.Border);
+        var link = HtmlColor(colors.Link);
         DocumentText = $$"""
         <!doctype html><html lang="{{language}}"><head><meta charset="utf-8">
         <meta http-equiv="X-UA-Compatible" content="IE=edge">
