@@ -353,7 +353,7 @@ internal sealed partial class StudioForm : Form
         }
         finally
         {
-            cancellation?.Dispose();
+            cancellation.Dispose();
         }
     }
 
