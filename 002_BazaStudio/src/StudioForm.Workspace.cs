@@ -671,7 +671,7 @@ internal sealed partial class StudioForm
         catch (CompilationException e)
         {
             // The error is attributed to the active file's path.
-            ShowCompilationError(e, this.path);
+            ShowCompilationError(e, path);
         }
         catch (Exception e) when (IsFileError(e) || e is Win32Exception)
         {
