@@ -120,8 +120,7 @@ internal sealed partial class StudioForm : Form
         {
             var next = SourceLineStart(line + 1);
             if (next < 0) return TextLength;
-            var text = Text;
-            return next >= 2 && text[next - 2] == '\r' ? next - 2 : next - 1;
+            return next >= 2 && Text[next - 2] == '\r' ? next - 2 : next - 1;
         }
 
         /// <summary>Следующая строка, которую видит пользователь: скрытые тела блоков пропускаются.</summary>

@@ -291,8 +291,7 @@ sealed partial class StudioForm : Form
 			list.Items.Add(chapter.Content.Split('\n', 2)[0].TrimEnd('\r').TrimStart('#', ' '));
 		list.SelectedIndexChanged += (_, _) =>
 		{
-			var selected = list.SelectedIndex;
-			var chapter = chapters[selected];
+			var chapter = chapters[list.SelectedIndex];
 			body.ShowMarkdown(chapter.Content, chapter.Culture, fragment);
 		};
 		body.OpenLink += target =>
