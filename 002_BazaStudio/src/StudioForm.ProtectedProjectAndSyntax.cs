@@ -428,8 +428,7 @@ internal sealed partial class StudioForm : Form
 
     private void ApplySyntaxColors(SourceEditor target, bool enabled, Dictionary<string, Color> overrides)
     {
-        var colors = SyntaxColors.ToDictionary(item => item.Key, item => GetSyntaxColor(item, overrides));
         // Colouring is turned off under high contrast so system colours stay in force.
-        target.Colorize(enabled && !SystemInformation.HighContrast, colors);
+        target.Colorize(enabled && !SystemInformation.HighContrast, EffectiveSyntaxColors(overrides));
     }
 }
